@@ -17,7 +17,7 @@ namespace TextSnap
 
         public HotkeyHost()
         {
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = string.Empty });   // Mono cannot title a window with null
         }
 
         public string RegisterAll(List<Hotkey> keys)

@@ -52,18 +52,18 @@ namespace TextSnap
                 DarkAll(c);
             }
         }
-        protected FlatButton Btn(string text, string kind, string icon)
+        protected FlatButton Btn(string text, string kind, string glyph = null)
         {
             return new FlatButton(text, kind)
             {
-                Icon = icon,
+                Icon = glyph,
                 DeviceScale = Sc,
                 Font = kind == "primary" ? Fonts.Bold(14.5f, Sc) : Fonts.Semibold(14f, Sc),
                 Height = S(kind == "primary" ? 44 : 38),
                 Radius = 12f,
             };
         }
-        protected Label Lbl(string text, float px, Color c, bool bold)
+        protected Label Lbl(string text, float px, Color c, bool bold = false)
         {
             return new Label() { Text = text, AutoSize = false, ForeColor = c, BackColor = Color.Transparent, Font = bold ? Fonts.Semibold(px, Sc) : Fonts.Ui(px, Sc), UseMnemonic = false };
         }
