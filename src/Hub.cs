@@ -244,7 +244,7 @@ namespace TextSnap
             {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
                 {
-                    if (on) k.SetValue("TextSnap", "\"" + Application.ExecutablePath + "\"");
+                    if (on) k.SetValue("TextSnap", "\"" + typeof(App).Assembly.Location + "\"");
                     else if (k.GetValue("TextSnap") != null) k.DeleteValue("TextSnap");
                 }
             }
