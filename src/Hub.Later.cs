@@ -8,12 +8,11 @@ namespace TextSnap
     // pages, collecting, recording, clipboard history); each gets its behaviour there.
     public partial class App
     {
-        void Capture() { }
         void TakePicture() { }
         void AddPage() { }
         void SpeakLast() { }
         void Record() { }
-        public void DelayedCapture(int ms, Action then) { }
+        void Picture(Bitmap shot, CaseInfo ci, string source) { shot.Dispose(); }
 
         public string SavePicture(Bitmap bitmap, CaseInfo child, string source) { return null; }
         public void RecordCopiedPicture(Bitmap bitmap, CaseInfo child, string source) { }

@@ -40,6 +40,17 @@ namespace TextSnap
             }
         }
 
+        // The words in a captured picture: prepared for reading, read, and put back in the
+        // capture's own pixels.
+        public static OcrPage Read(System.Drawing.Bitmap shot, string lang)
+        {
+            double scale; int pad;
+            string file = Path.Combine(Path.GetTempPath(), "TextSnap read " + Guid.NewGuid().ToString("N") + ".png");
+            using (System.Drawing.Bitmap ready = Imaging.Prepare(shot, 4000, out scale, out pad)) ready.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            try { return OcrPage.Parse(Run("\"" + file + "\" " + lang), scale, pad, shot.Width, shot.Height); }
+            finally { try { File.Delete(file); } catch { } }
+        }
+
         // The languages the engine reads, tag to name; none when the helper can't be run.
         public static Dictionary<string, string> Languages()
         {
