@@ -218,22 +218,27 @@ namespace TextSnap
             foreach (string raw in (text ?? string.Empty).Split('\n'))
             {
                 string line = raw.Trim();
-                Match name = Regex.Match(line, @"^([A-Za-z][A-Za-z0-9'()&/\- ]*?[A-Za-z)])[\s:\-–]+(?=.*\d)");
-                if (!name.Success) continue;
-                string rest = line.Substring(name.Length);
+                // The test is named before the first number, without a label such as "standard score".
+                Match digit = Regex.Match(line, @"\d");
+                if (!digit.Success) continue;
+                string name = Regex.Replace(line.Substring(0, digit.Index), @"\b(standard score|scaled score|score|SS)\s*[:=]?\s*$", string.Empty, RegexOptions.IgnoreCase)
+                    .Trim(' ', '\t', ':', '-', '–', '=', '(', ',');
+                if (!Regex.IsMatch(name, @"[A-Za-z]{2,}")) continue;
+                string rest = line.Substring(digit.Index);
                 if (Regex.IsMatch(rest, @"\d{1,2}[./]\d{1,2}[./]\d{2,4}")) continue;   // a date, not a score
                 MatchCollection nums = Regex.Matches(rest, @"(?<![\d.])\d+(\.\d+)?(?![\d.])");
                 string score = null, pct = null;
                 Match pr = Regex.Match(rest, @"(?:percentile|%ile|PR)\s*(?:rank)?\s*[:=]?\s*(<?\d+(\.\d+)?)|(<?\d+(\.\d+)?)(?:st|nd|rd|th)?\s*(?:percentile|%ile)", RegexOptions.IgnoreCase);
-                if (pr.Success) pct = pr.Groups[1].Success ? pr.Groups[1].Value : pr.Groups[3].Value;
+                Group pg = pr.Groups[1].Success ? pr.Groups[1] : pr.Groups[3];
+                if (pr.Success) pct = pg.Value;
                 foreach (Match m in nums)
                 {
                     double v = double.Parse(m.Value, CultureInfo.InvariantCulture);
-                    if (score == null && m.Value.IndexOf('.') < 0 && v >= 40 && v <= 160 && (pct == null || m.Index != pr.Groups[1].Index && m.Index != pr.Groups[3].Index)) { score = m.Value; continue; }
+                    if (score == null && m.Value.IndexOf('.') < 0 && v >= 40 && v <= 160 && (!pr.Success || m.Index != pg.Index)) { score = m.Value; continue; }
                     if (score != null && pct == null && v >= 0 && v < 100) { pct = m.Value; break; }
                 }
                 if (score == null) continue;
-                rows.Add(new ScoreRow { Test = name.Groups[1].Value.Trim(), Score = score, Percentile = pct ?? string.Empty });
+                rows.Add(new ScoreRow { Test = name, Score = score, Percentile = pct ?? string.Empty });
             }
             return rows;
         }
@@ -252,7 +257,7 @@ namespace TextSnap
             role = string.Empty;
             foreach (string r in Roles)
                 if (Regex.IsMatch(t, @"\b" + Regex.Escape(r) + @"\b", RegexOptions.IgnoreCase)) { role = r; break; }
-            m = Regex.Match(t, @"(?:[A-Z][\w'&\-]*\s){1,5}(?:Primary School|Infant School|Junior School|High School|Secondary School|Academy|College|School|Psychology Service|Service|NHS Trust|County Council|City Council|Borough Council)\b");
+            m = Regex.Match(t, @"(?:[A-Z][\w'&\-]*[ \t]){1,5}(?:Primary School|Infant School|Junior School|High School|Secondary School|Academy|College|School|Psychology Service|Service|NHS Trust|County Council|City Council|Borough Council)\b");
             org = m.Success ? m.Value.Trim() : string.Empty;
             m = Regex.Match(t, @"(?:Date of (?:assessment|testing|report)|Assessed on|Date)\s*[:\-]?\s*(\d{1,2}(?:st|nd|rd|th)?[ ./\-](?:\d{1,2}|[A-Za-z]+)[ ./\-]\d{2,4})", RegexOptions.IgnoreCase);
             date = m.Success ? m.Groups[1].Value.Trim() : string.Empty;
