@@ -5,6 +5,8 @@
 #include <stdint.h>
 #include <string.h>
 #include <pthread.h>
+#include <unistd.h>
+#include <sys/syscall.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
@@ -181,6 +183,19 @@ int SetForegroundWindow(void *hwnd)
 }
 
 int BringWindowToTop(void *hwnd) { return SetForegroundWindow(hwnd); }
+
+void *SetFocus(void *hwnd)
+{
+    void *before = GetForegroundWindow();
+    SetForegroundWindow(hwnd);
+    return before;
+}
+
+/* X has one keyboard focus for every client, so there are no input queues to join. */
+int AttachThreadInput(unsigned int attach, unsigned int to, int join) { (void)attach; (void)to; (void)join; return 1; }
+
+/* ---- kernel32 ---- */
+unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
 
 typedef struct { int x, y; } POINT;
 
