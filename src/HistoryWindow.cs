@@ -643,7 +643,7 @@ namespace TextSnap
                 try
                 {
                     if (File.Exists(path))
-                        using (FileStream fs = File.OpenRead(path))
+                        using (MemoryStream fs = new MemoryStream(Vault.ReadBytes(path)))   // a kept picture may be locked
                         using (Image src = Image.FromStream(fs))
                             preview.Image = new Bitmap(src);
                 }
@@ -681,7 +681,7 @@ namespace TextSnap
             try
             {
                 Bitmap lastShot;
-                using (FileStream fs = File.OpenRead(file))
+                using (MemoryStream fs = new MemoryStream(Vault.ReadBytes(file)))   // a kept picture may be locked
                 using (Image src = Image.FromStream(fs))
                     lastShot = new Bitmap(src);
                 MarkupWindow win = new MarkupWindow(lastShot, Cases.Find(current.CaseKey), current.Source);

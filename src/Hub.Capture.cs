@@ -16,19 +16,20 @@ namespace TextSnap
         // The newest capture kept, for the "speak" shortcut.
         public CaptureItem LastCapture;
 
-        void Capture() { OpenOverlays(false, false, Captured, null); }
+        void Capture() { OpenOverlays(false, false, Captured, null, null); }
 
         // History's Capture button: the window steps aside first, and comes back afterwards.
         public void DelayedCapture(int ms, Action then)
         {
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = Math.Max(1, ms) };
-            t.Tick += delegate { t.Stop(); t.Dispose(); OpenOverlays(false, false, Captured, then); };
+            t.Tick += delegate { t.Stop(); t.Dispose(); OpenOverlays(false, false, Captured, then, null); };
             t.Start();
         }
 
         // One overlay on every screen, all sharing State, closed together when one finishes. The
-        // case is the one the working window's title names, else the one chosen before.
-        void OpenOverlays(bool areaOnly, bool recording, Action<CaptureEventArgs> done, Action then)
+        // case is the one the working window's title names, else the one chosen before; the mode
+        // is the one given, else the last one used.
+        void OpenOverlays(bool areaOnly, bool recording, Action<CaptureEventArgs> done, Action then, string mode)
         {
             if (State.Overlays.Count > 0) return;
             sourceWindow = Win.SourceWindow();
@@ -36,7 +37,7 @@ namespace TextSnap
             CaseInfo named = Cases.FromTitle(sourceTitle);
             if (named != null) State.CaseKey = named.Key;
             else if (Cases.Find(State.CaseKey) == null) State.CaseKey = string.Empty;
-            string mode = Settings.Str("LastMode", "text");
+            if (mode == null) mode = Settings.Str("LastMode", "text");
             State.Mode = Array.IndexOf(Overlay.Modes, mode) >= 0 ? mode : "text";
             State.AreaOnly = areaOnly;
             State.Recording = recording;

@@ -8,15 +8,10 @@ namespace TextSnap
     // pages, collecting, recording, clipboard history); each gets its behaviour there.
     public partial class App
     {
-        void TakePicture() { }
         void AddPage() { }
         void SpeakLast() { }
         void Record() { }
-        void Picture(Bitmap shot, CaseInfo ci, string source) { shot.Dispose(); }
 
-        public string SavePicture(Bitmap bitmap, CaseInfo child, string source) { return null; }
-        public void RecordCopiedPicture(Bitmap bitmap, CaseInfo child, string source) { }
-        public void RecordClosedPicture(Bitmap bitmap, CaseInfo child, string source) { }
 
         public readonly List<PdfPage> Pages = new List<PdfPage>();
         public string PagesCaseKey = string.Empty, PagesSource = string.Empty;

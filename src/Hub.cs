@@ -334,8 +334,15 @@ namespace TextSnap
         // A picture on the clipboard; false when another app held it the whole time.
         public bool CopyImage(Bitmap bitmap)
         {
-            return PutOnClipboard(delegate { Clipboard.SetImage(bitmap); });
+            // A copy of its own: a clipboard that hands the picture over only when it is pasted
+            // (as Mono's does) would otherwise find the caller's bitmap gone.
+            Bitmap copy = new Bitmap(bitmap);
+            if (!PutOnClipboard(delegate { Clipboard.SetImage(copy); })) { copy.Dispose(); return false; }
+            if (clipImage != null) clipImage.Dispose();
+            clipImage = copy;
+            return true;
         }
+        Bitmap clipImage;
 
         bool PutOnClipboard(Action put)
         {

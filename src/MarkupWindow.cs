@@ -503,7 +503,7 @@ namespace TextSnap
             {
                 try
                 {
-                    Clipboard.SetImage(bitmap);
+                    if (!App.Instance.CopyImage(bitmap)) throw new Exception("clipboard busy");
                     // A picture goes into history once per window, however many times it is
                     // copied.
                     if (!recorded)

@@ -23,20 +23,27 @@ namespace TextSnap
 
         public static Toast Pop(string title, string body, string kind, params ToastAction[] actions)
         {
+            return Pop(null, title, body, kind, actions);
+        }
+
+        // The same notice with a picture above its words (the note after a picture or a recording).
+        public static Toast Pop(Image picture, string title, string body, string kind, params ToastAction[] actions)
+        {
             // A toast may be asked for from a worker thread; windows belong to the UI thread.
             Control ui = App.Instance == null ? null : App.Instance.UiControl;
             if (ui != null && ui.IsHandleCreated && ui.InvokeRequired)
             {
-                ui.BeginInvoke((Action)delegate { Pop(title, body, kind, actions); });
+                Image copy = picture == null ? null : new Bitmap(picture);   // the caller may dispose its own
+                ui.BeginInvoke((Action)delegate { Pop(copy, title, body, kind, actions); if (copy != null) copy.Dispose(); });
                 return null;
             }
-            Toast t = new Toast(title, body ?? string.Empty, kind ?? "ok", actions ?? new ToastAction[0]);
+            Toast t = new Toast(picture, title, body ?? string.Empty, kind ?? "ok", actions ?? new ToastAction[0]);
             Native.Log("Note: " + title);
             t.Show();
             return t;
         }
 
-        Toast(string title, string body, string kind, ToastAction[] actions)
+        Toast(Image picture, string title, string body, string kind, ToastAction[] actions)
         {
             Title = title; Body = body; Kind = kind;
             FormBorderStyle = FormBorderStyle.None;
@@ -44,7 +51,18 @@ namespace TextSnap
             TopMost = true;
             BackColor = Pal.Panel;
             Padding = new Padding(S(18), S(14), S(14), S(14));
-            int w = S(380);
+            int w = S(380), top = 0;
+            if (picture != null)
+            {
+                // As wide as the note allows, and never taller than 180.
+                float fit = Math.Min((w - S(40)) / (float)picture.Width, S(180) / (float)picture.Height);
+                Bitmap shown = new Bitmap(picture);
+                PictureBox box = new PictureBox { Image = shown, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Pal.Raised };
+                box.SetBounds(S(22), S(40), w - S(40), Math.Max(S(40), (int)(picture.Height * fit)));
+                Controls.Add(box);
+                Disposed += delegate { shown.Dispose(); };
+                top = box.Height + S(12);
+            }
             Label head = Lbl(title, 15f, Pal.Text, true);
             head.SetBounds(S(22), S(14), w - S(60), S(24));
             Controls.Add(head);
@@ -53,7 +71,7 @@ namespace TextSnap
             close.Cursor = Cursors.Hand;
             close.Click += delegate { Close(); };
             Controls.Add(close);
-            int y = S(42);
+            int y = S(42) + top;
             if (body.Length > 0)
             {
                 Label text = Lbl(body, 13.5f, Pal.Text2, false);
@@ -82,7 +100,7 @@ namespace TextSnap
             }
             ClientSize = new Size(w, y + S(10));
             // A reminder waits to be answered; other notices leave after a while, longer for a warning.
-            life.Interval = kind == "warn" ? 9000 : 6000;
+            life.Interval = picture != null ? 12000 : kind == "warn" ? 9000 : 6000;
             life.Tick += delegate { if (!Bounds.Contains(Cursor.Position)) Close(); };
             if (kind != "remind") life.Start();
             Place();

@@ -54,8 +54,8 @@ namespace TextSnap.Tests
             string root = Path.Combine(Path.GetTempPath(), "Cases " + Guid.NewGuid().ToString("N"));
             foreach (string child in new[] { "Mina Castell 12.03.2016", "CASTELL Joe 04.11.2015", "Templates" })
                 Directory.CreateDirectory(Path.Combine(root, child));
-            Ui.Do(() => Cases.AddRoot(root));
-            CaseRoot r = Cases.Roots.Last();
+            Ui.Do(() => { Cases.Roots.Clear(); Cases.AddRoot(root); });
+            CaseRoot r = Cases.Roots.Single();
             SettingsWindow w = Show("Case folders");
             Assert.Contains(Ui.Do(() => Ui.All(w).OfType<Label>().Select(l => l.Text).ToList()), t => t == root + "  ·  2 cases");
 
