@@ -8,27 +8,8 @@ namespace TextSnap
     // pages, collecting, recording, clipboard history); each gets its behaviour there.
     public partial class App
     {
-        void AddPage() { }
         void SpeakLast() { }
         void Record() { }
-
-
-        public readonly List<PdfPage> Pages = new List<PdfPage>();
-        public string PagesCaseKey = string.Empty, PagesSource = string.Empty;
-        public bool TakingAll;
-        // The key that turns the viewer's page: pgdn, click, right or space.
-        public static string TurnKey { get { return Settings.Str("PageTurnKey", "pgdn"); } }
-        public void AddPageFromBar() { }
-        public void AddPageFromPanel() { }
-        public void TakeAllPages() { }
-        public void StopTakingAll(string why) { }
-        public void MakePdf() { }
-        public void OpenPagesPanel() { }
-        public void StartPagesAgain() { }
-        public void RemoveLastPage() { }
-        public void ChangePageArea() { }
-        public void ClearPages() { }
-        public void SetPagesCase(string key) { }
 
         public readonly List<CaptureItem> Collected = new List<CaptureItem>();
         public string CollectCaseKey = string.Empty;
@@ -44,11 +25,5 @@ namespace TextSnap
         public void RecordCopy(string text, string html, string source, string caseKey) { }
         public void RecordCopiedImage(Bitmap bitmap, string source, string caseKey) { }
         public void SaveCaptureDoc(CaptureItem it) { }
-    }
-
-    // A page kept for the PDF.
-    public class PdfPage
-    {
-        public Bitmap Image;
     }
 }

@@ -9,7 +9,8 @@ namespace TextSnap
     public partial class App
     {
         // The "picture" shortcut and its tray item: a capture in picture mode.
-        void TakePicture() { OpenOverlays(false, false, Captured, null, "picture"); }
+        // While pages are being taken it saves the page area instead.
+        void TakePicture() { if (!PagePicture()) OpenOverlays(false, false, Captured, null, "picture"); }
 
         // A picture capture opens in the markup window, or, with that switched off, in the note
         // after a picture.

@@ -27,7 +27,12 @@ namespace TextSnap.Tests
                     if (thread == null)
                     {
                         ManualResetEvent ready = new ManualResetEvent(false);
-                        thread = new Thread(delegate () { app = new App(); ready.Set(); Application.Run(app); });
+                        thread = new Thread(delegate ()
+                        {
+                            // As Program.Main does: a fault in a window's event is logged, and the program goes on.
+                            Application.ThreadException += delegate (object s, ThreadExceptionEventArgs e) { Native.Log("Unhandled: " + e.Exception); };
+                            app = new App(); ready.Set(); Application.Run(app);
+                        });
                         thread.SetApartmentState(ApartmentState.STA);
                         thread.IsBackground = true;
                         thread.Start();

@@ -1,12 +1,13 @@
 /* Stand-in for the Windows DLL entry points (user32, gdi32, ole32, kernel32, Media Foundation)
  * that the program calls on its jobs' paths, for running under Mono on Linux. Mono reaches it
  * through the <dllmap> entries in TextSnap.exe.config; each entry maps one Windows function here.
- * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXtst -lXRes */
+ * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXtst -lXRes -ldl */
 #include <stdint.h>
 #include <string.h>
 #include <pthread.h>
 #include <unistd.h>
 #include <sys/syscall.h>
+#include <dlfcn.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
@@ -265,4 +266,47 @@ short GetAsyncKeyState(int vk)
     if (vk == 0x11) held |= down(d, keys, XK_Control_R);
     if (vk == 0x12) held |= down(d, keys, XK_Alt_R);
     return held ? (short)0x8000 : 0;
+}
+
+/* A mouse button through XTEST, at the pointer's place (MOUSEEVENTF_LEFTDOWN 2, LEFTUP 4). */
+void mouse_event(unsigned int flags, unsigned int dx, unsigned int dy, unsigned int data, uintptr_t extra)
+{
+    Display *d = X();
+    (void)dx; (void)dy; (void)data; (void)extra;
+    if (!d) return;
+    if (flags & 2) XTestFakeButtonEvent(d, 1, True, CurrentTime);
+    if (flags & 4) XTestFakeButtonEvent(d, 1, False, CurrentTime);
+    XFlush(d);
+}
+
+/* ---- gdi32: a rounded rectangle region ----
+ * Mono's Region.FromHrgn takes the handle as a libgdiplus region, so the region is made there:
+ * a path of four corner arcs (w and h are the corners' ellipse sizes, as Windows takes them). */
+typedef int (*CreatePath)(int, void **);
+typedef int (*AddArc)(void *, float, float, float, float, float, float);
+typedef int (*Close)(void *);
+typedef int (*RegionPath)(void *, void **);
+typedef int (*DeletePath)(void *);
+
+void *CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h)
+{
+    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
+    void *path = 0, *region = 0;
+    if (!gdip) gdip = dlopen("libgdiplus.so.0", RTLD_LAZY);
+    if (!gdip) return 0;
+    CreatePath create = (CreatePath)dlsym(gdip, "GdipCreatePath");
+    AddArc arc = (AddArc)dlsym(gdip, "GdipAddPathArc");
+    Close close = (Close)dlsym(gdip, "GdipClosePathFigure");
+    RegionPath make = (RegionPath)dlsym(gdip, "GdipCreateRegionPath");
+    DeletePath drop = (DeletePath)dlsym(gdip, "GdipDeletePath");
+    if (!create || !arc || !close || !make || !drop || create(0, &path) != 0) return 0;
+    float W = w > x2 - x1 ? x2 - x1 : w, H = h > y2 - y1 ? y2 - y1 : h;
+    arc(path, x1, y1, W, H, 180, 90);
+    arc(path, x2 - W, y1, W, H, 270, 90);
+    arc(path, x2 - W, y2 - H, W, H, 0, 90);
+    arc(path, x1, y2 - H, W, H, 90, 90);
+    close(path);
+    make(path, &region);
+    drop(path);
+    return region;
 }
