@@ -11,16 +11,6 @@ namespace TextSnap
         void SpeakLast() { }
         void Record() { }
 
-        public readonly List<CaptureItem> Collected = new List<CaptureItem>();
-        public string CollectCaseKey = string.Empty;
-        public CaseInfo CollectCase() { return Cases.Find(CollectCaseKey); }
-        public void SetCollectCase(string key) { }
-        public void SetCollecting(bool on) { }
-        public void AddToCollected(CaptureItem it) { }
-        public void CopyBundle() { }
-        public void SaveBundle(string kind) { }
-        public int TextPieces { get { return 0; } }
-
         public void RecordVideo(string file, string source, string caseKey, TimeSpan length) { }
         public void RecordCopy(string text, string html, string source, string caseKey) { }
         public void RecordCopiedImage(Bitmap bitmap, string source, string caseKey) { }

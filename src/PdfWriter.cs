@@ -18,11 +18,58 @@ namespace TextSnap
         // Screen pixels at 96 to the inch become points at 72.
         const float Pt = 0.75f;
 
+        readonly int bold, italic;
+
         public PdfWriter()
         {
             Add(string.Empty);                                   // 1: the catalogue, written at the end
             Add(string.Empty);                                   // 2: the page tree, likewise
             font = Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+            bold = Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>");
+            italic = Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Oblique /Encoding /WinAnsiEncoding >>");
+        }
+
+        // Text on A4 pages: blocks of "h" (a heading), "p" (a paragraph) or "i" (a source line in
+        // italics), wrapped to the margins and carried over to new pages as they fill.
+        public void AddText(List<KeyValuePair<string, string>> blocks)
+        {
+            const float W = 595, H = 842, Margin = 56;
+            StringBuilder c = null;
+            float y = 0;
+            Action flush = delegate
+            {
+                if (c == null) return;
+                int content = Stream(string.Empty, Bytes(c.Append("ET\n").ToString()));
+                pages.Add(Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + N(W) + " " + N(H) + "] /Resources << /Font << /F1 " + font + " 0 R /F2 " + bold +
+                    " 0 R /F3 " + italic + " 0 R >> >> /Contents " + content + " 0 R >>"));
+                c = null;
+            };
+            foreach (KeyValuePair<string, string> b in blocks)
+            {
+                float size = b.Key == "h" ? 18 : b.Key == "i" ? 9.5f : 11;
+                string f = b.Key == "h" ? "/F2" : b.Key == "i" ? "/F3" : "/F1";
+                foreach (string para in (b.Value ?? string.Empty).Replace("\r\n", "\n").Split('\n'))
+                {
+                    // Words are added to the line while it fits between the margins.
+                    List<string> lines = new List<string>();
+                    string line = string.Empty;
+                    foreach (string word in para.Split(' '))
+                    {
+                        string next = line.Length == 0 ? word : line + " " + word;
+                        if (line.Length > 0 && Width(next) * size > W - 2 * Margin) { lines.Add(line); line = word; }
+                        else line = next;
+                    }
+                    lines.Add(line);
+                    foreach (string l in lines)
+                    {
+                        if (c == null || y < Margin + size) { flush(); c = new StringBuilder("BT\n"); y = H - Margin; }
+                        y -= size * 1.35f;
+                        c.Append(f).Append(' ').Append(N(size)).Append(" Tf 1 0 0 1 ").Append(N(Margin)).Append(' ').Append(N(y)).Append(" Tm (").Append(Escape(l)).Append(") Tj\n");
+                    }
+                }
+                y -= b.Key == "i" ? 12 : 4;
+            }
+            flush();
         }
 
         public int PageCount { get { return pages.Count; } }
