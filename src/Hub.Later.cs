@@ -9,9 +9,7 @@ namespace TextSnap
     public partial class App
     {
         void SpeakLast() { }
-        void Record() { }
 
-        public void RecordVideo(string file, string source, string caseKey, TimeSpan length) { }
         public void RecordCopy(string text, string html, string source, string caseKey) { }
         public void RecordCopiedImage(Bitmap bitmap, string source, string caseKey) { }
         public void SaveCaptureDoc(CaptureItem it) { }

@@ -51,27 +51,29 @@ namespace TextSnap
             TopMost = true;
             BackColor = Pal.Panel;
             Padding = new Padding(S(18), S(14), S(14), S(14));
-            int w = S(380), top = 0;
-            if (picture != null)
-            {
-                // As wide as the note allows, and never taller than 180.
-                float fit = Math.Min((w - S(40)) / (float)picture.Width, S(180) / (float)picture.Height);
-                Bitmap shown = new Bitmap(picture);
-                PictureBox box = new PictureBox { Image = shown, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Pal.Raised };
-                box.SetBounds(S(22), S(40), w - S(40), Math.Max(S(40), (int)(picture.Height * fit)));
-                Controls.Add(box);
-                Disposed += delegate { shown.Dispose(); };
-                top = box.Height + S(12);
-            }
+            int w = S(380);
             Label head = Lbl(title, 15f, Pal.Text, true);
-            head.SetBounds(S(22), S(14), w - S(60), S(24));
+            // A long title takes a second line rather than being cut.
+            int headH = Math.Min(S(44), TextRenderer.MeasureText(title, head.Font, new Size(w - S(60), 0), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + S(2));
+            head.SetBounds(S(22), S(14), w - S(60), headH);
             Controls.Add(head);
             Label close = Lbl("×", 18f, Pal.Quiet, false);
             close.SetBounds(w - S(34), S(8), S(26), S(28));
             close.Cursor = Cursors.Hand;
             close.Click += delegate { Close(); };
             Controls.Add(close);
-            int y = S(42) + top;
+            int y = S(18) + headH;
+            if (picture != null)
+            {
+                // As wide as the note allows, and never taller than 180.
+                float fit = Math.Min((w - S(40)) / (float)picture.Width, S(180) / (float)picture.Height);
+                Bitmap shown = new Bitmap(picture);
+                PictureBox box = new PictureBox { Image = shown, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Pal.Raised };
+                box.SetBounds(S(22), y, w - S(40), Math.Max(S(40), (int)(picture.Height * fit)));
+                Controls.Add(box);
+                Disposed += delegate { shown.Dispose(); };
+                y += box.Height + S(10);
+            }
             if (body.Length > 0)
             {
                 Label text = Lbl(body, 13.5f, Pal.Text2, false);

@@ -68,12 +68,13 @@ namespace TextSnap.Tests
         }
 
         [Fact]
-        public void LayerFormStaysHiddenUntilPresentedThenPaintsByRender()
+        public void LayerFormIsDrawnByRenderOnceShown()
         {
-            Probe p = Ui.Do(() => { Probe x = new Probe(); x.Show(); return x; });
-            Assert.False(Ui.Do(() => p.Visible));
-            Ui.Do(() => p.Present());
+            Probe p = Ui.Do(() => new Probe());
+            Assert.Equal(0, p.Renders);
+            Ui.Do(() => p.Show());
             Assert.True(Ui.WaitFor(() => p.Visible && p.Renders > 0));
+            Assert.Equal(Color.Red.ToArgb(), Ui.Do(() => Native.CaptureScreen(new Rectangle(150, 130, 1, 1)).GetPixel(0, 0).ToArgb()));
             Ui.Do(() => p.Close());
         }
     }

@@ -1,18 +1,23 @@
 /* Stand-in for the Windows DLL entry points (user32, gdi32, ole32, kernel32, Media Foundation)
  * that the program calls on its jobs' paths, for running under Mono on Linux. Mono reaches it
  * through the <dllmap> entries in TextSnap.exe.config; each entry maps one Windows function here.
- * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXtst -lXRes -ldl */
+ * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXext -lXtst -lXRes -ldl */
 #include <stdint.h>
 #include <string.h>
 #include <pthread.h>
 #include <unistd.h>
 #include <sys/syscall.h>
 #include <dlfcn.h>
+#include <stdlib.h>
+#include <stdio.h>
+#include <sys/wait.h>
+#include <signal.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/XRes.h>
+#include <X11/extensions/shape.h>
 
 /* One connection to the X server of $DISPLAY, opened on first use and shared by all threads. */
 static Display *dpy;
@@ -309,4 +314,217 @@ void *CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h)
     make(path, &region);
     drop(path);
     return region;
+}
+
+/* ---- ole32, kernel32 ---- */
+int CoInitializeEx(void *reserved, int flags) { (void)reserved; (void)flags; return 0; }
+void CoUninitialize(void) { }
+void RtlMoveMemory(void *dest, const void *src, size_t count) { memmove(dest, src, count); }
+
+/* ---- Media Foundation: mfplat, mfreadwrite ----
+ * The objects Media.cs reaches through their vtables, at the slots it uses: attributes (a media
+ * type), a memory buffer, a sample and a sink writer. The sink writer hands the RGB32 frames, at
+ * their sample times, to ffmpeg, which encodes them into the H.264 .mp4 at the writer's path. */
+#define E_FAIL ((int)0x80004005)
+typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
+typedef struct Obj { void **vtbl; int refs; void (*free)(struct Obj *); } Obj;
+
+static int QueryInterface(Obj *o, const GUID *iid, void **out) { (void)iid; o->refs++; *out = o; return 0; }
+static uint32_t AddRef(Obj *o) { return ++o->refs; }
+static uint32_t Release(Obj *o)
+{
+    int left = --o->refs;
+    if (left <= 0) { if (o->free) o->free(o); free(o); }
+    return left < 0 ? 0 : left;
+}
+static int Unsupported(void) { return E_FAIL; }
+
+static void **Table(void)
+{
+    void **t = calloc(64, sizeof(void *));
+    for (int i = 0; i < 64; i++) t[i] = (void *)Unsupported;
+    t[0] = (void *)QueryInterface; t[1] = (void *)AddRef; t[2] = (void *)Release;
+    return t;
+}
+
+/* A media type keeps what the writer needs of it: the frame size and rate, and the bitrate. */
+typedef struct { Obj o; uint64_t size, rate; uint32_t bitrate; } Type;
+static const uint8_t FRAME_SIZE[4] = { 0x3d, 0xc3, 0x52, 0x16 }, FRAME_RATE[4] = { 0xe8, 0xa2, 0x59, 0xc4 }, BITRATE[4] = { 0x24, 0x26, 0x33, 0x20 };
+static int Is(const GUID *k, const uint8_t first[4]) { uint32_t v = (uint32_t)first[0] | first[1] << 8 | first[2] << 16 | (uint32_t)first[3] << 24; return k->a == v; }
+static int SetUINT32(Type *t, const GUID *k, uint32_t v) { if (Is(k, BITRATE)) t->bitrate = v; return 0; }
+static int SetUINT64(Type *t, const GUID *k, uint64_t v) { if (Is(k, FRAME_SIZE)) t->size = v; else if (Is(k, FRAME_RATE)) t->rate = v; return 0; }
+static int SetGUID(Type *t, const GUID *k, const GUID *v) { (void)t; (void)k; (void)v; return 0; }
+
+int MFStartup(int version, int flags) { (void)version; (void)flags; return 0; }
+int MFShutdown(void) { return 0; }
+
+int MFCreateMediaType(void **out)
+{
+    static void **vt;
+    if (!vt) { vt = Table(); vt[21] = (void *)SetUINT32; vt[22] = (void *)SetUINT64; vt[24] = (void *)SetGUID; }
+    Type *t = calloc(1, sizeof(Type));
+    t->o.vtbl = vt; t->o.refs = 1;
+    *out = t;
+    return 0;
+}
+
+typedef struct { Obj o; uint8_t *data; int max, length; } Buffer;
+static int Lock(Buffer *b, uint8_t **data, int *max, int *cur) { *data = b->data; if (max) *max = b->max; if (cur) *cur = b->length; return 0; }
+static int Unlock(Buffer *b) { (void)b; return 0; }
+static int SetCurrentLength(Buffer *b, int n) { if (n > b->max) return E_FAIL; b->length = n; return 0; }
+static void FreeBuffer(Obj *o) { free(((Buffer *)o)->data); }
+
+int MFCreateMemoryBuffer(int length, void **out)
+{
+    static void **vt;
+    if (!vt) { vt = Table(); vt[3] = (void *)Lock; vt[4] = (void *)Unlock; vt[6] = (void *)SetCurrentLength; }
+    Buffer *b = calloc(1, sizeof(Buffer));
+    b->o.vtbl = vt; b->o.refs = 1; b->o.free = FreeBuffer;
+    b->data = malloc(length > 0 ? length : 1); b->max = length;
+    *out = b;
+    return 0;
+}
+
+typedef struct { Obj o; int64_t time, duration; Buffer *buffer; } Sample;
+static int SetSampleTime(Sample *s, int64_t t) { s->time = t; return 0; }
+static int SetSampleDuration(Sample *s, int64_t d) { s->duration = d; return 0; }
+static int AddBuffer(Sample *s, Buffer *b) { if (s->buffer) return E_FAIL; s->buffer = b; AddRef(&b->o); return 0; }
+static void FreeSample(Obj *o) { Sample *s = (Sample *)o; if (s->buffer) Release(&s->buffer->o); }
+
+int MFCreateSample(void **out)
+{
+    static void **vt;
+    if (!vt) { vt = Table(); vt[36] = (void *)SetSampleTime; vt[38] = (void *)SetSampleDuration; vt[42] = (void *)AddBuffer; }
+    Sample *s = calloc(1, sizeof(Sample));
+    s->o.vtbl = vt; s->o.refs = 1; s->o.free = FreeSample;
+    *out = s;
+    return 0;
+}
+
+typedef struct { Obj o; char path[4096]; int w, h, fps, bitrate; FILE *pipe; pid_t pid; int64_t next; uint8_t *last; int frame; } Writer;
+
+static int AddStream(Writer *wr, Type *t, int *index)
+{
+    wr->w = (int)(t->size >> 32); wr->h = (int)(t->size & 0xffffffff);
+    wr->fps = (int)(t->rate >> 32) / ((t->rate & 0xffffffff) ? (int)(t->rate & 0xffffffff) : 1);
+    wr->bitrate = (int)t->bitrate;
+    *index = 0;
+    return wr->w > 0 && wr->h > 0 && wr->fps > 0 ? 0 : E_FAIL;
+}
+static int SetInputMediaType(Writer *wr, int index, Type *t, void *params) { (void)wr; (void)t; (void)params; return index == 0 ? 0 : E_FAIL; }
+
+/* ffmpeg reads raw BGRX frames from a pipe at the stream's rate. */
+static int BeginWriting(Writer *wr)
+{
+    int fd[2];
+    char size[32], rate[16], bits[16];
+    if (pipe(fd) != 0) return E_FAIL;
+    snprintf(size, sizeof size, "%dx%d", wr->w, wr->h);
+    snprintf(rate, sizeof rate, "%d", wr->fps);
+    snprintf(bits, sizeof bits, "%d", wr->bitrate > 0 ? wr->bitrate : 4000000);
+    wr->pid = fork();
+    if (wr->pid < 0) { close(fd[0]); close(fd[1]); return E_FAIL; }
+    if (wr->pid == 0) {
+        dup2(fd[0], 0); close(fd[0]); close(fd[1]);
+        execlp("ffmpeg", "ffmpeg", "-y", "-loglevel", "error", "-f", "rawvideo", "-pix_fmt", "bgr0", "-s", size, "-r", rate, "-i", "-",
+               "-c:v", "libx264", "-preset", "veryfast", "-pix_fmt", "yuv420p", "-b:v", bits, "-movflags", "+faststart", wr->path, (char *)0);
+        _exit(127);
+    }
+    close(fd[0]);
+    signal(SIGPIPE, SIG_IGN);
+    wr->pipe = fdopen(fd[1], "w");
+    wr->frame = wr->w * wr->h * 4;
+    wr->last = calloc(1, wr->frame);
+    return wr->pipe ? 0 : E_FAIL;
+}
+
+/* Frame n belongs at n / fps seconds. A gap in the sample times (frames the recorder skipped)
+ * repeats the frame before it, so the video keeps time. */
+static int WriteSample(Writer *wr, int index, Sample *s)
+{
+    int64_t span = 10000000LL / wr->fps, n;
+    if (!wr->pipe || index != 0 || !s->buffer || s->buffer->length < wr->frame) return E_FAIL;
+    n = (s->time + span / 2) / span;
+    for (; wr->next < n; wr->next++) if (fwrite(wr->last, 1, wr->frame, wr->pipe) != (size_t)wr->frame) return E_FAIL;
+    if (n < wr->next) return 0;   /* a frame for a time already written */
+    memcpy(wr->last, s->buffer->data, wr->frame);
+    if (fwrite(wr->last, 1, wr->frame, wr->pipe) != (size_t)wr->frame) return E_FAIL;
+    wr->next = n + 1;
+    return 0;
+}
+
+static int Finalize(Writer *wr)
+{
+    int status = 0;
+    if (!wr->pipe) return E_FAIL;
+    fclose(wr->pipe); wr->pipe = 0;
+    if (waitpid(wr->pid, &status, 0) < 0 || !WIFEXITED(status) || WEXITSTATUS(status) != 0) return E_FAIL;
+    return 0;
+}
+
+static void FreeWriter(Obj *o)
+{
+    Writer *wr = (Writer *)o;
+    if (wr->pipe) { fclose(wr->pipe); waitpid(wr->pid, 0, 0); }
+    free(wr->last);
+}
+
+int MFCreateSinkWriterFromURL(const uint16_t *url, void *stream, void *attributes, void **out)
+{
+    static void **vt;
+    Writer *wr;
+    size_t n = 0;
+    (void)stream; (void)attributes;
+    if (!vt) { vt = Table(); vt[3] = (void *)AddStream; vt[4] = (void *)SetInputMediaType; vt[5] = (void *)BeginWriting; vt[6] = (void *)WriteSample; vt[11] = (void *)Finalize; }
+    wr = calloc(1, sizeof(Writer));
+    wr->o.vtbl = vt; wr->o.refs = 1; wr->o.free = FreeWriter;
+    /* The path comes as UTF-16; it goes to ffmpeg as UTF-8. */
+    for (const uint16_t *p = url; *p && n < sizeof wr->path - 5; p++) {
+        uint32_t c = *p;
+        if (c >= 0xD800 && c < 0xDC00 && p[1]) { c = 0x10000 + ((c - 0xD800) << 10) + (p[1] - 0xDC00); p++; }
+        if (c < 0x80) wr->path[n++] = (char)c;
+        else if (c < 0x800) { wr->path[n++] = 0xC0 | (c >> 6); wr->path[n++] = 0x80 | (c & 63); }
+        else if (c < 0x10000) { wr->path[n++] = 0xE0 | (c >> 12); wr->path[n++] = 0x80 | ((c >> 6) & 63); wr->path[n++] = 0x80 | (c & 63); }
+        else { wr->path[n++] = 0xF0 | (c >> 18); wr->path[n++] = 0x80 | ((c >> 12) & 63); wr->path[n++] = 0x80 | ((c >> 6) & 63); wr->path[n++] = 0x80 | (c & 63); }
+    }
+    wr->path[n] = 0;
+    *out = wr;
+    return n > 0 ? 0 : E_FAIL;
+}
+
+/* ---- user32: a window's region ----
+ * The window keeps only the region's area on screen (the X Shape extension); outside it, what
+ * lies behind shows through. The region is a libgdiplus one, as Mono's Region.GetHrgn gives. */
+typedef struct { float x, y, w, h; } RectF;
+typedef int (*CreateMatrix)(void **);
+typedef int (*DeleteMatrix)(void *);
+typedef int (*ScansCount)(void *, unsigned int *, void *);
+typedef int (*Scans)(void *, RectF *, int *, void *);
+
+int SetWindowRgn(void *hwnd, void *rgn, int redraw)
+{
+    Display *d = X();
+    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY), *m = 0;
+    unsigned int count = 0;
+    int got = 0;
+    Window w;
+    (void)redraw;
+    if (!d || !gdip || !rgn || !(w = top_level(d, (Window)hwnd))) return 0;
+    CreateMatrix matrix = (CreateMatrix)dlsym(gdip, "GdipCreateMatrix");
+    DeleteMatrix drop = (DeleteMatrix)dlsym(gdip, "GdipDeleteMatrix");
+    ScansCount counted = (ScansCount)dlsym(gdip, "GdipGetRegionScansCount");
+    Scans scans = (Scans)dlsym(gdip, "GdipGetRegionScans");
+    if (!matrix || !drop || !counted || !scans || matrix(&m) != 0) return 0;
+    if (counted(rgn, &count, m) == 0 && count > 0) {
+        RectF *r = malloc(count * sizeof(RectF));
+        XRectangle *x = malloc(count * sizeof(XRectangle));
+        if (scans(rgn, r, &got, m) == 0) {
+            for (int i = 0; i < got; i++) { x[i].x = (short)r[i].x; x[i].y = (short)r[i].y; x[i].width = (unsigned short)r[i].w; x[i].height = (unsigned short)r[i].h; }
+            XShapeCombineRectangles(d, w, ShapeBounding, 0, 0, x, got, ShapeSet, Unsorted);
+            XFlush(d);
+        }
+        free(r); free(x);
+    }
+    drop(m);
+    return got > 0;
 }

@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TextSnap.Tests
+{
+    // Screen recording from the tray: the picker, the recording with a pause, the .mp4 and its note.
+    public class RecordTests
+    {
+        static string Probe(string file, string entries)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -select_streams v:0 -show_entries " + entries + " -of csv=p=0 \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+        }
+
+        static void StartFromTray()
+        {
+            App app = Ui.App;
+            Settings.Set("RecordWhat", "area");
+            Settings.Set("RecordTimer", 0);
+            Settings.Set("RecordArea", Screen.PrimaryScreen.DeviceName + "|100|100|201|101");
+            NotifyIcon tray = (NotifyIcon)Ui.Field(app, "tray");
+            Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Record the screen").PerformClick());
+            Assert.True(Ui.WaitFor(() => Ui.Open<RecordPicker>() != null && Ui.Open<RecordPicker>().Visible));
+            RecordPicker picker = Ui.Open<RecordPicker>();
+            Ui.Do(() => typeof(RecordPicker).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(picker, new object[] { new KeyEventArgs(Keys.Enter) }));
+            Assert.True(Recorder.Running);
+        }
+
+        [Fact]
+        public void RecordingOfAnAreaWithAPauseLandsAsAnMp4OfTheRecordedTime()
+        {
+            App app = Ui.App;
+            app.State.CaseKey = string.Empty;
+            StartFromTray();
+            NotifyIcon tray = (NotifyIcon)Ui.Field(app, "tray");
+            Assert.Equal("Stop the recording", Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().ElementAt(4).Text));
+            Thread.Sleep(1200);
+            Ui.Do(() => Recorder.TogglePause());
+            Assert.Contains("paused", Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().ElementAt(4).Text));
+            Thread.Sleep(1500);
+            TimeSpan atPause = Recorder.Elapsed;
+            Assert.True(Recorder.Elapsed - atPause < TimeSpan.FromMilliseconds(50));   // the clock stands still while paused
+            Ui.Do(() => Recorder.TogglePause());
+            Thread.Sleep(1000);
+            Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().ElementAt(4).PerformClick());
+            Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
+
+            CaptureItem it = HistoryStore.Items[0];
+            Assert.Equal("video", it.Kind);
+            Assert.Equal(Path.Combine(App.Folder(null), "Recordings"), Path.GetDirectoryName(it.SavedFile));
+            Assert.StartsWith("Screen recording ", Path.GetFileName(it.SavedFile));
+            Assert.Equal("200,100", Probe(it.SavedFile, "stream=width,height"));
+            double seconds = double.Parse(Probe(it.SavedFile, "format=duration").Split('\n').Last(), System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(seconds, 1.7, 2.9);                                     // 1.2 s and 1 s recorded, the 1.5 s pause left out
+            Toast note = null;
+            Assert.True(Ui.WaitFor(() => (note = Application.OpenForms.OfType<Toast>().LastOrDefault(t => t.Title.StartsWith("Recording saved"))) != null));
+            Assert.Equal(new[] { "Open", "Show in folder" }, Ui.Do(() => Ui.All(note).OfType<FlatButton>().Select(b => b.Text).ToArray()));
+            Assert.NotNull(Ui.All(note).OfType<PictureBox>().Single().Image);
+
+            // The next recording in the same minute doesn't overwrite it.
+            StartFromTray();
+            Thread.Sleep(600);
+            Ui.Do(() => Recorder.Stop());
+            Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
+            string second = HistoryStore.Items[0].SavedFile;
+            Assert.Equal(Path.GetFileNameWithoutExtension(it.SavedFile) + " (2).mp4", Path.GetFileName(second));
+        }
+
+        [Fact]
+        public void DiscardDeletesTheRecording()
+        {
+            int kept = HistoryStore.Items.Count;
+            StartFromTray();
+            Thread.Sleep(600);
+            RecordControls controls = (RecordControls)Ui.Field(typeof(Recorder), "controls");
+            string path = (string)Ui.Field(typeof(Recorder), "path");
+            Ui.Do(() => ((EventHandler)Ui.Field(controls, "DiscardClicked"))(controls, EventArgs.Empty));
+            Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
+            Assert.False(File.Exists(path));
+            Assert.Equal(kept, HistoryStore.Items.Count);
+        }
+    }
+}
