@@ -13,7 +13,7 @@ namespace TextSnap
     {
         IntPtr sourceWindow = IntPtr.Zero;
         string sourceTitle = string.Empty;
-        // The newest capture kept, for the "speak" shortcut.
+        // The newest capture of words, for the "speak" shortcut.
         public CaptureItem LastCapture;
 
         void Capture() { OpenOverlays(false, false, Captured, null, null); }
@@ -146,7 +146,7 @@ namespace TextSnap
         // Into history (when it is kept) and into the pieces being collected.
         void Keep(CaptureItem it)
         {
-            LastCapture = it;
+            if (!it.IsSavedFile) LastCapture = it;       // what "speak" reads: words, not a saved file
             if (Settings.Bool("KeepHistory", true)) HistoryStore.Add(it);
             if (State.Collecting) AddToCollected(it);
         }

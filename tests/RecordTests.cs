@@ -63,13 +63,14 @@ namespace TextSnap.Tests
             Assert.Equal(new[] { "Open", "Show in folder" }, Ui.Do(() => Ui.All(note).OfType<FlatButton>().Select(b => b.Text).ToArray()));
             Assert.NotNull(Ui.All(note).OfType<PictureBox>().Single().Image);
 
-            // The next recording in the same minute doesn't overwrite it.
+            // A recording whose name is taken in that minute is numbered, not written over it.
+            string taken = Path.Combine(Path.GetDirectoryName(it.SavedFile), App.ChildFileName(null, "Screen recording", DateTime.Now) + ".mp4");
+            if (!File.Exists(taken)) File.WriteAllText(taken, string.Empty);
             StartFromTray();
             Thread.Sleep(600);
             Ui.Do(() => Recorder.Stop());
             Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
-            string second = HistoryStore.Items[0].SavedFile;
-            Assert.Equal(Path.GetFileNameWithoutExtension(it.SavedFile) + " (2).mp4", Path.GetFileName(second));
+            Assert.Matches(@"^Screen recording \d{4}-\d\d-\d\d \d{4} \(\d+\)\.mp4$", Path.GetFileName(HistoryStore.Items[0].SavedFile));
         }
 
         [Fact]

@@ -107,8 +107,8 @@ namespace TextSnap.Tests
             int before = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.wav").Length : 0;
             SettingsWindow w = Show("Read aloud");
             Ui.Do(() => Find<FlatButton>(w, x => x.Text == "Hear it").PerformClick());
-            Assert.True(Ui.WaitFor(() => Directory.Exists(dir) && Directory.GetFiles(dir, "*.wav").Any(f => new FileInfo(f).Length > 10000), 15000));
-            Assert.True(Directory.GetFiles(dir, "*.wav").Length > before);
+            Assert.True(Ui.WaitFor(() => Directory.Exists(dir) && Directory.GetFiles(dir, "*.wav").Length > before
+                && new FileInfo(Directory.GetFiles(dir, "*.wav").Max()).Length > 10000, 15000));
             Ui.Do(() => w.Close());
         }
 

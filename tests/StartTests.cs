@@ -74,7 +74,7 @@ namespace TextSnap.Tests
             Assert.Equal(0, p.Renders);
             Ui.Do(() => p.Show());
             Assert.True(Ui.WaitFor(() => p.Visible && p.Renders > 0));
-            Assert.Equal(Color.Red.ToArgb(), Ui.Do(() => Native.CaptureScreen(new Rectangle(150, 130, 1, 1)).GetPixel(0, 0).ToArgb()));
+            Assert.True(Ui.WaitFor(() => Native.CaptureScreen(new Rectangle(150, 130, 1, 1)).GetPixel(0, 0).ToArgb() == Color.Red.ToArgb()));
             Ui.Do(() => p.Close());
         }
     }

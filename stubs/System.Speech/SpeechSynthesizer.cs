@@ -9,7 +9,26 @@ namespace System.Speech.Synthesis
     public class Prompt
     {
         internal Process Voice;
-        public bool IsCompleted { get { try { return Voice == null || Voice.HasExited; } catch { return true; } } }
+        internal string Wav;
+        internal DateTime Began = DateTime.Now;
+        internal bool Cancelled;
+
+        // Spoken into a file, the voice still takes as long as its sound lasts (22050 samples of
+        // 16 bits a second, after the 44-byte header).
+        public bool IsCompleted
+        {
+            get
+            {
+                try
+                {
+                    if (Cancelled || Voice == null) return true;
+                    if (!Voice.HasExited) return false;
+                    if (Wav == null || !File.Exists(Wav)) return true;
+                    return DateTime.Now >= Began.AddSeconds((new FileInfo(Wav).Length - 44) / 44100.0);
+                }
+                catch { return true; }
+            }
+        }
     }
 
     public sealed class SpeechSynthesizer : IDisposable
@@ -27,15 +46,16 @@ namespace System.Speech.Synthesis
             // Windows' range spans a third of the normal speed to three times it; espeak-ng
             // counts words a minute, 175 being its normal.
             int wpm = (int)Math.Round(175 * Math.Pow(3, Math.Max(-10, Math.Min(10, Rate)) / 10.0));
-            string args = "--stdin -s " + wpm;
+            string args = "--stdin -s " + wpm, wav = null;
             if (!HasSoundDevice())
             {
                 string dir = Path.Combine(Path.GetTempPath(), "speech");
                 Directory.CreateDirectory(dir);
-                args += " -w \"" + Path.Combine(dir, "said-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".wav") + "\"";
+                wav = Path.Combine(dir, "said-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".wav");
+                args += " -w \"" + wav + "\"";
             }
             ProcessStartInfo psi = new ProcessStartInfo("espeak-ng", args) { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
-            Prompt p = new Prompt { Voice = Process.Start(psi) };
+            Prompt p = new Prompt { Voice = Process.Start(psi), Wav = wav };
             p.Voice.StandardInput.Write(textToSpeak ?? string.Empty);
             p.Voice.StandardInput.Close();
             current = p;
@@ -44,7 +64,8 @@ namespace System.Speech.Synthesis
 
         public void SpeakAsyncCancelAll()
         {
-            try { if (current != null && !current.IsCompleted) current.Voice.Kill(); } catch { }
+            try { if (current != null && !current.Voice.HasExited) current.Voice.Kill(); } catch { }
+            if (current != null) current.Cancelled = true;
             current = null;
         }
 
