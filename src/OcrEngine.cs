@@ -29,14 +29,21 @@ namespace TextSnap
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8;
-            using (Process p = Process.Start(psi))
+            StringBuilder output = new StringBuilder(), error = new StringBuilder();
+            using (System.Threading.ManualResetEvent ended = new System.Threading.ManualResetEvent(false))
+            using (Process p = new Process { StartInfo = psi })
             {
-                // Read while it runs, so a full pipe can't hold it up.
-                var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
+                // Lines are taken as they come, so the answer doesn't wait on the pipe closing
+                // (another program started meanwhile may hold it open).
+                p.OutputDataReceived += (s, e) => { if (e.Data == null) ended.Set(); else lock (output) output.Append(e.Data).Append('\n'); };
+                p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (error) error.Append(e.Data).Append('\n'); };
+                p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 if (!p.WaitForExit(60000)) { try { p.Kill(); } catch { } throw new Exception("the OCR helper didn't finish"); }
-                if (p.ExitCode != 0) throw new Exception("the OCR helper failed: " + err.Result.Trim());
-                return output;
+                ended.WaitOne(2000);
+                if (p.ExitCode != 0) lock (error) throw new Exception("the OCR helper failed: " + error.ToString().Trim());
+                lock (output) return output.ToString();
             }
         }
 

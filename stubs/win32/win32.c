@@ -425,7 +425,10 @@ static int BeginWriting(Writer *wr)
     wr->pid = fork();
     if (wr->pid < 0) { close(fd[0]); close(fd[1]); return E_FAIL; }
     if (wr->pid == 0) {
-        dup2(fd[0], 0); close(fd[0]); close(fd[1]);
+        dup2(fd[0], 0);
+        /* Only the frames' pipe goes with it: the program's other open files and pipes stay
+         * the program's own, so nobody waiting on them waits for the encoder too. */
+        for (int i = 3; i < 4096; i++) close(i);
         execlp("ffmpeg", "ffmpeg", "-y", "-loglevel", "error", "-f", "rawvideo", "-pix_fmt", "bgr0", "-s", size, "-r", rate, "-i", "-",
                "-c:v", "libx264", "-preset", "veryfast", "-pix_fmt", "yuv420p", "-b:v", bits, "-movflags", "+faststart", wr->path, (char *)0);
         _exit(127);
