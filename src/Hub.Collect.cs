@@ -96,10 +96,7 @@ namespace TextSnap
                     pdf.Save(path);
                 }
                 else WriteDocx(path, title, Collected);
-                Toast.Pop("Saved as " + (kind == "pdf" ? "a PDF" : "a Word document") + (ci != null ? " in " + ci.First + "'s Background folder" : string.Empty),
-                    Path.GetFileName(path), "ok",
-                    new ToastAction("Open", true, () => Native.Open(path)),
-                    new ToastAction("Show in folder", false, () => Native.ShowInFolder(path)));
+                SavedNote("Saved as " + (kind == "pdf" ? "a PDF" : "a Word document") + (ci != null ? " in " + ci.First + "'s Background folder" : string.Empty), path);
             }
             catch (Exception e)
             {

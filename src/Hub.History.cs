@@ -43,9 +43,7 @@ namespace TextSnap
                 Directory.CreateDirectory(dir);
                 string path = FreeName(dir, ChildFileName(ci, it.KindLabel + (string.IsNullOrEmpty(it.Source) ? string.Empty : " from " + it.Source), it.When), ".docx");
                 WriteDocx(path, it.KindLabel + (ci != null ? " for " + ci.Name : string.Empty), new List<CaptureItem> { it });
-                Toast.Pop("Saved" + (ci != null ? " in " + ci.First + "'s folder" : " in Documents\\TextSnap"), Path.GetFileName(path), "ok",
-                    new ToastAction("Open", true, () => Native.Open(path)),
-                    new ToastAction("Show in folder", false, () => Native.ShowInFolder(path)));
+                SavedNote("Saved" + (ci != null ? " in " + ci.First + "'s folder" : " in Documents\\TextSnap"), path);
             }
             catch (Exception e)
             {

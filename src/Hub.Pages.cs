@@ -166,10 +166,7 @@ namespace TextSnap
                 Keep(new CaptureItem { When = DateTime.Now, Kind = "pages", CaseKey = PagesCaseKey, Source = PagesSource, Text = text.ToString().Trim(),
                     Extra = path + "|" + Pages.Count + " pages" + (thumb.Length > 0 ? "|" + thumb : string.Empty), PageCount = Pages.Count });
                 ShowPages("PDF saved");
-                Toast.Pop("PDF of " + Pages.Count + (Pages.Count == 1 ? " page" : " pages") + " saved" + (ci != null ? " in " + ci.First + "'s folder" : string.Empty),
-                    Path.GetFileName(path), "ok",
-                    new ToastAction("Open", true, () => Native.Open(path)),
-                    new ToastAction("Show in folder", false, () => Native.ShowInFolder(path)));
+                SavedNote("PDF of " + Pages.Count + (Pages.Count == 1 ? " page" : " pages") + " saved" + (ci != null ? " in " + ci.First + "'s folder" : string.Empty), path);
             }
             catch (Exception e)
             {

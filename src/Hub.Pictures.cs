@@ -31,9 +31,7 @@ namespace TextSnap
                 string path = FreeName(dir, ChildFileName(child, "Picture", DateTime.Now), ".png");
                 bitmap.Save(path, ImageFormat.Png);
                 KeepPicture(path, bitmap, child, source);
-                Toast.Pop("Picture saved" + (child != null ? " in " + child.First + "'s folder" : " in Documents\\TextSnap"), Path.GetFileName(path), "ok",
-                    new ToastAction("Open", true, () => Native.Open(path)),
-                    new ToastAction("Show in folder", false, () => Native.ShowInFolder(path)));
+                SavedNote("Picture saved" + (child != null ? " in " + child.First + "'s folder" : " in Documents\\TextSnap"), path);
                 return path;
             }
             catch (Exception e)

@@ -314,6 +314,14 @@ namespace TextSnap
                 it.When.ToString("d MMMM yyyy", CultureInfo.GetCultureInfo("en-GB")) + ")";
         }
 
+        // The note after a file is saved: its name, with Open and Show in folder.
+        static void SavedNote(string title, string path)
+        {
+            Toast.Pop(title, Path.GetFileName(path), "ok",
+                new ToastAction("Open", true, () => Native.Open(path)),
+                new ToastAction("Show in folder", false, () => Native.ShowInFolder(path)));
+        }
+
         // ---- the clipboard -------------------------------------------------------------------
 
         // Text, and HTML when there is some, on the clipboard as the program's own copy (so the

@@ -12,12 +12,6 @@ namespace TextSnap.Tests
     // Collecting for one child, started from the tray, filled by captures and the scores window.
     public class CollectTests
     {
-        static string Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
-            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
-        }
-
         [Fact]
         public void PiecesAreCollectedReorderedCopiedAndSavedForTheChild()
         {
@@ -80,7 +74,7 @@ namespace TextSnap.Tests
                 Assert.True(xml.IndexOf("First piece read") < xml.IndexOf("Third piece read"));
             }
             Ui.Do(() => app.SaveBundle("pdf"));
-            string pdfText = Run("pdftotext", "\"" + Directory.GetFiles(background, "*.pdf").Single() + "\" -");
+            string pdfText = Ui.Run("pdftotext", "\"" + Directory.GetFiles(background, "*.pdf").Single() + "\" -");
             Assert.Contains("Evidence for Mina Castell", pdfText);
             Assert.Contains("Third piece read", pdfText);
             Assert.Contains("Source: WIAT report", pdfText);

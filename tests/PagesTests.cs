@@ -25,12 +25,6 @@ namespace TextSnap.Tests
             return b;
         }
 
-        static string Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
-            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
-        }
-
         [Fact]
         public void AllPagesAreTakenFromTheViewerAndMadeIntoASearchablePdf()
         {
@@ -66,8 +60,8 @@ namespace TextSnap.Tests
                 Assert.Equal(".pdf", Path.GetExtension(it.SavedFile));
                 Assert.StartsWith("3 pages", it.Extra.Split('|')[1]);
                 Assert.Contains("Page 2 of the report", it.Text);
-                Assert.Contains("Pages:           3", Run("pdfinfo", "\"" + it.SavedFile + "\""));
-                string text = Run("pdftotext", "\"" + it.SavedFile + "\" -");
+                Assert.Contains("Pages:           3", Ui.Run("pdfinfo", "\"" + it.SavedFile + "\""));
+                string text = Ui.Run("pdftotext", "\"" + it.SavedFile + "\" -");
                 foreach (int n in new[] { 1, 2, 3 }) Assert.Contains("Mina reads word " + n + " well", text);
             }
             finally

@@ -14,8 +14,7 @@ namespace TextSnap.Tests
     {
         static string Probe(string file, string entries)
         {
-            using (Process p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -select_streams v:0 -show_entries " + entries + " -of csv=p=0 \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+            return Ui.Run("ffprobe", "-v error -select_streams v:0 -show_entries " + entries + " -of csv=p=0 \"" + file + "\"").Trim();
         }
 
         static void StartFromTray()

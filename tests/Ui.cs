@@ -63,6 +63,13 @@ namespace TextSnap.Tests
             foreach (Control child in c.Controls) { yield return child; foreach (Control d in All(child)) yield return d; }
         }
 
+        // What a command prints, for the tools that check a file (pdftotext, pdfinfo, ffprobe).
+        public static string Run(string file, string args)
+        {
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+        }
+
         public static object Field(object o, string name)
         {
             Type t = o as Type ?? o.GetType();
