@@ -140,6 +140,11 @@ namespace TextSnap.Tests
             Toast t = Note("What it means");
             Assert.Equal("standard score: A score where 100 is average.", t.Body);
             CloseAll<Toast>();
+
+            // A term the pack lacks is looked up on Grokipedia; unreachable here, the note says why.
+            Capture("explain", Page("Wechsler Individual Achievement Test"));
+            Assert.StartsWith("Grokipedia didn't answer: ", Note("Couldn't look that up", 40000).Body);
+            CloseAll<Toast>();
         }
     }
 }

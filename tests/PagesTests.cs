@@ -63,6 +63,12 @@ namespace TextSnap.Tests
                 Assert.Contains("Pages:           3", Ui.Run("pdfinfo", "\"" + it.SavedFile + "\""));
                 string text = Ui.Run("pdftotext", "\"" + it.SavedFile + "\" -");
                 foreach (int n in new[] { 1, 2, 3 }) Assert.Contains("Mina reads word " + n + " well", text);
+
+                // While pages are being taken, the picture shortcut saves the page area as a picture.
+                Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Take a picture").PerformClick());
+                Assert.Empty(app.State.Overlays);
+                Assert.Equal("picture", HistoryStore.Items[0].Kind);
+                using (Bitmap saved = new Bitmap(HistoryStore.Items[0].SavedFile)) Assert.Equal(area.Size, saved.Size);
             }
             finally
             {
