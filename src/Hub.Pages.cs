@@ -106,7 +106,8 @@ namespace TextSnap
                 turned = false;
                 PdfPage last = Pages[Pages.Count - 1];
                 PdfPage page = AddPageNow(false);
-                if (Same(last.Image, page.Image))
+                if (page == null) StopTakingAll("Draw the page area again");      // the area was changed meanwhile
+                else if (Same(last.Image, page.Image))
                 {
                     Pages.Remove(page);
                     page.Dispose();
