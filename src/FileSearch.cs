@@ -28,7 +28,7 @@ namespace TextSnap
             foreach (CaseInfo c in Cases.All)
             {
                 if (string.IsNullOrEmpty(c.Folder)) continue;
-                if (full.StartsWith(c.Folder.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase))
+                if (full.StartsWith(c.Folder.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;

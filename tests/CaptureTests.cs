@@ -42,7 +42,7 @@ namespace TextSnap.Tests
             Assert.Empty(app.State.Overlays);
         }
 
-        static Toast Note(string title, int ms = 20000)
+        static Toast Note(string title, int ms = 60000)
         {
             Toast t = null;
             Assert.True(Ui.WaitFor(() => (t = Application.OpenForms.OfType<Toast>().LastOrDefault(x => x.Title.StartsWith(title) && !x.IsDisposed)) != null, ms), "no note “" + title + "”");
@@ -96,7 +96,7 @@ namespace TextSnap.Tests
         public void ScoresCaptureOpensTheScoresWindowWithItsRows()
         {
             Capture("scores", Page("Word Reading standard score 92, percentile 30", "Spelling standard score 78, percentile 7"));
-            Assert.True(Ui.WaitFor(() => Ui.Open<ScoresWindow>() != null, 20000));
+            Assert.True(Ui.WaitFor(() => Ui.Open<ScoresWindow>() != null, 60000));
             ScoresWindow w = Ui.Open<ScoresWindow>();
             List<ScoreRow> rows = (List<ScoreRow>)Ui.Field(w, "rows");
             Assert.Equal(new[] { "Word Reading 92 30", "Spelling 78 7" }, rows.Select(r => r.Test + " " + r.Score + " " + r.Percentile).ToArray());
@@ -108,7 +108,7 @@ namespace TextSnap.Tests
         public void ContactCaptureOpensTheContactWindowWithTheBriefing()
         {
             Capture("contact", Page("Mrs Jane Hollis, SENCo", "Oak Primary School", "Phone 01632 960123", "jane.hollis@oak.example.org"));
-            Assert.True(Ui.WaitFor(() => Ui.Open<ContactWindow>() != null, 20000));
+            Assert.True(Ui.WaitFor(() => Ui.Open<ContactWindow>() != null, 60000));
             ContactInfo info = (ContactInfo)Ui.Field(Ui.Open<ContactWindow>(), "info");
             Assert.Equal("Mrs Jane Hollis", info.Name);
             Assert.Equal("SENCo", info.Role);

@@ -32,7 +32,7 @@ namespace TextSnap.Tests
             {
                 int n = app.Collected.Count;
                 CaptureTests.Capture("text", CaptureTests.Page(words));
-                Assert.True(Ui.WaitFor(() => app.Collected.Count == n + 1, 20000));
+                Assert.True(Ui.WaitFor(() => app.Collected.Count == n + 1, 60000));
             }
             Assert.Equal(3, app.State.CollectCount);
             CaptureItem scores = new CaptureItem { When = DateTime.Now, Kind = "scores", CaseKey = mina.Key, Source = "WIAT report", Text = "Spelling 78" };

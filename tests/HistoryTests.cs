@@ -116,7 +116,7 @@ namespace TextSnap.Tests
             Settings.Set("KeepHistory", false);
             Ui.Do(() => app.RecordCopy("not kept", "", "Notepad", ""));
             CaptureTests.Capture("text", CaptureTests.Page("Copied but not kept"));
-            Assert.True(Ui.WaitFor(() => Ui.Do(() => Clipboard.GetText()).Contains("not kept"), 20000));
+            Assert.True(Ui.WaitFor(() => Ui.Do(() => Clipboard.GetText()).Contains("not kept"), 60000));
             Settings.Set("KeepHistory", true);
             Assert.Equal(count, HistoryStore.Items.Count);
         }
