@@ -218,7 +218,7 @@ namespace TextSnap
         }
 
         // A page preview's title and its description, or the first sentences of its content.
-        public static string Summary(string pageJson)
+        static string Summary(string pageJson)
         {
             Dictionary<string, object> d = null;
             try { d = new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 }.Deserialize<Dictionary<string, object>>(pageJson); } catch { }

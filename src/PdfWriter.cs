@@ -72,8 +72,6 @@ namespace TextSnap
             flush();
         }
 
-        public int PageCount { get { return pages.Count; } }
-
         int Add(string s) { return Add(Bytes(s)); }
         int Add(byte[] b) { objects.Add(b); return objects.Count; }
 
