@@ -100,6 +100,13 @@ namespace TextSnap
             }
             if (open == null || open.IsDisposed) { open = new HomeWindow(view, id); open.Show(); }
             else { open.Go(view, id); open.Activate(); }
+            // The picker opens where the person was typing, kept on that screen.
+            if (view == "snippets")
+            {
+                System.Drawing.Point at = Win.CaretOrMouse(Win.SourceWindow());
+                System.Drawing.Rectangle area = Screen.FromPoint(at).WorkingArea;
+                open.Location = new System.Drawing.Point(Math.Max(area.Left, Math.Min(at.X, area.Right - open.Width)), Math.Max(area.Top, Math.Min(at.Y, area.Bottom - open.Height)));
+            }
         }
 
         // The state of one part of the page.
@@ -134,7 +141,7 @@ namespace TextSnap
             {
                 switch (Str(m, "type"))
                 {
-                    case "ready": reply(Part("meta")); reply(Part("notes")); break;
+                    case "ready": reply(Part("meta")); reply(Part("notes")); reply(Part("snippets")); break;
                     // The stores push "notes" to the page themselves when they save.
                     case "note.save": reply(Msg("saved", "id", NoteStore.Put(Id(m), Str(m, "title"), Str(m, "body")).Id)); break;
                     case "note.delete": NoteStore.Delete(Id(m)); break;
@@ -174,6 +181,29 @@ namespace TextSnap
                         reply(Msg("sync.joined", "error", error)); reply(Part("meta"));
                         break;
                     case "sync.leave": NoteSync.Leave(); reply(Part("meta")); break;
+                    case "licence.activate": reply(Msg("said", "view", "licence", "message", License.Activate(Str(m, "key")))); reply(Part("meta")); break;
+                    case "licence.remove": License.Remove(); reply(Part("meta")); break;
+                    case "buy": Native.Open(License.BuyUrl); break;
+                    // The updater pushes "meta" to the page itself at each step.
+                    case "update.check": Updater.Check(false); break;
+                    case "update.download": Updater.Download(); break;
+                    case "update.install": Updater.Install(); break;
+                    case "support.report":
+                        string report = Support.SendReport(Str(m, "what"));
+                        reply(Msg("said", "view", "support", "message", "The report is saved in Documents\\TextSnap as “" + Path.GetFileName(report) + "”. Attach it to the email that opened.", "file", report));
+                        break;
+                    case "support.backup":
+                    case "support.restore":
+                        string said = Str(m, "type") == "support.backup" ? Support.Backup(open) : Support.Restore(open);
+                        if (said != null) { reply(Msg("said", "view", "support", "message", said)); reply(Part("meta")); }
+                        break;
+                    case "work.set": Work.Set(Str(m, "profession"), Str(m, "word")); reply(Part("meta")); break;
+                    case "work.starters":
+                        int added = Work.AddStarters(Str(m, "profession"));
+                        reply(Msg("said", "view", "work", "message", added == 0 ? "You have all the starter snippets already" : "Added " + added + (added == 1 ? " starter snippet" : " starter snippets")));
+                        break;
+                    case "snippet.paste": App.Instance.Paste(Snippets.Find(Id(m))); break;
+                    case "snippet.new": App.Instance.SnippetFromClipboard(); break;
                     case "open": Open(Str(m, "view"), Id(m), null); break;
                     default: reply(Msg("error", "message", "Valtatra Snap doesn't know “" + Str(m, "type") + "”")); break;
                 }

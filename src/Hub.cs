@@ -71,6 +71,10 @@ namespace TextSnap
             foreach (Hotkey k in Keys) { string id = k.Id; items[id] = Item(k.Label, delegate { Run(id); }); }
             menu.Items.Add(new ToolStripSeparator());
             items["collect"] = Item("Collect for one child", delegate { SetCollecting(!State.Collecting); });
+            ToolStripMenuItem snippets = new ToolStripMenuItem("Snippets");
+            snippets.DropDownItems.Add(new ToolStripMenuItem("…"));   // so it shows as a menu before its first opening
+            snippets.DropDownOpening += delegate { FillSnippets(snippets); };
+            menu.Items.Add(snippets);
             Item("History", delegate { WebUi.Open("history"); });
             Item("Settings", delegate { WebUi.Open("settings"); });
             menu.Items.Add(new ToolStripSeparator());

@@ -161,5 +161,56 @@ namespace TextSnap.Tests
             Assert.Equal(14, m["days"]);
             HomeWindow.Push("meta");                     // no page open: nothing to tell
         }
-    }
+    
+        [Fact]
+        public void SnippetFieldsShowWhatIsMissingAndTheCursorCountsFromTheEnd()
+        {
+            Settings.Set("AssessorName", string.Empty);
+            int after;
+            Assert.Equal("Dear , [first name] ([reference]) and [clipboard].\n**[your name]**", Fields.Fill("Dear {cursor}, {FIRST} ({ref}) and {clipboard}.\n**{assessor}**", null, null, out after));
+            Assert.Equal(", [first name] ([reference]) and [clipboard].\n[your name]".Length, after);
+            Fields.Fill("No cursor here", null, "x", out after);
+            Assert.Equal(0, after);
+            Assert.Equal("Kind regards\nAda", Fields.Plain("Kind regards\n**Ada**\u200E"));
+            Assert.Equal("<b>Ada</b> &amp; Co<br>x", Fields.Html("**Ada** & Co\r\nx"));
+        }
+
+        [Fact]
+        public void PastedHtmlKeepsOnlyThePickersTags()
+        {
+            string word = "<html><head><style>p { margin: 0 }</style></head><body><!--[if gte mso 9]>x<![endif]-->" +
+                "<p class=MsoNormal style='color:red'><span lang=EN-GB>Mina <b>reads</b></span><o:p></o:p></p><p>&nbsp;</p>" +
+                "<a href=\"https://example.org\" onclick=\"steal()\">link</a><img src=x></body></html>";
+            Assert.Equal("<div>Mina <b>reads</b></div><div><br></div><a href=\"https://example.org\">link</a>", Fields.CleanHtml(word));
+            Assert.Equal(string.Empty, Fields.CleanHtml(null));
+        }
+
+        [Fact]
+        public void UpdateManifestsAreRefusedUnlessNewerSafeAndChecked()
+        {
+            Assert.True(Updater.Compare("2.8.11", "2.8.9") > 0);
+            Assert.Equal(0, Updater.Compare("2.8", "2.8.0"));
+            Assert.Equal(-1, Updater.Compare("two", "2.8.0"));
+            Assert.True(Updater.SafeUrl("https://downloads.valtatra.com/a.exe"));
+            Assert.False(Updater.SafeUrl("http://valtatra.com/a.exe"));
+            Assert.False(Updater.SafeUrl("https://notvaltatra.com/a.exe"));
+            Assert.False(Updater.SafeUrl("https://valtatra.com.evil.org/a.exe"));
+            string sha = new string('b', 64);
+            Assert.Equal("The update information couldn't be read", Updater.Parse("not json"));
+            Assert.Equal("The download address isn't on valtatra.com", Updater.Parse("{\"version\":\"3.0.0\",\"url\":\"https://example.org/a.exe\",\"sha256\":\"" + sha + "\"}"));
+            Assert.Equal("The update has no checksum, so Valtatra Snap won't install it", Updater.Parse("{\"version\":\"3.0.0\",\"url\":\"https://valtatra.com/a.exe\"}"));
+            Assert.Null(Updater.Parse("{\"version\":\"2.8.12\",\"url\":\"nowhere\"}"));   // nothing newer, nothing checked
+        }
+
+        [Theory]
+        [InlineData(2015, 3, 20, 2023, 3, 10, "7 years 11 months")]
+        [InlineData(2015, 3, 10, 2023, 3, 10, "8 years")]
+        [InlineData(2022, 3, 10, 2023, 3, 10, "1 year 0 months")]
+        [InlineData(2022, 10, 10, 2023, 3, 10, "5 months")]
+        [InlineData(2023, 3, 11, 2023, 3, 10, "")]
+        public void AgeIsInYearsAndMonthsAsReportsSayIt(int y, int m, int d, int oy, int om, int od, string age)
+        {
+            Assert.Equal(age, Work.Age(new DateTime(y, m, d), new DateTime(oy, om, od)));
+        }
+}
 }

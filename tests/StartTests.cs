@@ -19,7 +19,7 @@ namespace TextSnap.Tests
             Assert.NotNull(tray.Icon);
             string[] items = tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Select(i => i.Text).ToArray();
             foreach (Hotkey k in app.Keys) Assert.Contains(k.Label, items);
-            Assert.Equal(new[] { "Collect for one child", "History", "Settings", "Quit" }, items.Skip(app.Keys.Count).ToArray());
+            Assert.Equal(new[] { "Collect for one child", "Snippets", "History", "Settings", "Quit" }, items.Skip(app.Keys.Count).ToArray());
             // The stand-in accepts every registration, so no shortcut is listed as taken.
             Assert.Empty(HotkeyHost.Failed);
             Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valtatra", "snap-bridge.json")));
