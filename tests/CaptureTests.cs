@@ -141,9 +141,11 @@ namespace TextSnap.Tests
             Assert.Equal("standard score: A score where 100 is average.", t.Body);
             CloseAll<Toast>();
 
-            // A term the pack lacks is looked up on Grokipedia; unreachable here, the note says why.
+            // A term the pack lacks is looked up on Grokipedia (the stand-in's pages).
+            File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "web", "pages", "wiat.txt"),
+                "Wechsler Individual Achievement Test\nA test of reading, writing and maths for ages 4 to 50.\n");
             Capture("explain", Page("Wechsler Individual Achievement Test"));
-            Assert.StartsWith("Grokipedia didn't answer: ", Note("Couldn't look that up", 40000).Body);
+            Assert.Equal("Wechsler Individual Achievement Test: A test of reading, writing and maths for ages 4 to 50.", Note("What it means", 40000).Body);
             CloseAll<Toast>();
         }
     }

@@ -16,17 +16,14 @@ namespace TextSnap.Tests
         // where its caret stands and what it holds to a file whenever either changes.
         static Process Editor(string title, string shows)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "Editor " + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "editor.cs"), @"using System; using System.IO; using System.Windows.Forms;
+            string exe = Ui.Program("editor.exe", @"using System; using System.IO; using System.Windows.Forms;
 class Editor { [STAThread] static void Main(string[] a) {
     Form f = new Form { Text = a[0], StartPosition = FormStartPosition.Manual, Bounds = new System.Drawing.Rectangle(40, 40, 600, 300) };
     TextBox t = new TextBox { Multiline = true, Dock = DockStyle.Fill };
     EventHandler write = delegate { File.WriteAllText(a[1], t.SelectionStart + ""\n"" + t.Text); };
     t.TextChanged += write; t.KeyUp += delegate { write(null, null); };
     f.Controls.Add(t); Application.Run(f); } }");
-            Ui.Run("mcs", "-r:System.Windows.Forms -r:System.Drawing -out:\"" + Path.Combine(dir, "editor.exe") + "\" \"" + Path.Combine(dir, "editor.cs") + "\"");
-            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "editor.exe") + "\" \"" + title + "\" \"" + shows + "\"") { UseShellExecute = false });
+            return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + title + "\" \"" + shows + "\"") { UseShellExecute = false });
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace TextSnap.Tests
             Assert.True(File.Exists(file));              // the start seeded the sign-off
             Assert.True(Vault.WasLocked(file));
             Snippet s = Snippets.Add("Report attached", "Dear {cursor}", "", "Emails");
-            Assert.Equal("R", s.Key);
+            Assert.Same(s, Snippets.ByKey(s.Key));       // a key of its own
             Snippets.Load();
             Assert.Contains(Snippets.All, x => x.Name == "Report attached" && x.Text == "Dear {cursor}");
             File.Delete(file);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -68,6 +69,16 @@ namespace TextSnap.Tests
         {
             using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
             { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
+        }
+
+        // A small program of the test's own, compiled with Mono's C# compiler; its path.
+        public static string Program(string name, string source)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "Program " + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "program.cs"), source);
+            Run("mcs", "-r:System.Windows.Forms -r:System.Drawing -out:\"" + Path.Combine(dir, name) + "\" \"" + Path.Combine(dir, "program.cs") + "\"");
+            return Path.Combine(dir, name);
         }
 
         public static object Field(object o, string name)

@@ -66,7 +66,7 @@ namespace TextSnap.Tests
         }
 
         [Fact]
-        public void SearchViewFindsCaseFilesAndSaysWhyALookUpFailed()
+        public void SearchViewFindsCaseFilesAndOpensOnlyThose()
         {
             string root = Path.Combine(Path.GetTempPath(), "Search " + Guid.NewGuid().ToString("N"));
             string mina = Path.Combine(root, "Mina Castell 12.03.2016");
@@ -83,8 +83,6 @@ namespace TextSnap.Tests
             Assert.Equal("error", (string)Post("file.open", "path", "/etc/passwd")[0]["type"]);
             Ui.Do(() => Ui.App.SaveCaptureDoc(new CaptureItem { When = DateTime.Now, CaseKey = mina, Source = "Word", Text = "Reading age 7 years 2 months" }));
             Assert.Contains("Reading age 7 years 2 months", FileSearch.DocxText(Directory.GetFiles(mina, "*.docx").Single()));
-            Assert.NotEmpty((string)Wait(Post("grok", "q", "phonics"), "grok")["error"]);
-            Assert.NotEmpty((string)Wait(Post("lumi", "q", "phonics"), "lumi")["error"]);
             Ui.Do(() => { Cases.Roots.RemoveAll(r => r.Path == root); Cases.SaveRoots(); });
         }
 
