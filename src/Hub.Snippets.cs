@@ -21,14 +21,7 @@ namespace TextSnap
             string filled = Fields.Fill(s.Text, Cases.FromTitle(Native.WindowTitle(target)), clip, out after);
             // The program's own copy, so the clipboard history doesn't keep the paste; the pause
             // lasts until the other app has read it.
-            bool done = PutOnClipboard(delegate
-            {
-                DataObject d = new DataObject();
-                d.SetData(DataFormats.UnicodeText, Fields.Plain(filled));
-                d.SetData(DataFormats.Html, CfHtml(Fields.Html(filled)));
-                Clipboard.SetDataObject(d, true);
-            });
-            if (!done) { Toast.Pop("Couldn't reach the clipboard", "Another app is using it. Try again.", "warn"); return; }
+            if (!SetClipboard(Fields.Plain(filled), Fields.Html(filled), null, null)) return;
             if (clips != null) clips.PausedUntil = DateTime.Now.AddSeconds(2);
             s.Uses++;
             s.LastUsed = DateTime.Now;

@@ -329,8 +329,9 @@ namespace TextSnap
         // ---- the clipboard -------------------------------------------------------------------
 
         // Text, and HTML when there is some, on the clipboard as the program's own copy (so the
-        // clipboard history doesn't keep it again), then a note saying what was copied.
-        public void SetClipboard(string text, string html, string note, string detail)
+        // clipboard history doesn't keep it again), then a note saying what was copied; false,
+        // with a note, when another app held the clipboard.
+        public bool SetClipboard(string text, string html, string note, string detail)
         {
             bool done = PutOnClipboard(delegate
             {
@@ -339,8 +340,9 @@ namespace TextSnap
                 if (!string.IsNullOrEmpty(html)) d.SetData(DataFormats.Html, CfHtml(html));
                 Clipboard.SetDataObject(d, true);
             });
-            if (!done) { Toast.Pop("Couldn't reach the clipboard", "Another app is using it. Try again.", "warn"); return; }
+            if (!done) { Toast.Pop("Couldn't reach the clipboard", "Another app is using it. Try again.", "warn"); return false; }
             if (!string.IsNullOrEmpty(note)) Toast.Pop(note, detail, "ok");
+            return true;
         }
 
         // A picture on the clipboard; false when another app held it the whole time.

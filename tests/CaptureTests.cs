@@ -49,7 +49,7 @@ namespace TextSnap.Tests
             return t;
         }
 
-        static void CloseAll<T>() where T : Form { Ui.Do(() => { foreach (T f in Application.OpenForms.OfType<T>().ToList()) f.Close(); }); }
+        internal static void CloseAll<T>() where T : Form { Ui.Do(() => { foreach (T f in Application.OpenForms.OfType<T>().ToList()) f.Close(); }); }
 
         [Fact]
         public void TextCaptureIsCopiedKeptAndNoted()

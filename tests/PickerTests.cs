@@ -100,7 +100,7 @@ class Editor { [STAThread] static void Main(string[] a) {
             }
             finally { Settings.Set("TrialStarted", started); }
             Assert.Equal("trial", License.Status);
-            Ui.Do(() => { foreach (Toast t in Application.OpenForms.OfType<Toast>().ToList()) t.Close(); });
+            CaptureTests.CloseAll<Toast>();
         }
     }
 }

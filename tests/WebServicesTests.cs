@@ -71,7 +71,7 @@ namespace TextSnap.Tests
             Assert.True(Ui.WaitFor(() => ThinkPack.Version == "2027.1", 40000));
             CaptureTests.Capture("explain", CaptureTests.Page("Her scaled score was 7"));
             Note("What it means", "scaled score: A score where 10 is average.");
-            Ui.Do(() => { foreach (Toast t in Application.OpenForms.OfType<Toast>().ToList()) t.Close(); });
+            CaptureTests.CloseAll<Toast>();
         }
 
         [Fact]
@@ -105,7 +105,7 @@ namespace TextSnap.Tests
                 Note("Couldn't look that up", "Grokipedia didn't answer: ");
             }
             finally { StandIn("start"); }
-            Ui.Do(() => { foreach (Toast t in Application.OpenForms.OfType<Toast>().ToList()) t.Close(); });
+            CaptureTests.CloseAll<Toast>();
         }
     }
 }
