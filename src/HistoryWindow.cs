@@ -107,6 +107,7 @@ namespace TextSnap
                 // row.
                 if (en.Header) { sidebar.SelectedIndex = Math.Min(sidebar.Items.Count - 1, sidebar.SelectedIndex + 1); return; }
                 filterCase = en.Key;
+                FillChips();
                 FillList();
             };
 

@@ -72,7 +72,9 @@ namespace TextSnap
         public void Dispose()
         {
             UnregisterAll();
-            if (Handle != IntPtr.Zero) DestroyHandle();
+            // Mono's X11 driver throws destroying a window that isn't a control's own; the handle is
+            // let go instead, and the window goes with the program's display connection.
+            if (Handle != IntPtr.Zero) try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }
         }
     }
 }

@@ -498,7 +498,8 @@ public class ClipWatcher : NativeWindow, IDisposable
 	public ClipWatcher()
 	{
 		CreateParams cp = new CreateParams();
-		cp.Parent = new IntPtr(-3);            // message-only window
+		cp.Caption = string.Empty;             // Mono cannot title a window with null
+		if (Environment.OSVersion.Platform == PlatformID.Win32NT) cp.Parent = new IntPtr(-3);            // message-only window, which Mono's X11 driver can't make
 		CreateHandle(cp);
 		try { if (!Win.AddClipboardFormatListener(Handle)) Native.Log("Clipboard listener not added: " + Marshal.GetLastWin32Error()); }
 		catch (Exception ex) { Native.Log("Clipboard listener: " + ex.Message); }
@@ -640,7 +641,7 @@ public class ClipWatcher : NativeWindow, IDisposable
 	{
 		try { Win.RemoveClipboardFormatListener(Handle); } catch { }
 		if (delay != null) delay.Dispose();
-		DestroyHandle();
+		try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }   // as HotkeyHost.Dispose, for Mono
 	}
 }
 

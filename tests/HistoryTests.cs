@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -55,8 +57,14 @@ namespace TextSnap.Tests
             Assert.Equal(1, Ui.Do(() => Cards(list)));
             Ui.Do(() => ((TextBox)Ui.Field(w, "search")).Text = string.Empty);
             ListBox sidebar = (ListBox)Ui.Field(w, "sidebar");
-            Ui.Do(() => sidebar.SelectedIndex = sidebar.Items.Cast<object>().ToList().FindIndex(o => (string)o.GetType().GetField("Key").GetValue(o) == mina.Key));
+            Action<string> choose = key => Ui.Do(() => sidebar.SelectedIndex = sidebar.Items.Cast<object>().ToList().FindIndex(o => (string)o.GetType().GetField("Key").GetValue(o) == key));
+            Func<string[]> chips = () => Ui.Do(() => ((Control)Ui.Field(w, "chips")).Controls.Cast<Control>().Select(c => c.Text).ToArray());
+            choose(mina.Key);
             Assert.Equal(2, Ui.Do(() => Cards(list)));
+            Assert.Equal(new[] { "All 2", "Text 1", "Pictures 1" }, chips());
+            choose("*");
+            Assert.Equal(new[] { "All 3", "Text 2", "Pictures 1" }, chips());
+            choose(mina.Key);
             Ui.Do(() => Ui.All(w).OfType<FlatButton>().First(b => b.Text == "Pictures 1").PerformClick());
             Assert.Equal(1, Ui.Do(() => Cards(list)));
 
@@ -91,6 +99,48 @@ namespace TextSnap.Tests
             Assert.True(Ui.WaitFor(() => w.Visible));
             Ui.Do(() => w.Close());
             Ui.Do(() => { Speech.Stop(); Cases.Roots.RemoveAll(r => r.Path == root); Cases.SaveRoots(); });
+        }
+
+        [Fact]
+        public void TextCopiedInAnotherProgramIsKeptUnderItsWindowsCase()
+        {
+            App app = Ui.App;
+            string root = Path.Combine(Path.GetTempPath(), "Cases " + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "Mina Castell 12.03.2016"));
+            Ui.Do(() => Cases.AddRoot(root));
+            // A program of its own that copies each line it is given.
+            string exe = Ui.Program("copier.exe", @"using System; using System.Threading; using System.Windows.Forms;
+class Copier { [STAThread] static void Main(string[] a) {
+    Form f = new Form { Text = a[0], StartPosition = FormStartPosition.Manual, Bounds = new System.Drawing.Rectangle(40, 40, 600, 300) };
+    f.Load += delegate { new Thread(delegate () { string l; while ((l = Console.ReadLine()) != null) f.Invoke((Action)delegate { Clipboard.SetText(l); }); }) { IsBackground = true }.Start(); };
+    Application.Run(f); } }");
+            Process copier = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"Mina Castell advice.txt - Mousepad\"") { UseShellExecute = false, RedirectStandardInput = true });
+            try
+            {
+                IntPtr window = IntPtr.Zero;
+                Assert.True(Ui.WaitFor(() => Native.WindowTitle(window = Win.WindowAt(new Point(300, 150))) == "Mina Castell advice.txt - Mousepad", 30000));
+                Win.ForceFront(window);
+                int before = HistoryStore.Items.Count;
+                copier.StandardInput.WriteLine("   ");
+                Thread.Sleep(1500);
+                Assert.Equal(before, HistoryStore.Items.Count);
+                copier.StandardInput.WriteLine("Mina was calm and focused during the session.");
+                Assert.True(Ui.WaitFor(() => HistoryStore.Items.Count > before, 10000));
+                CaptureItem it = HistoryStore.Items[0];
+                Assert.Equal(new[] { "text", "Mina was calm and focused during the session.", Cases.All.First(c => c.Folder.StartsWith(root)).Key },
+                    new[] { it.Kind, it.Text, it.CaseKey });
+                Assert.Contains("Mina Castell advice.txt", it.Source);
+
+                // The program's own copy is not kept a second time.
+                Ui.Do(() => app.SetClipboard("Copied by the program itself.", null, null, null));
+                Thread.Sleep(1500);
+                Assert.Equal(before + 1, HistoryStore.Items.Count);
+            }
+            finally
+            {
+                copier.Kill();
+                Ui.Do(() => { Cases.Roots.RemoveAll(r => r.Path == root); Cases.SaveRoots(); });
+            }
         }
 
         [Fact]

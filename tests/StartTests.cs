@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,40 @@ namespace TextSnap.Tests
             Assert.Empty(HotkeyHost.Failed);
             Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valtatra", "snap-bridge.json")));
             Assert.Contains("Valtatra Snap 2.8.12 starting", File.ReadAllText(Path.Combine(Native.DataDir, "log.txt")));
+        }
+
+        [Fact]
+        public void QuitFromTheTrayEndsTheProgram()
+        {
+            // The program as it starts, in a process of its own with a fresh home; once it runs, its
+            // tray's Quit is clicked.
+            string home = Path.Combine(Path.GetTempPath(), "Home " + Guid.NewGuid().ToString("N"));
+            string dir = Path.GetDirectoryName(typeof(App).Assembly.Location), exe = Path.Combine(dir, "quitter.exe");
+            File.WriteAllText(exe + ".cs", @"using System; using System.IO; using System.Linq; using System.Reflection; using System.Threading; using System.Windows.Forms; using TextSnap;
+class Quitter { [STAThread] static void Main() {
+    new Thread(delegate () {
+        while (App.Instance == null || App.Instance.UiControl == null || !App.Instance.UiControl.IsHandleCreated) Thread.Sleep(100);
+        App.Instance.UiControl.BeginInvoke((Action)delegate {
+            NotifyIcon tray = (NotifyIcon)typeof(App).GetField(""tray"", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App.Instance);
+            Console.WriteLine(tray.Visible + "" "" + File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ""Valtatra"", ""snap-bridge.json"")));
+            tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == ""Quit"").PerformClick(); });
+    }) { IsBackground = true }.Start();
+    typeof(App).Assembly.EntryPoint.Invoke(null, null); } }");
+            Ui.Run("mcs", "-r:System.Windows.Forms -r:\"" + Path.Combine(dir, "TextSnap.exe") + "\" -out:\"" + exe + "\" \"" + exe + ".cs\"");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["HOME"] = home;
+            using (Process p = Process.Start(start))
+            {
+                Assert.Equal("True True", p.StandardOutput.ReadLine());
+                bool ended = p.WaitForExit(30000);
+                if (!ended) p.Kill();
+                Assert.True(ended, "the program is still running");
+                Assert.Equal(0, p.ExitCode);
+            }
+            Assert.False(File.Exists(Path.Combine(home, ".local", "share", "Valtatra", "snap-bridge.json")));
+            string log = File.ReadAllText(Path.Combine(home, ".local", "share", "TextSnap", "log.txt"));
+            Assert.Contains("Valtatra Snap closing", log);
+            Assert.DoesNotContain("Unhandled", log);
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 /* Stand-in for the Windows DLL entry points (user32, gdi32, ole32, kernel32, Media Foundation)
  * that the program calls on its jobs' paths, for running under Mono on Linux. Mono reaches it
  * through the <dllmap> entries in TextSnap.exe.config; each entry maps one Windows function here.
- * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXext -lXtst -lXRes -ldl */
+ * Built by TextSnap.csproj on Linux: gcc -shared -fPIC -o libtextsnapwin32.so win32.c -lX11 -lXext -lXtst -lXRes -lXfixes -ldl */
 #include <stdint.h>
 #include <string.h>
 #include <pthread.h>
@@ -18,6 +18,8 @@
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/XRes.h>
 #include <X11/extensions/shape.h>
+#include <X11/extensions/Xfixes.h>
+#include <poll.h>
 
 /* One connection to the X server of $DISPLAY, opened on first use and shared by all threads. */
 static Display *dpy;
@@ -199,6 +201,109 @@ void *SetFocus(void *hwnd)
 
 /* X has one keyboard focus for every client, so there are no input queues to join. */
 int AttachThreadInput(unsigned int attach, unsigned int to, int join) { (void)attach; (void)to; (void)join; return 1; }
+
+/* ---- user32: clipboard listeners ----
+ * A change of the clipboard is a new owner of the X CLIPBOARD selection, which XFixes reports. A
+ * thread with a display connection of its own (so it never waits on the program's) counts each
+ * change as Windows' sequence number does, and posts WM_CLIPBOARDUPDATE to every window added as a
+ * listener, the way Mono's X11 driver posts a message: a ClientMessage of type
+ * _SWF_PostMessageAtom carrying (hwnd, message, wParam, lParam), sent to the window. */
+#define LISTENERS 16
+static Display *watch;
+static pthread_mutex_t watch_lock = PTHREAD_MUTEX_INITIALIZER;
+static Window listeners[LISTENERS];
+static int fixes_event;
+static unsigned int sequence;
+
+/* Counts and hands on the changes that have arrived; called with watch_lock held. */
+static void drain(void)
+{
+    XEvent e;
+    while (XPending(watch)) {
+        XNextEvent(watch, &e);
+        if (e.type != fixes_event + XFixesSelectionNotify) continue;
+        sequence++;
+        for (int i = 0; i < LISTENERS; i++) {
+            XEvent m;
+            if (!listeners[i]) continue;
+            memset(&m, 0, sizeof m);
+            m.xclient.type = ClientMessage;
+            m.xclient.window = listeners[i];
+            m.xclient.message_type = XInternAtom(watch, "_SWF_PostMessageAtom", False);
+            m.xclient.format = 32;
+            m.xclient.data.l[0] = (long)listeners[i];
+            m.xclient.data.l[1] = 0x031D;   /* WM_CLIPBOARDUPDATE */
+            XSendEvent(watch, listeners[i], False, NoEventMask, &m);
+        }
+        XFlush(watch);
+    }
+}
+
+static void *watching(void *arg)
+{
+    struct pollfd p = { ConnectionNumber(watch), POLLIN, 0 };
+    (void)arg;
+    for (;;) {
+        poll(&p, 1, 250);
+        pthread_mutex_lock(&watch_lock);
+        drain();
+        pthread_mutex_unlock(&watch_lock);
+    }
+    return 0;
+}
+
+/* Opens the watcher's connection and starts its thread, once; whether it watches. */
+static int watch_clipboard(void)
+{
+    int ok, error;
+    pthread_t t;
+    pthread_mutex_lock(&watch_lock);
+    if (!watch && (watch = XOpenDisplay(NULL))) {
+        if (XFixesQueryExtension(watch, &fixes_event, &error)) {
+            XFixesSelectSelectionInput(watch, DefaultRootWindow(watch), XInternAtom(watch, "CLIPBOARD", False),
+                XFixesSetSelectionOwnerNotifyMask);
+            XFlush(watch);
+            pthread_create(&t, 0, watching, 0);
+            pthread_detach(t);
+        } else { XCloseDisplay(watch); watch = 0; }
+    }
+    ok = watch != 0;
+    pthread_mutex_unlock(&watch_lock);
+    return ok;
+}
+
+int AddClipboardFormatListener(void *hwnd)
+{
+    int added = 0;
+    if (!hwnd || !watch_clipboard()) return 0;
+    pthread_mutex_lock(&watch_lock);
+    for (int i = 0; i < LISTENERS && !added; i++) if (!listeners[i]) { listeners[i] = (Window)hwnd; added = 1; }
+    pthread_mutex_unlock(&watch_lock);
+    return added;
+}
+
+int RemoveClipboardFormatListener(void *hwnd)
+{
+    int removed = 0;
+    pthread_mutex_lock(&watch_lock);
+    for (int i = 0; i < LISTENERS; i++) if (listeners[i] == (Window)hwnd) { listeners[i] = 0; removed = 1; }
+    pthread_mutex_unlock(&watch_lock);
+    return removed;
+}
+
+/* A round trip first, so a change the server has already made (this program's own copy too) is
+ * counted before the answer. */
+unsigned int GetClipboardSequenceNumber(void)
+{
+    unsigned int n;
+    if (!watch_clipboard()) return 0;
+    pthread_mutex_lock(&watch_lock);
+    XSync(watch, False);
+    drain();
+    n = sequence;
+    pthread_mutex_unlock(&watch_lock);
+    return n;
+}
 
 /* ---- kernel32 ---- */
 unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
