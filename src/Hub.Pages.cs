@@ -94,11 +94,12 @@ namespace TextSnap
         {
             if (!License.Allows("pages")) return;
             if (pageArea.IsEmpty) { ChoosePageArea(); return; }
+            // With TurnPage on, the last page added has already turned the viewer to the next one.
+            bool turned = Pages.Count > 0 && Settings.Bool("TurnPage", false);
             TakingAll = true;
             if (Pages.Count == 0) AddPageNow(false);
             ShowPages("Taking all the pages…");
             taking = new System.Windows.Forms.Timer { Interval = 900 };   // time for the viewer to draw the next page
-            bool turned = false;
             taking.Tick += delegate
             {
                 if (Win.Down(0x1B)) { StopTakingAll("Stopped at " + Pages.Count + " pages"); return; }

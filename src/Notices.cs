@@ -92,6 +92,8 @@ namespace TextSnap
                     FlatButton b = Btn(a.Text, a.Primary ? "primary" : "secondary", null);
                     b.Height = S(34);
                     b.Width = TextRenderer.MeasureText(a.Text, b.Font).Width + S(28);
+                    // A button that doesn't fit beside the others starts a new row.
+                    if (x > S(22) && x + b.Width > w - S(14)) { x = S(22); y += S(42); }
                     b.Location = new Point(x, y + S(4));
                     // The toast goes first, so an action that opens a window isn't hidden behind it.
                     b.Click += delegate { Close(); try { if (act.Run != null) act.Run(); } catch (Exception e) { Native.Log("Note action: " + e.Message); } };

@@ -105,19 +105,24 @@ namespace TextSnap
             c.Append("q ").Append(N(w)).Append(" 0 0 ").Append(N(h)).Append(" 0 0 cm /Im Do Q\n");
             if (words != null && !words.IsEmpty)
             {
-                // Render mode 3 draws nothing; each word is stretched (Tz) to its box's width.
+                // Render mode 3 draws nothing; each word is stretched (Tz) to its box's width. The
+                // words of a line share its size and baseline, so a reader sees the gaps between
+                // them as spaces.
                 c.Append("BT 3 Tr\n");
                 foreach (OcrLine line in words.Lines)
+                {
+                    RectangleF box = line.Box;
+                    float size = Math.Max(1f, box.Height * Pt);
                     foreach (OcrWord word in line.Words)
                     {
                         if (string.IsNullOrEmpty(word.Text) || word.Box.Width <= 0) continue;
-                        float size = Math.Max(1f, word.Box.Height * Pt);
                         float natural = Width(word.Text) * size;
                         float stretch = natural > 0 ? 100f * word.Box.Width * Pt / natural : 100f;
                         c.Append("/F1 ").Append(N(size)).Append(" Tf ").Append(N(stretch)).Append(" Tz 1 0 0 1 ")
-                         .Append(N(word.Box.X * Pt)).Append(' ').Append(N(h - word.Box.Bottom * Pt + size * 0.2f)).Append(" Tm (")
+                         .Append(N(word.Box.X * Pt)).Append(' ').Append(N(h - box.Bottom * Pt + size * 0.2f)).Append(" Tm (")
                          .Append(Escape(word.Text)).Append(") Tj\n");
                     }
+                }
                 c.Append("ET\n");
             }
             int content = Stream(string.Empty, Bytes(c.ToString()));
@@ -125,11 +130,16 @@ namespace TextSnap
                 " 0 R >> /XObject << /Im " + img + " 0 R >> >> /Contents " + content + " 0 R >>"));
         }
 
-        // Helvetica's widths are near 0.5 of the size for lower case and 0.65 for capitals.
+        // Helvetica's widths, in thousandths of the size, of the characters from space to "~" (its
+        // font metrics); any other counts as a digit. A word stretched to its box by a width that is
+        // too wide runs into the next word, and a reader then sees no space between them.
+        static readonly string[] Widths = ("278 278 355 556 556 889 667 191 333 333 389 584 278 333 278 278 556 556 556 556 556 556 556 556 556 556 " +
+            "278 278 584 584 584 556 1015 667 667 722 722 667 611 778 722 278 500 667 556 833 722 778 667 778 722 667 611 722 667 944 667 667 611 " +
+            "278 278 278 469 556 333 556 556 500 556 556 278 556 556 222 222 500 222 833 556 556 556 556 333 500 278 556 500 722 500 500 500 334 260 334 584").Split(' ');
         static float Width(string s)
         {
             float w = 0;
-            foreach (char ch in s) w += char.IsUpper(ch) ? 0.67f : ch == ' ' ? 0.28f : "iljtf.,;:'|!".IndexOf(ch) >= 0 ? 0.28f : char.IsDigit(ch) ? 0.556f : 0.52f;
+            foreach (char ch in s) w += (ch >= ' ' && ch <= '~' ? int.Parse(Widths[ch - ' ']) : 556) / 1000f;
             return w;
         }
 

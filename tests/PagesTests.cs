@@ -25,31 +25,37 @@ namespace TextSnap.Tests
             return b;
         }
 
-        [Fact]
-        public void AllPagesAreTakenFromTheViewerAndMadeIntoASearchablePdf()
+        // mupdf showing a report of three pages, and the page area drawn round its page anew.
+        static Process ViewerWithItsPageArea(App app, Rectangle area)
         {
-            App app = Ui.App;
             string report = Path.Combine(Path.GetTempPath(), "report " + Guid.NewGuid().ToString("N") + ".pdf");
             PdfWriter w = new PdfWriter();
             for (int i = 1; i <= 3; i++) using (Bitmap b = Sheet(i)) w.AddPicture(b, null);
             w.Save(report);
             Process viewer = Process.Start("mupdf", "-r 96 \"" + report + "\"");
+            IntPtr shown = IntPtr.Zero;
+            Assert.True(Ui.WaitFor(() => (shown = Win.WindowAt(new Point(200, 150))) != IntPtr.Zero && Native.WindowTitle(shown).Contains("report")));
+            Ui.Do(() => { Win.ForceFront(shown); });
+            Settings.Set("SearchablePdf", true);
+            Settings.Set("PageTurnKey", "pgdn");
+            Ui.Do(() => app.ChangePageArea());
+            Assert.True(Ui.WaitFor(() => app.State.Overlays.Count > 0));
+            Assert.True(app.State.AreaOnly);
+            Ui.Do(() => app.State.Overlays[0].Finish(Native.CaptureScreen(area), area));
+            Assert.Contains("report", app.PagesSource);
+            return viewer;
+        }
+
+        [Fact]
+        public void AllPagesAreTakenFromTheViewerAndMadeIntoASearchablePdf()
+        {
+            App app = Ui.App;
+            // The page area: the viewer's page, as a person would draw round it.
+            Rectangle area = new Rectangle(20, 20, 560, 360);
+            Process viewer = ViewerWithItsPageArea(app, area);
             try
             {
-                IntPtr shown = IntPtr.Zero;
-                Assert.True(Ui.WaitFor(() => (shown = Win.WindowAt(new Point(200, 150))) != IntPtr.Zero && Native.WindowTitle(shown).Contains("report")));
-                Rectangle area = Rectangle.Empty;
-                Ui.Do(() => { Win.ForceFront(shown); });
-                Settings.Set("SearchablePdf", true);
-                Settings.Set("PageTurnKey", "pgdn");
                 NotifyIcon tray = (NotifyIcon)Ui.Field(app, "tray");
-                Ui.Do(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Add a page to the PDF").PerformClick());
-                Assert.True(Ui.WaitFor(() => app.State.Overlays.Count > 0));
-                Assert.True(app.State.AreaOnly);
-                // The page area: the viewer's page, as a person would draw round it.
-                area = new Rectangle(20, 20, 560, 360);
-                Ui.Do(() => app.State.Overlays[0].Finish(Native.CaptureScreen(area), area));
-                Assert.Contains("report", app.PagesSource);
                 Ui.Do(() => app.TakeAllPages());
                 Assert.True(Ui.WaitFor(() => !app.TakingAll, 30000));
                 Assert.Equal(3, app.Pages.Count);
@@ -78,6 +84,28 @@ namespace TextSnap.Tests
         }
 
         [Fact]
+        public void TakeAllAfterAPageThatTurnedTheViewerTakesEveryPageInOrder()
+        {
+            App app = Ui.App;
+            Settings.Set("TurnPage", true);
+            Process viewer = ViewerWithItsPageArea(app, new Rectangle(20, 20, 560, 360));
+            try
+            {
+                // The first page, which turns the viewer to the second.
+                Ui.Do(() => ((NotifyIcon)Ui.Field(app, "tray")).ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Add a page to the PDF").PerformClick());
+                Ui.Do(() => app.TakeAllPages());
+                Assert.True(Ui.WaitFor(() => !app.TakingAll, 30000));
+                Assert.Equal(new[] { 1, 2, 3 }, app.Pages.Select(p => int.Parse(System.Text.RegularExpressions.Regex.Match(p.Words().RawText, @"Page (\d)").Groups[1].Value)));
+            }
+            finally
+            {
+                Settings.Set("TurnPage", false);
+                try { viewer.Kill(); } catch { }
+                Ui.Do(() => app.ClearPages());
+            }
+        }
+
+        [Fact]
         public void PanelRemovesClearsAndCyclesTheTurnKey()
         {
             App app = Ui.App;
@@ -88,6 +116,13 @@ namespace TextSnap.Tests
                 app.OpenPagesPanel();
             });
             PagesPanel panel = Ui.Open<PagesPanel>();
+            // Each switch shows its words at the left, before its track.
+            Switch turn = (Switch)Ui.Field(panel, "turn");
+            using (Bitmap b = new Bitmap(turn.Width, turn.Height))
+            {
+                Ui.Do(() => turn.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size)));
+                Assert.True(Enumerable.Range(0, b.Width / 2).Count(x => Enumerable.Range(0, b.Height).Any(y => b.GetPixel(x, y) != b.GetPixel(0, 0))) > 60);
+            }
             Func<string, FlatButton> button = t => Ui.Do(() => Ui.All(panel).OfType<FlatButton>().First(b => b.Text.StartsWith(t)));
             Assert.Equal("Add page 4", Ui.Do(() => button("Add").Text));
             Ui.Do(() => button("Remove last").PerformClick());
@@ -117,6 +152,23 @@ namespace TextSnap.Tests
                 Assert.True(App.Same(a, b));
                 Assert.False(App.Same(a, c));
             }
+        }
+
+        [Fact]
+        public void SearchablePdfGivesTheWordsWithTheSpacesBetweenThem()
+        {
+            PdfWriter w = new PdfWriter();
+            foreach (string[] lines in new[] { new[] { "Page one", "Otters swim quickly", "River report" }, new[] { "Badgers dig tunnels", "Wood report" } })
+            {
+                PdfPage page = new PdfPage { Image = CaptureTests.Page(lines) };
+                page.Read(Ui.App.Language);
+                w.AddPicture(page.Image, page.Words());
+            }
+            string file = Path.GetTempFileName();
+            w.Save(file);
+            string[] pages = Ui.Run("pdftotext", "\"" + file + "\" -").Split('\f');
+            Assert.Equal(new[] { "Page one", "Otters swim quickly", "River report" }, pages[0].Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(new[] { "Badgers dig tunnels", "Wood report" }, pages[1].Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]

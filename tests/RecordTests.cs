@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,10 +18,10 @@ namespace TextSnap.Tests
             return Ui.Run("ffprobe", "-v error -select_streams v:0 -show_entries " + entries + " -of csv=p=0 \"" + file + "\"").Trim();
         }
 
-        static void StartFromTray()
+        static void StartFromTray(string what = "area")
         {
             App app = Ui.App;
-            Settings.Set("RecordWhat", "area");
+            Settings.Set("RecordWhat", what);
             Settings.Set("RecordTimer", 0);
             Settings.Set("RecordArea", Screen.PrimaryScreen.DeviceName + "|100|100|201|101");
             NotifyIcon tray = (NotifyIcon)Ui.Field(app, "tray");
@@ -70,6 +71,35 @@ namespace TextSnap.Tests
             Ui.Do(() => Recorder.Stop());
             Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
             Assert.Matches(@"^Screen recording \d{4}-\d\d-\d\d \d{4} \(\d+\)\.mp4$", Path.GetFileName(HistoryStore.Items[0].SavedFile));
+        }
+
+        // How bright the darkest pixel near the point is, half a second into a whole-screen recording.
+        static int RecordedBrightness(bool pointer, Point at)
+        {
+            Settings.Set("RecordPointer", pointer);
+            StartFromTray("whole");
+            Thread.Sleep(1200);
+            Ui.Do(() => Recorder.Stop());
+            Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
+            string png = Path.Combine(Path.GetTempPath(), "frame " + Guid.NewGuid().ToString("N") + ".png");
+            Ui.Run("ffmpeg", "-v error -ss 0.5 -i \"" + HistoryStore.Items[0].SavedFile + "\" -frames:v 1 \"" + png + "\"");
+            using (Bitmap b = new Bitmap(png))
+                return Enumerable.Range(-8, 17).SelectMany(dx => Enumerable.Range(-8, 17).Select(dy => (int)(b.GetPixel(at.X + dx, at.Y + dy).GetBrightness() * 255))).Min();
+        }
+
+        [Fact]
+        public void RecordingShowsThePointerWhereItIsUnlessSwitchedOff()
+        {
+            // A white window under the pointer, so that its dark picture stands out.
+            Form white = Ui.Do(() => { Form f = new Form { FormBorderStyle = FormBorderStyle.None, BackColor = Color.White, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(760, 640, 180, 140), ShowInTaskbar = false }; f.Show(); return f; });
+            Point at = new Point(843, 712);
+            Ui.Do(() => Cursor.Position = at);
+            try
+            {
+                Assert.InRange(RecordedBrightness(true, at), 0, 90);
+                Assert.InRange(RecordedBrightness(false, at), 200, 255);
+            }
+            finally { Ui.Do(() => white.Close()); Settings.Set("RecordPointer", true); }
         }
 
         [Fact]

@@ -325,6 +325,103 @@ void *WindowFromPoint(POINT p)
     return (void *)hit;
 }
 
+/* ---- user32, gdi32: the mouse pointer, drawn into recordings ----
+ * The pointer's place is XQueryPointer's, and its picture and hotspot XFixesGetCursorImage's, on a
+ * connection of their own, since the recorder asks from its own thread. The cursor handle is the
+ * picture's XFixes serial. The HDC that Mono's Graphics.GetHdc hands out is that Graphics' own
+ * libgdiplus GpGraphics, so the picture is drawn on it with libgdiplus' calls; and an HBITMAP from
+ * Mono's Bitmap.GetHbitmap is a libgdiplus image, which DeleteObject disposes. */
+typedef struct { uint32_t size, flags; void *cursor; POINT pt; } CURSORINFO;
+typedef struct { int icon, xhot, yhot; void *mask, *color; } ICONINFO;
+typedef int (*FromScan0)(int, int, int, int, void *, void **);
+typedef int (*DrawImage)(void *, void *, int, int, int, int);
+typedef int (*DisposeImage)(void *);
+typedef int (*GetDC)(void *, void **);
+typedef int (*ReleaseDC)(void *, void *);
+static Display *pointer;
+static pthread_mutex_t pointer_lock = PTHREAD_MUTEX_INITIALIZER;
+
+/* The pointer's picture now, or 0; XFree it. */
+static XFixesCursorImage *cursor_image(void)
+{
+    int event, error;
+    XFixesCursorImage *img = 0;
+    pthread_mutex_lock(&pointer_lock);
+    if (!pointer) pointer = XOpenDisplay(NULL);
+    if (pointer && XFixesQueryExtension(pointer, &event, &error)) img = XFixesGetCursorImage(pointer);
+    pthread_mutex_unlock(&pointer_lock);
+    return img;
+}
+
+int GetCursorInfo(CURSORINFO *info)
+{
+    XFixesCursorImage *img = cursor_image();
+    Window root, child;
+    int x, y, wx, wy, ok = 0;
+    unsigned int mask;
+    if (!img) return 0;
+    pthread_mutex_lock(&pointer_lock);
+    if (XQueryPointer(pointer, DefaultRootWindow(pointer), &root, &child, &x, &y, &wx, &wy, &mask)) {
+        info->flags = 1;   /* CURSOR_SHOWING */
+        info->cursor = (void *)(uintptr_t)(img->cursor_serial ? img->cursor_serial : 1);
+        info->pt.x = x; info->pt.y = y;
+        ok = 1;
+    }
+    pthread_mutex_unlock(&pointer_lock);
+    XFree(img);
+    return ok;
+}
+
+/* The hotspot only: no mask or colour bitmaps are made. */
+int GetIconInfo(void *icon, ICONINFO *info)
+{
+    XFixesCursorImage *img = cursor_image();
+    (void)icon;
+    if (!img) return 0;
+    memset(info, 0, sizeof *info);
+    info->xhot = img->xhot; info->yhot = img->yhot;
+    XFree(img);
+    return 1;
+}
+
+/* The pointer's picture at x, y, at its own size when w and h are 0. */
+int DrawIconEx(void *hdc, int x, int y, void *icon, int w, int h, int step, void *brush, int flags)
+{
+    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY), *bitmap = 0, *again = 0;
+    XFixesCursorImage *img;
+    uint32_t *argb;
+    int drawn = 0;
+    (void)icon; (void)step; (void)brush; (void)flags;
+    if (!gdip || !hdc) return 0;
+    FromScan0 create = (FromScan0)dlsym(gdip, "GdipCreateBitmapFromScan0");
+    DrawImage draw = (DrawImage)dlsym(gdip, "GdipDrawImageRectI");
+    DisposeImage dispose = (DisposeImage)dlsym(gdip, "GdipDisposeImage");
+    GetDC get = (GetDC)dlsym(gdip, "GdipGetDC");
+    ReleaseDC release = (ReleaseDC)dlsym(gdip, "GdipReleaseDC");
+    if (!create || !draw || !dispose || !get || !release || !(img = cursor_image())) return 0;
+    /* XFixes gives premultiplied ARGB, one pixel in each long. */
+    argb = malloc((size_t)img->width * img->height * 4);
+    for (int i = 0; i < img->width * img->height; i++) argb[i] = (uint32_t)img->pixels[i];
+    if (create(img->width, img->height, img->width * 4, 0x000E200B /* PixelFormat32bppPARGB */, argb, &bitmap) == 0) {
+        /* The Graphics refuses drawing while its HDC is out: it is given back for the drawing,
+         * then taken out again for the caller, who still holds it. */
+        release(hdc, hdc);
+        drawn = draw(hdc, bitmap, x, y, w ? w : img->width, h ? h : img->height) == 0;
+        get(hdc, &again);
+        dispose(bitmap);
+    }
+    free(argb);
+    XFree(img);
+    return drawn;
+}
+
+int DeleteObject(void *obj)
+{
+    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY);
+    DisposeImage dispose = gdip ? (DisposeImage)dlsym(gdip, "GdipDisposeImage") : 0;
+    return obj && dispose && dispose(obj) == 0;
+}
+
 /* ---- user32: the keyboard ----
  * Windows' virtual-key codes turned into X keysyms; keys go to the X server through XTEST, so a
  * key press reaches the focused window as if typed. */
