@@ -437,6 +437,10 @@ namespace TextSnap
             content.Controls.Add(add);
             y += S(56);
             Note("When the window you capture from names a child (a file such as Mina Castell advice.docx), Valtatra Snap files the capture under them. Otherwise it uses the case chosen in the capture bar.");
+            Header("Notes");
+            Panel notes = Group(1);
+            Row(notes, 0, "Copy notes into the case folder", "A note about a child is also kept as a file in their folder, under TextSnap notes",
+                MakeSwitch("NotesToCase", false, null), S(60));
         }
 
         /// <summary>

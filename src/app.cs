@@ -83,20 +83,23 @@ namespace TextSnap
     public static class Settings
     {
         const string Key = @"Software\TextSnap";
+        // Mono keeps the registry in files, and its keys are not safe to open and close from
+        // several threads at once (a value just set can read back empty or old): one at a time.
+        static readonly object gate = new object();
         public static int Int(string name, int fallback)
         {
             // A missing key, a non-integer value or a registry error all give the fallback.
-            try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) { var v = k == null ? null : k.GetValue(name); return v is int ? (int)v : fallback; } } catch { return fallback; }
+            lock (gate) try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) { var v = k == null ? null : k.GetValue(name); return v is int ? (int)v : fallback; } } catch { return fallback; }
         }
         public static bool Bool(string name, bool fallback) { return Int(name, fallback ? 1 : 0) == 1; }
         public static string Str(string name, string fallback)
         {
-            try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) { var v = k == null ? null : k.GetValue(name); return v == null ? fallback : v.ToString(); } } catch { return fallback; }
+            lock (gate) try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) { var v = k == null ? null : k.GetValue(name); return v == null ? fallback : v.ToString(); } } catch { return fallback; }
         }
         public static void Set(string name, object value)
         {
             // Bools are stored as 1 or 0, which Bool reads back through Int.
-            try { using (var k = Registry.CurrentUser.CreateSubKey(Key)) k.SetValue(name, value is bool ? ((bool)value ? 1 : 0) : value); } catch { }
+            lock (gate) try { using (var k = Registry.CurrentUser.CreateSubKey(Key)) k.SetValue(name, value is bool ? ((bool)value ? 1 : 0) : value); } catch { }
         }
     }
     public class Hotkey

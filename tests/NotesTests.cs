@@ -44,6 +44,14 @@ namespace TextSnap.Tests
 
         static Dictionary<string, object> Json(string s) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(s); }
 
+        // The Settings switch for the copies of notes in case folders.
+        static void CopiesInCaseFolders(bool on)
+        {
+            Ui.Do(() => SettingsWindow.ShowWindow("Case folders"));
+            SettingsWindow w = Ui.Do(() => Ui.Open<SettingsWindow>());
+            Ui.Do(() => { Ui.All(w).OfType<Switch>().First(s => s.AccessibleName == "NotesToCase").Checked = on; w.Close(); });
+        }
+
         [Fact]
         public void BridgeAddsAppendsFindsAndReadsNotesOverLoopback()
         {
@@ -51,7 +59,7 @@ namespace TextSnap.Tests
             Directory.CreateDirectory(Path.Combine(root, "Mina Castell 12.03.2016"));
             Ui.Do(() => Cases.AddRoot(root));
             CaseInfo mina = Cases.All.First(c => c.Folder.StartsWith(root));
-            Settings.Set("NotesToCase", true);
+            CopiesInCaseFolders(true);
 
             Assert.Contains("\"app\":\"Valtatra Snap\"", Ask("GET", "/v1/hello").Value);
             var added = Ask("POST", "/v1/note/add", "{\"markdown\":\"Phoned school about Mina\\n\\n[remind: 2026-01-05T09:00]\",\"case\":\"Mina Castell\"}");
@@ -77,7 +85,11 @@ namespace TextSnap.Tests
 
             Ui.Do(() => NoteStore.Delete(id));                                     // binned: the copy goes
             Assert.Empty(Directory.GetFiles(Path.Combine(mina.Folder, "TextSnap notes"), "*.md"));
-            Settings.Set("NotesToCase", false);
+
+            // Switched off, a new note for Mina gets no copy.
+            CopiesInCaseFolders(false);
+            Assert.Equal(200, Ask("POST", "/v1/note/add", "{\"markdown\":\"Sent the report to school\",\"case\":\"Mina Castell\"}").Key);
+            Assert.Empty(Directory.GetFiles(Path.Combine(mina.Folder, "TextSnap notes"), "*.md"));
         }
 
         [Fact]
