@@ -127,8 +127,7 @@ class Copier { [STAThread] static void Main(string[] a) {
                 copier.StandardInput.WriteLine("Mina was calm and focused during the session.");
                 Assert.True(Ui.WaitFor(() => HistoryStore.Items.Count > before, 10000));
                 CaptureItem it = HistoryStore.Items[0];
-                Assert.Equal(new[] { "text", "Mina was calm and focused during the session.", Cases.All.First(c => c.Folder.StartsWith(root)).Key },
-                    new[] { it.Kind, it.Text, it.CaseKey });
+                Assert.Equal(new[] { "text", "Mina was calm and focused during the session.", "Mina Castell" }, new[] { it.Kind, it.Text, Cases.Find(it.CaseKey).Name });
                 Assert.Contains("Mina Castell advice.txt", it.Source);
 
                 // The program's own copy is not kept a second time.
