@@ -133,13 +133,13 @@ namespace TextSnap
         // Helvetica's widths, in thousandths of the size, of the characters from space to "~" (its
         // font metrics); any other counts as a digit. A word stretched to its box by a width that is
         // too wide runs into the next word, and a reader then sees no space between them.
-        static readonly string[] Widths = ("278 278 355 556 556 889 667 191 333 333 389 584 278 333 278 278 556 556 556 556 556 556 556 556 556 556 " +
+        static readonly int[] Widths = Array.ConvertAll(("278 278 355 556 556 889 667 191 333 333 389 584 278 333 278 278 556 556 556 556 556 556 556 556 556 556 " +
             "278 278 584 584 584 556 1015 667 667 722 722 667 611 778 722 278 500 667 556 833 722 778 667 778 722 667 611 722 667 944 667 667 611 " +
-            "278 278 278 469 556 333 556 556 500 556 556 278 556 556 222 222 500 222 833 556 556 556 556 333 500 278 556 500 722 500 500 500 334 260 334 584").Split(' ');
+            "278 278 278 469 556 333 556 556 500 556 556 278 556 556 222 222 500 222 833 556 556 556 556 333 500 278 556 500 722 500 500 500 334 260 334 584").Split(' '), int.Parse);
         static float Width(string s)
         {
             float w = 0;
-            foreach (char ch in s) w += (ch >= ' ' && ch <= '~' ? int.Parse(Widths[ch - ' ']) : 556) / 1000f;
+            foreach (char ch in s) w += (ch >= ' ' && ch <= '~' ? Widths[ch - ' '] : 556) / 1000f;
             return w;
         }
 
