@@ -35,6 +35,14 @@ static Display *X(void)
 
 static int ignore(Display *d, XErrorEvent *e) { (void)d; (void)e; return 0; }
 
+/* A function of libgdiplus, the library Mono's System.Drawing runs on, or 0. */
+static void *gdiplus(const char *name)
+{
+    static void *lib;
+    if (!lib) lib = dlopen("libgdiplus.so.0", RTLD_LAZY);
+    return lib ? dlsym(lib, name) : 0;
+}
+
 /* A window handle is an X window id. The top-level window holding w is the child of the root
  * on the way up from w. */
 static Window top_level(Display *d, Window w)
@@ -213,6 +221,7 @@ static Display *watch;
 static pthread_mutex_t watch_lock = PTHREAD_MUTEX_INITIALIZER;
 static Window listeners[LISTENERS];
 static int fixes_event;
+static Atom post_message;
 static unsigned int sequence;
 
 /* Counts and hands on the changes that have arrived; called with watch_lock held. */
@@ -229,7 +238,7 @@ static void drain(void)
             memset(&m, 0, sizeof m);
             m.xclient.type = ClientMessage;
             m.xclient.window = listeners[i];
-            m.xclient.message_type = XInternAtom(watch, "_SWF_PostMessageAtom", False);
+            m.xclient.message_type = post_message;
             m.xclient.format = 32;
             m.xclient.data.l[0] = (long)listeners[i];
             m.xclient.data.l[1] = 0x031D;   /* WM_CLIPBOARDUPDATE */
@@ -260,6 +269,7 @@ static int watch_clipboard(void)
     pthread_mutex_lock(&watch_lock);
     if (!watch && (watch = XOpenDisplay(NULL))) {
         if (XFixesQueryExtension(watch, &fixes_event, &error)) {
+            post_message = XInternAtom(watch, "_SWF_PostMessageAtom", False);
             XFixesSelectSelectionInput(watch, DefaultRootWindow(watch), XInternAtom(watch, "CLIPBOARD", False),
                 XFixesSetSelectionOwnerNotifyMask);
             XFlush(watch);
@@ -387,17 +397,17 @@ int GetIconInfo(void *icon, ICONINFO *info)
 /* The pointer's picture at x, y, at its own size when w and h are 0. */
 int DrawIconEx(void *hdc, int x, int y, void *icon, int w, int h, int step, void *brush, int flags)
 {
-    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY), *bitmap = 0, *again = 0;
+    void *bitmap = 0, *again = 0;
     XFixesCursorImage *img;
     uint32_t *argb;
     int drawn = 0;
     (void)icon; (void)step; (void)brush; (void)flags;
-    if (!gdip || !hdc) return 0;
-    FromScan0 create = (FromScan0)dlsym(gdip, "GdipCreateBitmapFromScan0");
-    DrawImage draw = (DrawImage)dlsym(gdip, "GdipDrawImageRectI");
-    DisposeImage dispose = (DisposeImage)dlsym(gdip, "GdipDisposeImage");
-    GetDC get = (GetDC)dlsym(gdip, "GdipGetDC");
-    ReleaseDC release = (ReleaseDC)dlsym(gdip, "GdipReleaseDC");
+    if (!hdc) return 0;
+    FromScan0 create = (FromScan0)gdiplus("GdipCreateBitmapFromScan0");
+    DrawImage draw = (DrawImage)gdiplus("GdipDrawImageRectI");
+    DisposeImage dispose = (DisposeImage)gdiplus("GdipDisposeImage");
+    GetDC get = (GetDC)gdiplus("GdipGetDC");
+    ReleaseDC release = (ReleaseDC)gdiplus("GdipReleaseDC");
     if (!create || !draw || !dispose || !get || !release || !(img = cursor_image())) return 0;
     /* XFixes gives premultiplied ARGB, one pixel in each long. */
     argb = malloc((size_t)img->width * img->height * 4);
@@ -417,8 +427,7 @@ int DrawIconEx(void *hdc, int x, int y, void *icon, int w, int h, int step, void
 
 int DeleteObject(void *obj)
 {
-    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY);
-    DisposeImage dispose = gdip ? (DisposeImage)dlsym(gdip, "GdipDisposeImage") : 0;
+    DisposeImage dispose = (DisposeImage)gdiplus("GdipDisposeImage");
     return obj && dispose && dispose(obj) == 0;
 }
 
@@ -497,15 +506,12 @@ typedef int (*DeletePath)(void *);
 
 void *CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h)
 {
-    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
     void *path = 0, *region = 0;
-    if (!gdip) gdip = dlopen("libgdiplus.so.0", RTLD_LAZY);
-    if (!gdip) return 0;
-    CreatePath create = (CreatePath)dlsym(gdip, "GdipCreatePath");
-    AddArc arc = (AddArc)dlsym(gdip, "GdipAddPathArc");
-    Close close = (Close)dlsym(gdip, "GdipClosePathFigure");
-    RegionPath make = (RegionPath)dlsym(gdip, "GdipCreateRegionPath");
-    DeletePath drop = (DeletePath)dlsym(gdip, "GdipDeletePath");
+    CreatePath create = (CreatePath)gdiplus("GdipCreatePath");
+    AddArc arc = (AddArc)gdiplus("GdipAddPathArc");
+    Close close = (Close)gdiplus("GdipClosePathFigure");
+    RegionPath make = (RegionPath)gdiplus("GdipCreateRegionPath");
+    DeletePath drop = (DeletePath)gdiplus("GdipDeletePath");
     if (!create || !arc || !close || !make || !drop || create(0, &path) != 0) return 0;
     float W = w > x2 - x1 ? x2 - x1 : w, H = h > y2 - y1 ? y2 - y1 : h;
     arc(path, x1, y1, W, H, 180, 90);
@@ -709,16 +715,16 @@ typedef int (*Scans)(void *, RectF *, int *, void *);
 int SetWindowRgn(void *hwnd, void *rgn, int redraw)
 {
     Display *d = X();
-    void *gdip = dlopen("libgdiplus.so.0", RTLD_LAZY), *m = 0;
+    void *m = 0;
     unsigned int count = 0;
     int got = 0;
     Window w;
     (void)redraw;
-    if (!d || !gdip || !rgn || !(w = top_level(d, (Window)hwnd))) return 0;
-    CreateMatrix matrix = (CreateMatrix)dlsym(gdip, "GdipCreateMatrix");
-    DeleteMatrix drop = (DeleteMatrix)dlsym(gdip, "GdipDeleteMatrix");
-    ScansCount counted = (ScansCount)dlsym(gdip, "GdipGetRegionScansCount");
-    Scans scans = (Scans)dlsym(gdip, "GdipGetRegionScans");
+    if (!d || !rgn || !(w = top_level(d, (Window)hwnd))) return 0;
+    CreateMatrix matrix = (CreateMatrix)gdiplus("GdipCreateMatrix");
+    DeleteMatrix drop = (DeleteMatrix)gdiplus("GdipDeleteMatrix");
+    ScansCount counted = (ScansCount)gdiplus("GdipGetRegionScansCount");
+    Scans scans = (Scans)gdiplus("GdipGetRegionScans");
     if (!matrix || !drop || !counted || !scans || matrix(&m) != 0) return 0;
     if (counted(rgn, &count, m) == 0 && count > 0) {
         RectF *r = malloc(count * sizeof(RectF));
