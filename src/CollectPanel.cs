@@ -61,6 +61,7 @@ namespace TextSnap
                         App.Instance.Collected.RemoveAt(idx);
                         RefreshList();
                     });
+                    menu.Closed += delegate { menu.BeginInvoke((Action)menu.Dispose); };
                     menu.Show(list, e.Location);
                 }
             };

@@ -5,9 +5,9 @@ namespace TextSnap
 {
     public static class ContactReader
     {
-        static readonly string[] FamilyRoles = { "mother", "mum", "father", "dad", "parent", "carer", "grandmother", "grandfather", "foster carer", "stepfather", "stepmother", "guardian" };
-        static readonly string[] LaRoles = { "case officer", "casework officer", "sen officer", "send officer", "senior case officer", "statutory assessment officer", "social worker", "council" };
-        static readonly string[] SchoolRoles = { "SENDCo", "SENCo", "Headteacher", "Head Teacher", "Deputy Headteacher", "Assistant Headteacher", "Class Teacher", "Teaching Assistant", "Pastoral Lead", "Head of Year", "Designated Safeguarding Lead", "Inclusion Lead", "Inclusion Manager", "School Business Manager", "Office Manager" };
+        static readonly string[] FamilyRoles = { "mother", "mum", "father", "dad", "parent", "foster carer", "carer", "grandmother", "grandfather", "stepfather", "stepmother", "guardian" };
+        static readonly string[] LaRoles = { "senior case officer", "case officer", "casework officer", "sen officer", "send officer", "statutory assessment officer", "social worker", "council" };
+        static readonly string[] SchoolRoles = { "SENDCo", "SENCo", "Deputy Headteacher", "Assistant Headteacher", "Headteacher", "Head Teacher", "Class Teacher", "Teaching Assistant", "Pastoral Lead", "Head of Year", "Designated Safeguarding Lead", "Inclusion Lead", "Inclusion Manager", "School Business Manager", "Office Manager" };
 
         public static ContactInfo Read(string text)
         {
@@ -46,8 +46,7 @@ namespace TextSnap
 
             string low = flat.ToLowerInvariant();
             // School roles are tried first, then local authority, then family; the first match in
-            // list order wins, so a longer title listed later is never reached if a shorter one
-            // also matches.
+            // list order wins, so a longer title is listed before a shorter one it holds.
             foreach (string role in SchoolRoles)
             {
                 if (Regex.IsMatch(flat, @"\b" + Regex.Escape(role) + @"\b", RegexOptions.IgnoreCase))

@@ -460,6 +460,7 @@ namespace TextSnap
             int n = 2; while (File.Exists(path)) path = Path.Combine(dir, baseName + " (" + n++ + ").mp4");
 
             stopping = false; paused = false; discard = false; pausedFor = TimeSpan.Zero;
+            if (ready != null) ready.Dispose();   // the last recording's, which nothing waits on now
             ready = new ManualResetEvent(false);
             worker = new Thread(Run);
             worker.IsBackground = true;
@@ -571,6 +572,7 @@ namespace TextSnap
             if (error != null || !File.Exists(path) || new FileInfo(path).Length < 1000)
             {
                 Native.Log("Recording failed: " + (error ?? "no file"));
+                if (lastFrame != null) { lastFrame.Dispose(); lastFrame = null; }
                 Toast.Pop("The recording couldn't be saved", error ?? "Details are in the log, under Settings, About", "warn");
                 return;
             }

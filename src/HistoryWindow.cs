@@ -716,7 +716,7 @@ namespace TextSnap
                 App.Instance.SetClipboard(current.Text, current.Extra, "Copied the table again", string.Empty);
             else
                 App.Instance.SetClipboard(withSource ? App.WithSource(current) : current.Text, null, "Copied from your history",
-                    current.Text.Replace("\r", string.Empty).Split('\n')[0]);
+                    (current.Text ?? string.Empty).Replace("\r", string.Empty).Split('\n')[0]);
         }
 
         private void MoveMenu(Control anchor)
@@ -748,8 +748,11 @@ namespace TextSnap
             {
                 int step = e.KeyCode == Keys.Down ? 1 : -1;
                 // The position is clamped to the list, and a heading it lands on is skipped by the
-                // selection handler.
-                list.SelectedIndex = Math.Max(0, Math.Min(list.Items.Count - 1, list.SelectedIndex + step));
+                // selection handler, which moves down; going up, the heading is passed here.
+                int to = Math.Max(0, Math.Min(list.Items.Count - 1, list.SelectedIndex + step));
+                ListEntry en = list.Items[to] as ListEntry;
+                if (step < 0 && to > 0 && en != null && en.Item == null) to--;
+                list.SelectedIndex = to;
                 e.Handled = true;
                 return;
             }

@@ -317,8 +317,10 @@ namespace TextSnap
             // during removal sees no editor and cannot commit it twice.
             TextBox t = editor;
             editor = null;
+            Font f = t.Font;   // StartText made it, and the TextBox doesn't free it
             canvas.Controls.Remove(t);
             t.Dispose();
+            f.Dispose();
         }
 
         private void Undo()

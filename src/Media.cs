@@ -69,40 +69,45 @@ namespace TextSnap
         {
             IntPtr writer;
             Check(MFCreateSinkWriterFromURL(path, IntPtr.Zero, IntPtr.Zero, out writer), "create the video file");
-            IntPtr outType;
-            Check(MFCreateMediaType(out outType), "describe the video");
+            // A step that fails lets the writer go, so its file isn't left open.
             try
             {
-                G(outType, MT_MAJOR, VIDEO);
-                G(outType, MT_SUBTYPE, H264);
-                U32(outType, MT_BITRATE, bitrate);
-                U32(outType, MT_INTERLACE, 2);
-                U64(outType, MT_FRAME_SIZE, Pair(w, h));
-                U64(outType, MT_FRAME_RATE, Pair(fps, 1));
-                U64(outType, MT_PIXEL_ASPECT, Pair(1, 1));
-                int index;
-                Check(Fn<AddStreamFn>(writer, AddStream)(writer, outType, out index), "add the video stream");
-            }
-            finally { Marshal.Release(outType); }
+                IntPtr outType;
+                Check(MFCreateMediaType(out outType), "describe the video");
+                try
+                {
+                    G(outType, MT_MAJOR, VIDEO);
+                    G(outType, MT_SUBTYPE, H264);
+                    U32(outType, MT_BITRATE, bitrate);
+                    U32(outType, MT_INTERLACE, 2);
+                    U64(outType, MT_FRAME_SIZE, Pair(w, h));
+                    U64(outType, MT_FRAME_RATE, Pair(fps, 1));
+                    U64(outType, MT_PIXEL_ASPECT, Pair(1, 1));
+                    int index;
+                    Check(Fn<AddStreamFn>(writer, AddStream)(writer, outType, out index), "add the video stream");
+                }
+                finally { Marshal.Release(outType); }
 
-            IntPtr inType;
-            Check(MFCreateMediaType(out inType), "describe the frames");
-            try
-            {
-                G(inType, MT_MAJOR, VIDEO);
-                G(inType, MT_SUBTYPE, RGB32);
-                U32(inType, MT_INTERLACE, 2);
-                // Rows are stored top-down with no padding, at 4 bytes per pixel. Example: a width
-                // of 1920 gives a stride of 7680.
-                U32(inType, MT_STRIDE, w * 4);
-                U64(inType, MT_FRAME_SIZE, Pair(w, h));
-                U64(inType, MT_FRAME_RATE, Pair(fps, 1));
-                U64(inType, MT_PIXEL_ASPECT, Pair(1, 1));
-                // Stream 0 is used because AddStream above is the only stream added.
-                Check(Fn<SetInputFn>(writer, SetInputMediaType)(writer, 0, inType, IntPtr.Zero), "use Windows' video encoder");
+                IntPtr inType;
+                Check(MFCreateMediaType(out inType), "describe the frames");
+                try
+                {
+                    G(inType, MT_MAJOR, VIDEO);
+                    G(inType, MT_SUBTYPE, RGB32);
+                    U32(inType, MT_INTERLACE, 2);
+                    // Rows are stored top-down with no padding, at 4 bytes per pixel. Example: a width
+                    // of 1920 gives a stride of 7680.
+                    U32(inType, MT_STRIDE, w * 4);
+                    U64(inType, MT_FRAME_SIZE, Pair(w, h));
+                    U64(inType, MT_FRAME_RATE, Pair(fps, 1));
+                    U64(inType, MT_PIXEL_ASPECT, Pair(1, 1));
+                    // Stream 0 is used because AddStream above is the only stream added.
+                    Check(Fn<SetInputFn>(writer, SetInputMediaType)(writer, 0, inType, IntPtr.Zero), "use Windows' video encoder");
+                }
+                finally { Marshal.Release(inType); }
+                Check(Fn<PlainFn>(writer, BeginWriting)(writer), "start writing the video");
             }
-            finally { Marshal.Release(inType); }
-            Check(Fn<PlainFn>(writer, BeginWriting)(writer), "start writing the video");
+            catch { Marshal.Release(writer); throw; }
             return writer;
         }
 

@@ -60,6 +60,7 @@ namespace TextSnap
 
         /// <summary>The current selection, in this window's coordinates.</summary>
         private Rectangle sel = Rectangle.Empty;
+        private int labelWidth;                    // the size label's, as last drawn
 
         /// <summary>The shared state of this capture run.</summary>
         private CaptureState state;
@@ -192,6 +193,7 @@ namespace TextSnap
                 // selection instead.
                 if (dy + dimSize.Height + S(8) > shot.Height) { dy = sel.Y - dimSize.Height - S(14); }
                 var dr = new RectangleF(sel.X, dy, dimSize.Width + S(8), dimSize.Height + S(6));
+                labelWidth = (int)dr.Width + 1;
                 Draw.Fill(g, dr, S(8), Color.FromArgb(235, 19, 26, 38));
                 TextRenderer.DrawText(g, dims, smallFont, Rectangle.Round(dr), Color.FromArgb(238, 241, 246), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
@@ -459,6 +461,8 @@ namespace TextSnap
             // The margin covers the glow and the size label drawn outside the selection.
             int pad = S(40) + 30;
             region.Inflate(pad, pad);
+            // The label starts at the selection's left and can be wider than the selection.
+            region = Rectangle.Union(region, new Rectangle(Math.Max(old.X, sel.X), region.Y, labelWidth + pad, region.Height));
             Invalidate(region);
         }
 

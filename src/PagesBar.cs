@@ -12,6 +12,7 @@ namespace TextSnap {
     // the pages, Start again - and see them. Nothing of Windows shows around it.
     public class PagesBar : Form {
         [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h);
+        [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr obj);
 
         const int MA_NOACTIVATE = 3;
 
@@ -98,7 +99,10 @@ namespace TextSnap {
             ClientSize = new Size(x - gap + pad, H);
             Location = new Point(work.Left + (work.Width - Width) / 2, work.Bottom - Height - S(18));
             // The +1 lets the rounded shape cover the last row and column of the window.
-            Region = Region.FromHrgn(CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(18), S(18)));
+            // FromHrgn copies the region, so the handle is deleted after it.
+            IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(18), S(18));
+            Region = Region.FromHrgn(rgn);
+            DeleteObject(rgn);
             // Already shown bars are only repainted, so repeated calls do not bring it forward
             // again.
             if (!Visible) Show();

@@ -133,7 +133,11 @@ namespace TextSnap
                 PictureBox pb = c as PictureBox;
                 if (pb != null && pb.Image != null) pb.Image.Dispose();
             }
+            // Clear only takes the controls out, so they are copied first and each is disposed.
+            Control[] old = new Control[thumbs.Controls.Count];
+            thumbs.Controls.CopyTo(old, 0);
             thumbs.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             int cell = (W - Padding.Horizontal - S(40)) / 3;
             for (int i = 0; i < count; i++)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -69,7 +70,13 @@ namespace TextSnap
                     All.Add(n);
                 }
             }
-            catch (Exception ex) { Native.Log("Notes load: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Native.Log("Notes load: " + ex.Message);
+                // The file that couldn't be read is set aside whole, so the next save doesn't
+                // write the notes it still holds over.
+                try { File.Move(FilePath, FilePath + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+            }
         }
 
         public static void Save()
@@ -165,7 +172,7 @@ namespace TextSnap
                 if (!n.Deleted || n.Body.Length == 0) continue;
                 var d = new Dictionary<string, object>();
                 d["id"] = n.Id; d["title"] = n.Title; d["body"] = n.Body;
-                d["deleted"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss");
+                d["deleted"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                 // Days left before the 30-day clean-up in Load; for example a note binned 12.5
                 // days ago shows 18, and it never goes below 0.
                 d["left"] = Math.Max(0, 30 - (int)(DateTime.Now - n.Updated).TotalDays);
@@ -266,7 +273,9 @@ namespace TextSnap
                     made.Add(file);
                 }
             }
-            catch (Exception ex) { Native.Log("Notes, case copy: " + ex.Message); }
+            // After a failed write nothing is tidied, since the folders not reached hold copies
+            // that were not recorded as kept.
+            catch (Exception ex) { Native.Log("Notes, case copy: " + ex.Message); return; }
             // Tidy up copies of this note that are no longer needed (renamed, removed, or retagged).
             RemoveCaseCopies(n.Id, made);
         }
@@ -288,8 +297,8 @@ namespace TextSnap
                 if (n.Deleted) continue;
                 var d = new Dictionary<string, object>();
                 d["id"] = n.Id; d["title"] = n.Title; d["body"] = n.Body; d["pinned"] = n.Pinned;
-                d["created"] = n.Created.ToString("yyyy-MM-ddTHH:mm:ss");
-                d["updated"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss");
+                d["created"] = n.Created.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                d["updated"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                 list.Add(d);
             }
             return list;

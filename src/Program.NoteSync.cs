@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -276,7 +277,7 @@ namespace TextSnap
                         // Say we were here.
                         var mark = new Dictionary<string, object>();
                         mark["name"] = Environment.MachineName;
-                        mark["at"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+                        mark["at"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                         mark["notes"] = NoteStore.State().Count;
                         WriteFile(Path.Combine(dir, MachineId + ".tsd"), Json().Serialize(mark), k);
                         devices[MachineId] = mark;
@@ -385,7 +386,9 @@ namespace TextSnap
                     string[] ls = copy.Body.Split('\n'); ls[0] = "# " + copy.Title; copy.Body = string.Join("\n", ls);
                     // SyncedAt 0 makes the copy go out as a new note on this same pass.
                     copy.Updated = DateTime.Now; copy.SyncedAt = 0;
-                    mine.SyncedAt = uw; changed = true;
+                    // Ours is marked newer than theirs, so it goes out too and the other side takes
+                    // it, even when their edit carries the later time.
+                    mine.Updated = new DateTime(Math.Max(copy.Updated.Ticks, uw + 1)); mine.SyncedAt = uw; changed = true;
                 }
                 else if (theirChange && myChange && Bv(r, "deleted") && !mine.Deleted)
                 {
@@ -475,7 +478,7 @@ namespace TextSnap
             d["on"] = On;
             d["folder"] = Folder;
             d["error"] = LastError;
-            d["last"] = LastSync == DateTime.MinValue ? string.Empty : LastSync.ToString("yyyy-MM-ddTHH:mm:ss");
+            d["last"] = LastSync == DateTime.MinValue ? string.Empty : LastSync.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             d["devices"] = Devices;
             d["me"] = Environment.MachineName;
             // Common shared folders, found automatically, so joining is no more work than this.

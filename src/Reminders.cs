@@ -53,21 +53,24 @@ namespace TextSnap
                 foreach (NoteRec r in NoteStore.All)
                 {
                     if (r.Deleted) continue;
-                    Match m = Line.Match(r.Body ?? string.Empty);
-                    if (!m.Success) continue;
-                    DateTime when;
-                    // Parsed exactly and read as local time, to be compared with DateTime.Now.
-                    if (!DateTime.TryParseExact(m.Groups[1].Value, "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture,
-                        DateTimeStyles.None, out when)) continue;
-                    if (when > now) continue;
-                    if (now - when > TimeSpan.FromDays(7)) continue;    // long past: do not resurrect it
-                    // The key includes the time text, so a snoozed reminder gets a new key and
-                    // fires again.
-                    string key = r.Guid + "@" + m.Groups[1].Value;
-                    if (fired.Contains(key)) continue;
-                    MarkFired(key);
-                    Show(r, when);
-                    return;   // one at a time; the next one waits thirty seconds
+                    // Each remind line of the note is checked, so a later line that is due isn't
+                    // hidden by an earlier one that isn't yet.
+                    foreach (Match m in Line.Matches(r.Body ?? string.Empty))
+                    {
+                        DateTime when;
+                        // Parsed exactly and read as local time, to be compared with DateTime.Now.
+                        if (!DateTime.TryParseExact(m.Groups[1].Value, "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture,
+                            DateTimeStyles.None, out when)) continue;
+                        if (when > now) continue;
+                        if (now - when > TimeSpan.FromDays(7)) continue;    // long past: do not resurrect it
+                        // The key includes the time text, so a snoozed reminder gets a new key and
+                        // fires again.
+                        string key = r.Guid + "@" + m.Groups[1].Value;
+                        if (fired.Contains(key)) continue;
+                        MarkFired(key);
+                        Show(r, when);
+                        return;   // one at a time; the next one waits thirty seconds
+                    }
                 }
             }
             catch (Exception e) { Native.Log("Reminders: " + e.Message); }

@@ -116,6 +116,9 @@ namespace TextSnap
 
         private void Start(string title)
         {
+            // A key still recording is dropped with its page, so the hotkeys work again and keys
+            // on the new page are not taken for it.
+            if (recording != null) EndRecording(false, 0, 0);
             // The controls are copied out before Clear, because Clear only detaches them. Each one
             // is then disposed so that page rebuilds do not leak window handles.
             Control[] old = new Control[content.Controls.Count];
@@ -293,7 +296,7 @@ namespace TextSnap
             b.Kind = "primary";
             b.Invalidate();
             // PauseHotkeys(true) stops the registered hotkeys from firing while a new key is
-            // pressed. EndRecording and OnFormClosed undo it.
+            // pressed. EndRecording (also when another page is chosen) and OnFormClosed undo it.
             App.Instance.PauseHotkeys(true);     // so the key being replaced can be pressed
         }
 

@@ -232,9 +232,9 @@ namespace TextSnap
             catch (Exception ex) { err = ex.Message; }
 
             // A null result without an exception means the path or id was not found (404). An
-            // exception gives 500, with its message as the error and double quotes swapped for
-            // single quotes so the JSON stays valid.
-            if (result == null) { Send(s, err == null ? 404 : 500, "{\"error\":\"" + (err ?? "not found").Replace("\"", "'") + "\"}"); return; }
+            // exception gives 500, with its message as the error, written by the serializer so
+            // the JSON stays valid.
+            if (result == null) { Send(s, err == null ? 404 : 500, new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "error", err ?? "not found" } })); return; }
 
             JavaScriptSerializer js = new JavaScriptSerializer();
             js.MaxJsonLength = int.MaxValue;
@@ -450,7 +450,7 @@ namespace TextSnap
         static Dictionary<string, object> NoteOut(NoteRec n, bool full)
         {
             Dictionary<string, object> o = new Dictionary<string, object>();
-            o["kind"] = "note"; o["id"] = n.Id; o["title"] = n.Title; o["when"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss");
+            o["kind"] = "note"; o["id"] = n.Id; o["title"] = n.Title; o["when"] = n.Updated.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             string plain = Plain(n.Body);
             o["text"] = full ? plain : Cut(plain, 600);
             if (full) o["markdown"] = n.Body;
@@ -468,7 +468,7 @@ namespace TextSnap
             Dictionary<string, object> o = new Dictionary<string, object>();
             CaseInfo c = string.IsNullOrEmpty(it.CaseKey) ? null : Cases.Find(it.CaseKey);
             o["kind"] = "capture"; o["id"] = it.Id; o["type"] = it.KindLabel; o["source"] = it.Source ?? string.Empty;
-            o["when"] = it.When.ToString("yyyy-MM-ddTHH:mm:ss");
+            o["when"] = it.When.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             o["case"] = c != null ? c.Name : string.Empty;
             o["title"] = Cut((it.Text ?? string.Empty).Split('\n')[0], 90);
             o["text"] = full ? it.Text : Cut(it.Text, 600);

@@ -388,7 +388,7 @@ namespace TextSnap
                     {
                         // "ready" is kept so a later check doesn't send a finished download back
                         // to "available".
-                        if (Status != "ready") Status = "available";
+                        Status = before == "ready" ? before : "available";
                         // Only lets someone know once per release, so the same toast doesn't appear every check
                         if (quiet && Settings.Str("UpdateToldAbout", string.Empty) != Latest)
                         {

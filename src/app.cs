@@ -647,7 +647,13 @@ namespace TextSnap
                     items.Add(it);
                 }
             }
-            catch (Exception ex) { Native.Log("History load: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Native.Log("History load: " + ex.Message);
+                // The file that couldn't be read is set aside whole, so the next save doesn't
+                // write the captures it still holds over.
+                try { File.Move(FilePath, FilePath + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+            }
         }
 
         public static void Save()

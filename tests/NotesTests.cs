@@ -130,44 +130,57 @@ namespace TextSnap.Tests
         // Waits for the sync pass that is under way (or the one just asked for) to finish.
         static void Synced(DateTime after) { Assert.True(Ui.WaitFor(() => NoteSync.LastSync > after && !(bool)Ui.Field(typeof(NoteSync), "running"), 15000)); }
 
+        // A step, the sync pass it starts, then a check, with the notes of the data folder given
+        // (null: this computer's).
+        static void SyncedAfter(string dataFolder, Action step, Action then = null)
+        {
+            string mine = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                if (dataFolder != null) { Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder); Ui.Do(() => NoteStore.Load()); }
+                DateTime t = DateTime.Now;
+                step();
+                Synced(t);
+                if (then != null) then();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", mine);
+                if (dataFolder != null) Ui.Do(() => NoteStore.Load());
+            }
+        }
+
         [Fact]
         public void TwoDataFoldersJoinedToOneSyncFolderSeeEachOthersNotes()
         {
             string sync = Path.Combine(Path.GetTempPath(), "Sync " + Guid.NewGuid().ToString("N"));
             string other = Path.Combine(Path.GetTempPath(), "Other " + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(sync);
-            string mine = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Ui.Do(() => NoteStore.Put(0, "From the first computer", "Seen at school on Monday\n"));
-            DateTime t = DateTime.Now;
-            Assert.Equal(string.Empty, Ui.Do(() => NoteSync.Join(sync, "purple elephants dance")));
-            Synced(t);
+            SyncedAfter(null, () => Assert.Equal(string.Empty, Ui.Do(() => NoteSync.Join(sync, "purple elephants dance"))));
             string[] files = Directory.GetFiles(Path.Combine(sync, "TextSnap sync"), "*.tsn");
             Assert.NotEmpty(files);
             Assert.DoesNotContain("Seen at school", string.Join("", files.Select(File.ReadAllText)));
-            try
+            // The second computer: its own data folder, the same sync folder.
+            SyncedAfter(other, () =>
             {
-                // The second computer: its own data folder, the same sync folder.
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", other);
-                Ui.Do(() => NoteStore.Load());
                 Assert.Empty(NoteStore.All);
                 Assert.StartsWith("That passphrase doesn't open", Ui.Do(() => NoteSync.Join(sync, "wrong passphrase here")));
-                t = DateTime.Now;
                 Assert.Equal(string.Empty, Ui.Do(() => NoteSync.Join(sync, "purple elephants dance")));
-                Synced(t);
-                Assert.Contains(NoteStore.All, n => n.Title == "From the first computer");
-                t = DateTime.Now;
-                Ui.Do(() => { NoteStore.Put(0, "From the second computer", "Mum called\n"); NoteSync.Run(); });
-                Synced(t);
-            }
-            finally
+            }, () => Assert.Contains(NoteStore.All, n => n.Title == "From the first computer"));
+            SyncedAfter(other, () => Ui.Do(() => { NoteStore.Put(0, "From the second computer", "Mum called\n"); NoteSync.Run(); }));
+            SyncedAfter(null, () => Ui.Do(() => NoteSync.Run()), () => Assert.Contains(NoteStore.All, n => n.Title == "From the second computer"));
+
+            // Both edit the first note, the second computer last; each then holds both versions.
+            Func<long> first = () => NoteStore.All.First(n => n.Title == "From the first computer").Id;
+            Ui.Do(() => NoteStore.Put(first(), "From the first computer", "# From the first computer\nSeen at school on Tuesday\n"));
+            SyncedAfter(other, () => Ui.Do(() => { NoteStore.Put(first(), "From the first computer", "# From the first computer\nSeen at school on Friday\n"); NoteSync.Run(); }));
+            SyncedAfter(null, () => Ui.Do(() => NoteSync.Run()), () => Assert.Contains(NoteStore.All, n => n.Body.Contains("school on Friday")));
+            SyncedAfter(other, () => Ui.Do(() => NoteSync.Run()), () =>
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", mine);
-                Ui.Do(() => NoteStore.Load());
-            }
-            t = DateTime.Now;
-            Ui.Do(() => NoteSync.Run());
-            Synced(t);
-            Assert.Contains(NoteStore.All, n => n.Title == "From the second computer");
+                Assert.Contains(NoteStore.All, n => n.Body.Contains("school on Tuesday"));
+                Assert.Contains(NoteStore.All, n => n.Body.Contains("school on Friday"));
+            });
             Ui.Do(() => NoteSync.Leave());
         }
     }

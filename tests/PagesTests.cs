@@ -125,8 +125,10 @@ namespace TextSnap.Tests
             }
             Func<string, FlatButton> button = t => Ui.Do(() => Ui.All(panel).OfType<FlatButton>().First(b => b.Text.StartsWith(t)));
             Assert.Equal("Add page 4", Ui.Do(() => button("Add").Text));
+            PictureBox[] thumbs = Ui.Do(() => Ui.All(panel).OfType<PictureBox>().ToArray());
             Ui.Do(() => button("Remove last").PerformClick());
             Assert.Equal(2, app.Pages.Count);
+            Assert.All(thumbs, t => Assert.True(t.IsDisposed));       // the old thumbnails let their windows go
 
             Settings.Set("PageTurnKey", "pgdn");
             foreach (string next in new[] { "click", "right", "space", "pgdn" })

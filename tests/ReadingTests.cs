@@ -84,6 +84,9 @@ namespace TextSnap.Tests
             Assert.Equal(new[] { "Mr Tom Castell", "Father", "Family", "07700 900123 (mobile)", "Mondays and Fridays" }, new[] { c.Name, c.Role, c.Group, c.Phone, c.When });
             ContactInfo la = ContactReader.Read("Ms Jo Ray\nNorth Yorkshire County Council");
             Assert.Equal("Local authority", la.Group);
+            // A longer title wins over a shorter one inside it.
+            Assert.Equal(new[] { "Deputy Headteacher", "Senior case officer", "Foster carer" },
+                new[] { "Mrs Ann Lee, Deputy Headteacher", "Ms Jo Ray, Senior Case Officer", "Mr Sam Bell (foster carer)" }.Select(t => ContactReader.Read(t).Role));
             Assert.Equal(string.Empty, new ContactInfo().ForBriefing());
         }
 

@@ -89,6 +89,36 @@ namespace TextSnap.Tests
         }
 
         [Fact]
+        public void HistoryAndNotesThatCantBeReadAreSetAsideNotWrittenOver()
+        {
+            string mine = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "Unread " + Guid.NewGuid().ToString("N")));
+            try
+            {
+                Directory.CreateDirectory(Native.DataDir);
+                byte[] unread = Encoding.ASCII.GetBytes("TSV1 locked on another computer");
+                foreach (string name in new[] { "history.dat", "notes.dat" }) File.WriteAllBytes(Path.Combine(Native.DataDir, name), unread);
+                ReloadHistory();
+                Ui.Do(() =>
+                {
+                    HistoryStore.Add(new CaptureItem { When = DateTime.Now, Text = "new capture" });
+                    NoteStore.Load();
+                    NoteStore.Put(0, "New note", "Seen today\n");
+                });
+                foreach (string name in new[] { "history.dat", "notes.dat" })
+                    Assert.Equal(unread, File.ReadAllBytes(Directory.GetFiles(Native.DataDir, name + ".*.unread").Single()));
+                ReloadHistory();
+                Assert.Equal("new capture", HistoryStore.Items.Single().Text);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", mine);
+                ReloadHistory();
+                Ui.Do(() => NoteStore.Load());
+            }
+        }
+
+        [Fact]
         public void SnippetsAreSeededOnceAndKeptLocked()
         {
             string file = Path.Combine(Native.DataDir, "snippets.dat");

@@ -45,6 +45,14 @@ namespace TextSnap.Tests
             Hotkey again = new Hotkey("speak", "Read", 0, 0);      // what the next start reads
             again.Load();
             Assert.Equal("Ctrl Alt K", again.Text);
+
+            // A key still recording when another page is chosen is dropped: the keys pressed there
+            // are not taken for it.
+            b = Find<FlatButton>(w, x => x.Text == "Ctrl Alt K");
+            Ui.Do(() => b.PerformClick());
+            Ui.Do(() => Find<ListBox>(w, x => true).SelectedIndex = 2);
+            PressKey(w, Keys.J | Keys.Control | Keys.Alt);
+            Assert.Equal("Ctrl Alt K", app.KeyText("speak"));
             Ui.Do(() => w.Close());
         }
 

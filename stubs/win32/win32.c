@@ -340,7 +340,8 @@ void *WindowFromPoint(POINT p)
  * connection of their own, since the recorder asks from its own thread. The cursor handle is the
  * picture's XFixes serial. The HDC that Mono's Graphics.GetHdc hands out is that Graphics' own
  * libgdiplus GpGraphics, so the picture is drawn on it with libgdiplus' calls; and an HBITMAP from
- * Mono's Bitmap.GetHbitmap is a libgdiplus image, which DeleteObject disposes. */
+ * Mono's Bitmap.GetHbitmap is a libgdiplus image, which DeleteObject disposes (a region that
+ * CreateRoundRectRgn made, it deletes as a region). */
 typedef struct { uint32_t size, flags; void *cursor; POINT pt; } CURSORINFO;
 typedef struct { int icon, xhot, yhot; void *mask, *color; } ICONINFO;
 typedef int (*FromScan0)(int, int, int, int, void *, void **);
@@ -425,9 +426,21 @@ int DrawIconEx(void *hdc, int x, int y, void *icon, int w, int h, int step, void
     return drawn;
 }
 
+/* The regions CreateRoundRectRgn made, which DeleteObject deletes as regions, not images. */
+typedef struct made_region { void *region; struct made_region *next; } made_region;
+static made_region *regions;
+
 int DeleteObject(void *obj)
 {
     DisposeImage dispose = (DisposeImage)gdiplus("GdipDisposeImage");
+    DisposeImage drop = (DisposeImage)gdiplus("GdipDeleteRegion");
+    for (made_region **at = &regions; *at; at = &(*at)->next)
+        if ((*at)->region == obj) {
+            made_region *gone = *at;
+            *at = gone->next;
+            free(gone);
+            return drop && drop(obj) == 0;
+        }
     return obj && dispose && dispose(obj) == 0;
 }
 
@@ -521,6 +534,12 @@ void *CreateRoundRectRgn(int x1, int y1, int x2, int y2, int w, int h)
     close(path);
     make(path, &region);
     drop(path);
+    if (region) {
+        made_region *made = malloc(sizeof(made_region));
+        made->region = region;
+        made->next = regions;
+        regions = made;
+    }
     return region;
 }
 
