@@ -73,16 +73,17 @@ namespace TextSnap.Tests
             Assert.Matches(@"^Screen recording \d{4}-\d\d-\d\d \d{4} \(\d+\)\.mp4$", Path.GetFileName(HistoryStore.Items[0].SavedFile));
         }
 
-        // How bright the darkest pixel near the point is, half a second into a whole-screen recording.
+        // How bright the darkest pixel near the point is, 1.5 s into a whole-screen recording (the
+        // picker gone from the screen and the window under it drawn again).
         static int RecordedBrightness(bool pointer, Point at)
         {
             Settings.Set("RecordPointer", pointer);
             StartFromTray("whole");
-            Thread.Sleep(1200);
+            Thread.Sleep(2200);
             Ui.Do(() => Recorder.Stop());
             Assert.True(Ui.WaitFor(() => !Recorder.Running, 20000));
             string png = Path.Combine(Path.GetTempPath(), "frame " + Guid.NewGuid().ToString("N") + ".png");
-            Ui.Run("ffmpeg", "-v error -ss 0.5 -i \"" + HistoryStore.Items[0].SavedFile + "\" -frames:v 1 \"" + png + "\"");
+            Ui.Run("ffmpeg", "-v error -ss 1.5 -i \"" + HistoryStore.Items[0].SavedFile + "\" -frames:v 1 \"" + png + "\"");
             using (Bitmap b = new Bitmap(png))
                 return Enumerable.Range(-8, 17).SelectMany(dx => Enumerable.Range(-8, 17).Select(dy => (int)(b.GetPixel(at.X + dx, at.Y + dy).GetBrightness() * 255))).Min();
         }
