@@ -305,7 +305,13 @@ public static class Snippets
 				Save();
 			}
 		}
-		catch (Exception ex) { Native.Log("Snippets load: " + ex.Message); }
+		catch (Exception ex)
+		{
+			Native.Log("Snippets load: " + ex.Message);
+			// The file that couldn't be read is set aside whole, so the next save doesn't
+			// write the snippets it still holds over.
+			try { File.Move(FilePath, FilePath + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+		}
 	}
 
 	static string B(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? string.Empty)); }

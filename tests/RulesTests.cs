@@ -89,7 +89,7 @@ namespace TextSnap.Tests
         }
 
         [Fact]
-        public void HistoryAndNotesThatCantBeReadAreSetAsideNotWrittenOver()
+        public void HistoryNotesAndSnippetsThatCantBeReadAreSetAsideNotWrittenOver()
         {
             string mine = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "Unread " + Guid.NewGuid().ToString("N")));
@@ -97,15 +97,18 @@ namespace TextSnap.Tests
             {
                 Directory.CreateDirectory(Native.DataDir);
                 byte[] unread = Encoding.ASCII.GetBytes("TSV1 locked on another computer");
-                foreach (string name in new[] { "history.dat", "notes.dat" }) File.WriteAllBytes(Path.Combine(Native.DataDir, name), unread);
+                string[] names = { "history.dat", "notes.dat", "snippets.dat" };
+                foreach (string name in names) File.WriteAllBytes(Path.Combine(Native.DataDir, name), unread);
                 ReloadHistory();
                 Ui.Do(() =>
                 {
                     HistoryStore.Add(new CaptureItem { When = DateTime.Now, Text = "new capture" });
                     NoteStore.Load();
                     NoteStore.Put(0, "New note", "Seen today\n");
+                    Snippets.Load();
+                    Snippets.Save();
                 });
-                foreach (string name in new[] { "history.dat", "notes.dat" })
+                foreach (string name in names)
                     Assert.Equal(unread, File.ReadAllBytes(Directory.GetFiles(Native.DataDir, name + ".*.unread").Single()));
                 ReloadHistory();
                 Assert.Equal("new capture", HistoryStore.Items.Single().Text);
@@ -114,7 +117,7 @@ namespace TextSnap.Tests
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", mine);
                 ReloadHistory();
-                Ui.Do(() => NoteStore.Load());
+                Ui.Do(() => { NoteStore.Load(); Snippets.Load(); });
             }
         }
 
