@@ -130,8 +130,9 @@ class Copier { [STAThread] static void Main(string[] a) {
                 Assert.Equal(new[] { "text", "Mina was calm and focused during the session.", "Mina Castell" }, new[] { it.Kind, it.Text, Cases.Find(it.CaseKey).Name });
                 Assert.Contains("Mina Castell advice.txt", it.Source);
 
-                // The program's own copy is not kept a second time.
-                Ui.Do(() => app.SetClipboard("Copied by the program itself.", null, null, null));
+                // The program's own copy is not kept a second time, even when the program is busy
+                // for a moment after it.
+                Ui.Do(() => { app.SetClipboard("Copied by the program itself.", null, null, null); Thread.Sleep(800); });
                 Thread.Sleep(1500);
                 Assert.Equal(before + 1, HistoryStore.Items.Count);
             }

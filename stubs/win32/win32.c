@@ -215,7 +215,13 @@ int AttachThreadInput(unsigned int attach, unsigned int to, int join) { (void)at
  * thread with a display connection of its own (so it never waits on the program's) counts each
  * change as Windows' sequence number does, and posts WM_CLIPBOARDUPDATE to every window added as a
  * listener, the way Mono's X11 driver posts a message: a ClientMessage of type
- * _SWF_PostMessageAtom carrying (hwnd, message, wParam, lParam), sent to the window. */
+ * _SWF_PostMessageAtom carrying (hwnd, message, wParam, lParam), sent to the window.
+ * A change this process made itself is counted but not posted. On Windows the count moves as the
+ * program copies, so the program knows the change that follows for its own; Mono holds the copy
+ * back until its message loop flushes, so the count that the program keeps right after its copy
+ * is the one before it, and its own copy would come back to it as another program's. Nor is a
+ * change to no owner posted, which comes before each of Mono's copies here: the program's read,
+ * 150 ms later, would find the copy after it, not an empty clipboard. */
 #define LISTENERS 16
 static Display *watch;
 static pthread_mutex_t watch_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -223,6 +229,19 @@ static Window listeners[LISTENERS];
 static int fixes_event;
 static Atom post_message;
 static unsigned int sequence;
+
+/* Whether the window belongs to this process, by the X-Resource extension's answer. */
+static int own_window(Window w)
+{
+    XResClientIdSpec spec = { w, XRES_CLIENT_ID_PID_MASK };
+    long n = 0; XResClientIdValue *ids = 0;
+    int own = 0;
+    if (XResQueryClientIds(watch, 1, &spec, &n, &ids) == Success) {
+        for (long i = 0; i < n; i++) if (XResGetClientPid(&ids[i]) == getpid()) own = 1;
+        XResClientIdsDestroy(n, ids);
+    }
+    return own;
+}
 
 /* Counts and hands on the changes that have arrived; called with watch_lock held. */
 static void drain(void)
@@ -232,6 +251,8 @@ static void drain(void)
         XNextEvent(watch, &e);
         if (e.type != fixes_event + XFixesSelectionNotify) continue;
         sequence++;
+        Window owner = ((XFixesSelectionNotifyEvent *)&e)->owner;
+        if (!owner || own_window(owner)) continue;
         for (int i = 0; i < LISTENERS; i++) {
             XEvent m;
             if (!listeners[i]) continue;
