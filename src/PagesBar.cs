@@ -99,10 +99,13 @@ namespace TextSnap {
             ClientSize = new Size(x - gap + pad, H);
             Location = new Point(work.Left + (work.Width - Width) / 2, work.Bottom - Height - S(18));
             // The +1 lets the rounded shape cover the last row and column of the window.
-            // FromHrgn copies the region, so the handle is deleted after it.
+            // FromHrgn copies the region, so the handle is deleted after it, and the last call's
+            // region goes with it.
             IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, S(18), S(18));
+            Region old = Region;
             Region = Region.FromHrgn(rgn);
             DeleteObject(rgn);
+            if (old != null) old.Dispose();
             // Already shown bars are only repainted, so repeated calls do not bring it forward
             // again.
             if (!Visible) Show();
