@@ -78,6 +78,13 @@ namespace TextSnap
             return s.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        // A file that couldn't be read is moved aside whole, under a name of its own, so the next
+        // save doesn't write over what it still holds.
+        public static void SetAside(string path)
+        {
+            try { File.Move(path, path + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+        }
+
         public static bool WasLocked(string path)
         {
             try

@@ -308,9 +308,7 @@ public static class Snippets
 		catch (Exception ex)
 		{
 			Native.Log("Snippets load: " + ex.Message);
-			// The file that couldn't be read is set aside whole, so the next save doesn't
-			// write the snippets it still holds over.
-			try { File.Move(FilePath, FilePath + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+			Vault.SetAside(FilePath);   // so the next save doesn't write over the snippets it holds
 		}
 	}
 

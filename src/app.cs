@@ -650,9 +650,7 @@ namespace TextSnap
             catch (Exception ex)
             {
                 Native.Log("History load: " + ex.Message);
-                // The file that couldn't be read is set aside whole, so the next save doesn't
-                // write the captures it still holds over.
-                try { File.Move(FilePath, FilePath + "." + DateTime.Now.Ticks + ".unread"); } catch { }
+                Vault.SetAside(FilePath);   // so the next save doesn't write over the captures it holds
             }
         }
 
