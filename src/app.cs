@@ -446,7 +446,7 @@ namespace TextSnap
                 // 1900s. Example: in 2025, "07" gives 2007 and "30" gives 1930.
                 if (m.Success) { dd = int.Parse(m.Groups[1].Value); mm = int.Parse(m.Groups[2].Value); yy = int.Parse(m.Groups[3].Value); if (yy < 100) yy += yy <= DateTime.Now.Year % 100 ? 2000 : 1900; }
             }
-            bool dobOnly = false;
+            bool refFirst = false;
             if (m.Success)
             {
                 // An impossible date throws and is ignored. A date in the future or in 1990 or
@@ -464,9 +464,9 @@ namespace TextSnap
             if (rm.Success)
             {
                 c.Ref = rm.Groups[1].Value;
-                // Despite the name, this is true when nothing but punctuation comes before the
-                // reference, which gives the "ref-name" pattern.
-                dobOnly = s.Substring(0, rm.Index).Trim(' ', '-', '_', '(', '[').Length == 0;
+                // True when nothing but punctuation comes before the reference, which gives the
+                // "ref-name" pattern.
+                refFirst = s.Substring(0, rm.Index).Trim(' ', '-', '_', '(', '[').Length == 0;
                 s = s.Remove(rm.Index, rm.Length).Insert(rm.Index, " ");
             }
 
@@ -501,7 +501,7 @@ namespace TextSnap
             // for a non-blank folder.
             c.Name = words.Length > 0 ? string.Join(" ", words) : name.Trim();
             if (surnameFirst) c.Pattern = c.Ref.Length > 0 ? "surname-ref" : "surname";
-            else if (dobOnly) c.Pattern = "ref-name";
+            else if (refFirst) c.Pattern = "ref-name";
             else if (c.HasDob) c.Pattern = c.Ref.Length > 0 ? "name-dob-ref" : "name-dob";
             else if (c.Ref.Length > 0) c.Pattern = "name-ref";
             return c;
