@@ -166,13 +166,13 @@ namespace TextSnap
             canvas.MouseDown += CanvasDown;
             canvas.MouseMove += CanvasMove;
             canvas.MouseUp += CanvasUp;
-            canvas.Resize += delegate { Layout2(); canvas.Invalidate(); };
+            canvas.Resize += delegate { LayoutView(); canvas.Invalidate(); };
 
             Controls.Add(canvas);
             Controls.Add(toolbar);
             Controls.Add(bottom);
             MarkTools();
-            Layout2();
+            LayoutView();
         }
 
         private void MarkTools()
@@ -185,7 +185,7 @@ namespace TextSnap
             canvas.Cursor = tool == "textT" ? Cursors.IBeam : Cursors.Cross;
         }
 
-        private void Layout2()
+        private void LayoutView()
         {
             float pad = S(24);
             // The 10 pixel floor keeps the scale positive while the canvas is collapsed, such as

@@ -320,9 +320,9 @@ namespace TextSnap
                 b.Width = S(g.Length > 7 ? 150 : 100);
                 b.Margin = new Padding(0, 0, S(6), 0);
                 b.Height = S(36);
-                // Mark runs before Refresh2 so the highlight follows the new group before the
+                // Mark runs before UpdatePreview so the highlight follows the new group before the
                 // preview is rebuilt.
-                b.Click += delegate { info.Group = gg; Mark(); Refresh2(); };
+                b.Click += delegate { info.Group = gg; Mark(); UpdatePreview(); };
                 groups.Add(b);
                 kindRow.Controls.Add(b);
             }
@@ -341,7 +341,7 @@ namespace TextSnap
             foreach (FieldBox f in new FieldBox[] { name, role, org, phone, email, when })
             {
                 f.Dock = DockStyle.Fill; f.Margin = new Padding(0, 0, S(10), S(4));
-                f.Box.TextChanged += delegate { Refresh2(); };
+                f.Box.TextChanged += delegate { UpdatePreview(); };
                 form.Controls.Add(f);
             }
 
@@ -358,9 +358,9 @@ namespace TextSnap
             FlatButton copy = Btn("Copy for the briefing", "primary", null);
             copy.Width = S(200); copy.Margin = new Padding(0, 0, S(8), 0);
             copy.Click += delegate { App.Instance.SetClipboard(info.ForBriefing(), null, "Copied the contact for your briefing", info.Name); };
-            FlatButton c2 = Btn("Add to collecting", "secondary", null);
-            c2.Width = S(170); c2.Margin = new Padding(0, S(3), 0, 0);
-            c2.Click += delegate
+            FlatButton col = Btn("Add to collecting", "secondary", null);
+            col.Width = S(170); col.Margin = new Padding(0, S(3), 0, 0);
+            col.Click += delegate
             {
                 CaptureItem it = new CaptureItem();
                 it.When = DateTime.Now; it.Kind = "contact"; it.CaseKey = item.CaseKey;
@@ -368,7 +368,7 @@ namespace TextSnap
                 App.Instance.AddToCollected(it);
             };
             actions.Controls.Add(copy);
-            actions.Controls.Add(c2);
+            actions.Controls.Add(col);
 
             card.Controls.Add(preview);
             card.Controls.Add(actions);
@@ -380,7 +380,7 @@ namespace TextSnap
             Controls.Add(head);
 
             Mark();
-            Refresh2();
+            UpdatePreview();
         }
 
         void Mark()
@@ -395,10 +395,10 @@ namespace TextSnap
             }
         }
 
-        void Refresh2()
+        void UpdatePreview()
         {
-            // Refresh2 is reached from TextChanged while the fields are created, before preview
-            // exists, so it waits until the constructor calls it.
+            // UpdatePreview is reached from TextChanged while the fields are created, before
+            // preview exists, so it waits until the constructor calls it.
             if (preview == null) return;
             info.Name = name.Text; info.Role = role.Text; info.Organisation = org.Text;
             info.Phone = phone.Text; info.Email = email.Text; info.When = when.Text;
