@@ -329,18 +329,18 @@ namespace TextSnap
             };
         }
 
-        static long T(Dictionary<string, object> r, string k)
+        static long Ticks(Dictionary<string, object> r, string k)
         {
             object v; long n;
             // Ticks are stored as strings, and a missing or unreadable value reads as 0.
             return r.TryGetValue(k, out v) && v != null && long.TryParse(v.ToString(), out n) ? n : 0;
         }
 
-        static string Sv(Dictionary<string, object> r, string k) { object v; return r.TryGetValue(k, out v) && v != null ? v.ToString() : string.Empty; }
+        static string Str(Dictionary<string, object> r, string k) { object v; return r.TryGetValue(k, out v) && v != null ? v.ToString() : string.Empty; }
         /// <summary>
         /// Only a real JSON true counts; a missing value or a string "true" is false.
         /// </summary>
-        static bool Bv(Dictionary<string, object> r, string k) { object v; return r.TryGetValue(k, out v) && v is bool && (bool)v; }
+        static bool Bool(Dictionary<string, object> r, string k) { object v; return r.TryGetValue(k, out v) && v is bool && (bool)v; }
 
         // Returns how many of our own notes were written out, so the caller knows whether to say so.
         static int Merge(List<Dictionary<string, object>> theirs, string dir, byte[] k)
@@ -350,18 +350,18 @@ namespace TextSnap
 
             Dictionary<string, Dictionary<string, object>> byGuid = new Dictionary<string, Dictionary<string, object>>();
             // When two files share a guid, the last one read is used for the send check below.
-            foreach (Dictionary<string, object> r in theirs) { string g = Sv(r, "guid"); if (g.Length > 0) byGuid[g] = r; }
+            foreach (Dictionary<string, object> r in theirs) { string g = Str(r, "guid"); if (g.Length > 0) byGuid[g] = r; }
 
             // Theirs: take it if it is new or if they changed it since we last had a say in it.
             foreach (Dictionary<string, object> r in theirs)
             {
-                string guid = Sv(r, "guid");
-                long uw = T(r, "updated");
+                string guid = Str(r, "guid");
+                long uw = Ticks(r, "updated");
                 NoteRec mine = NoteStore.ByGuid(guid);
                 if (mine == null)
                 {
                     // A deletion of a note this machine never had is not brought in.
-                    if (Bv(r, "deleted")) continue;
+                    if (Bool(r, "deleted")) continue;
                     mine = NoteStore.AddFromSync(); mine.Guid = guid; Take(mine, r); mine.SyncedAt = uw; changed = true;
                     continue;
                 }
@@ -375,12 +375,12 @@ namespace TextSnap
                 {
                     Take(mine, r); mine.SyncedAt = uw; changed = true;
                 }
-                else if (theirChange && myChange && !mine.Deleted && !Bv(r, "deleted") && Sv(r, "body") != mine.Body)
+                else if (theirChange && myChange && !mine.Deleted && !Bool(r, "deleted") && Str(r, "body") != mine.Body)
                 {
                     // Both sides changed the same note: keep both rather than losing either.
                     NoteRec copy = NoteStore.AddFromSync(); Take(copy, r);
                     copy.Guid = Guid.NewGuid().ToString("N");
-                    copy.Title = (copy.Title.Length > 0 ? copy.Title : "Untitled") + " (from " + Sv(r, "by") + ")";
+                    copy.Title = (copy.Title.Length > 0 ? copy.Title : "Untitled") + " (from " + Str(r, "by") + ")";
                     // The first line of the copy's body is replaced with the new title as a
                     // heading.
                     string[] ls = copy.Body.Split('\n'); ls[0] = "# " + copy.Title; copy.Body = string.Join("\n", ls);
@@ -390,7 +390,7 @@ namespace TextSnap
                     // it, even when their edit carries the later time.
                     mine.Updated = new DateTime(Math.Max(copy.Updated.Ticks, uw + 1)); mine.SyncedAt = uw; changed = true;
                 }
-                else if (theirChange && myChange && Bv(r, "deleted") && !mine.Deleted)
+                else if (theirChange && myChange && Bool(r, "deleted") && !mine.Deleted)
                 {
                     // They deleted it; we edited it since. Keep it here.
                     mine.SyncedAt = uw;
@@ -407,7 +407,7 @@ namespace TextSnap
             foreach (NoteRec n in NoteStore.All)
             {
                 Dictionary<string, object> r; bool there = byGuid.TryGetValue(n.Guid, out r);
-                if (there && T(r, "updated") == n.Updated.Ticks) continue;
+                if (there && Ticks(r, "updated") == n.Updated.Ticks) continue;
                 // A local deletion of a note the folder never held has nothing to tell, so it is
                 // not sent.
                 if (!there && n.Deleted) continue;
@@ -432,14 +432,14 @@ namespace TextSnap
                         // differing only by extension share one file.
                         string sp = Path.Combine(dir, Path.GetFileNameWithoutExtension(pic) + ".tsp");
                         string lp = NotePics.PathOf(pic);
-                        bool here = lp != null && File.Exists(lp), there2 = File.Exists(sp);
+                        bool here = lp != null && File.Exists(lp), inFolder = File.Exists(sp);
                         // Pictures are only added, never replaced, whichever side has them.
-                        if (here && !there2)
+                        if (here && !inFolder)
                         {
                             byte[] pb = NotePics.Read(pic);
                             if (pb != null) { string tmp = sp + ".tmp"; File.WriteAllBytes(tmp, Lock(pb, k)); File.Move(tmp, sp); }
                         }
-                        else if (!here && there2 && lp != null)
+                        else if (!here && inFolder && lp != null)
                         {
                             byte[] pb = Unlock(File.ReadAllBytes(sp), k);
                             if (pb != null) { Vault.WriteBytes(lp, pb); changed = true; }
@@ -455,8 +455,8 @@ namespace TextSnap
 
         static void Take(NoteRec n, Dictionary<string, object> r)
         {
-            n.Title = Sv(r, "title"); n.Body = Sv(r, "body"); n.Pinned = Bv(r, "pinned"); n.Deleted = Bv(r, "deleted");
-            long c = T(r, "created"), u = T(r, "updated");
+            n.Title = Str(r, "title"); n.Body = Str(r, "body"); n.Pinned = Bool(r, "pinned"); n.Deleted = Bool(r, "deleted");
+            long c = Ticks(r, "created"), u = Ticks(r, "updated");
             if (c > 0) n.Created = new DateTime(c); if (u > 0) n.Updated = new DateTime(u);
         }
 
