@@ -30,9 +30,9 @@ namespace TextSnap
                     string product = Convert.ToString(key.GetValue("ProductName"));
                     string display = Convert.ToString(key.GetValue("DisplayVersion"));
                     object build = key.GetValue("CurrentBuild");
-                    int build2;
+                    int number;
                     // Builds from 22000 upward are named Windows 11.
-                    if (build != null && int.TryParse(build.ToString(), out build2) && build2 >= 22000)
+                    if (build != null && int.TryParse(build.ToString(), out number) && number >= 22000)
                         product = product.Replace("Windows 10", "Windows 11");   // the product name says 10 either way
                     // Trim removes the trailing space left when DisplayVersion is missing.
                     return (product + " " + display + " (build " + build + ")").Trim();

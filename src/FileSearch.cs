@@ -135,24 +135,24 @@ namespace TextSnap
             // An entry is reused only while the file's UTC write time is unchanged. Extraction
             // runs outside the lock, so two searches may read the same file; the last write wins.
             lock (gate) { Entry e; if (cache.TryGetValue(path, out e) && e.Stamp == stamp) return e; }
-            var e2 = new Entry { Path = path, Name = Path.GetFileName(path), Ext = ext, Case = c.Name, Stamp = stamp, Text = string.Empty };
+            var entry = new Entry { Path = path, Name = Path.GetFileName(path), Ext = ext, Case = c.Name, Stamp = stamp, Text = string.Empty };
             // Which subfolder the file sits in, shown so two files of the same
             // name read as two files.
             string dir = Path.GetDirectoryName(path);
             // The path below the case folder. A file sitting directly in it gets an empty string.
-            e2.Where = dir.Length > c.Folder.Length ? dir.Substring(c.Folder.Length).TrimStart('\\') : string.Empty;
+            entry.Where = dir.Length > c.Folder.Length ? dir.Substring(c.Folder.Length).TrimStart('\\') : string.Empty;
             try
             {
                 var fi = new FileInfo(path);
                 // Text is read only from .docx under 25 MiB and .txt under 2 MiB. Every other kind
                 // matches by name alone.
-                if (ext == ".docx" && fi.Length < 26214400L) e2.Text = DocxText(path);
-                else if (ext == ".txt" && fi.Length < 2097152L) e2.Text = File.ReadAllText(path);
+                if (ext == ".docx" && fi.Length < 26214400L) entry.Text = DocxText(path);
+                else if (ext == ".txt" && fi.Length < 2097152L) entry.Text = File.ReadAllText(path);
             }
-            catch (Exception ex) { Native.Log("Read " + e2.Name + ": " + ex.Message); }
-            if (e2.Text.Length > 200000) e2.Text = e2.Text.Substring(0, 200000);
-            lock (gate) { cache[path] = e2; }
-            return e2;
+            catch (Exception ex) { Native.Log("Read " + entry.Name + ": " + ex.Message); }
+            if (entry.Text.Length > 200000) entry.Text = entry.Text.Substring(0, 200000);
+            lock (gate) { cache[path] = entry; }
+            return entry;
         }
 
         // A .docx's `word/document.xml` is deflated; find it in the zip's own

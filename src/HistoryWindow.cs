@@ -63,13 +63,13 @@ namespace TextSnap
                 Font = Fonts.Ui(15, Sc),
                 Dock = DockStyle.Fill
             };
-            search.TextChanged += (a, b2) => FillList();
+            search.TextChanged += (s, e) => FillList();
             field.Controls.Add(search);
             FlatButton cap = Btn("Capture  " + App.Instance.Key("capture").Text, "primary", "corners");
             cap.Width = S(230);
             cap.Height = S(36);
             cap.Dock = DockStyle.Right;
-            cap.Click += (a, b2) =>
+            cap.Click += (s, e) =>
             {
                 // The window is hidden so it is not in the capture. It is shown again after the
                 // capture, which starts with a 300 ms delay.
@@ -78,7 +78,7 @@ namespace TextSnap
             };
             bar.Controls.Add(field);
             bar.Controls.Add(cap);
-            bar.Resize += (a, b2) =>
+            bar.Resize += (s, e) =>
             {
                 field.Left = (bar.Width - field.Width) / 2;
                 field.Top = S(12);
@@ -98,7 +98,7 @@ namespace TextSnap
             // clamped before it is handed back.
             sidebar.MeasureItem += (s, e) => { SideEntry en = (SideEntry)sidebar.Items[e.Index]; e.ItemHeight = Math.Min(255, S(en.Header ? 40 : 38)); };
             sidebar.DrawItem += DrawSide;
-            sidebar.SelectedIndexChanged += (a, b2) =>
+            sidebar.SelectedIndexChanged += (s, e) =>
             {
                 SideEntry en = sidebar.SelectedItem as SideEntry;
                 if (en == null) return;
@@ -137,7 +137,7 @@ namespace TextSnap
                 Visible = false,
                 Cursor = Cursors.Hand
             };
-            preview.DoubleClick += (a, b2) => { if (current != null) Native.Open(Vault.OpenableCopy(App.FileOf(current))); };
+            preview.DoubleClick += (s, e) => { if (current != null) Native.Open(Vault.OpenableCopy(App.FileOf(current))); };
             textArea.Controls.Add(preview);
             metaLbl = Lbl(string.Empty, 14f, Pal.Text2, false);
             metaLbl.Dock = DockStyle.Bottom;
@@ -158,12 +158,12 @@ namespace TextSnap
             FlatButton copy = Btn("Copy", "primary");
             copy.Dock = DockStyle.Fill;
             copy.Margin = new Padding(0, S(8), 0, S(6));
-            copy.Click += (a, b2) => CopyCurrent(false);
+            copy.Click += (s, e) => CopyCurrent(false);
             copyBtn = copy;
             btns.Controls.Add(copy, 0, 0);
             btns.SetColumnSpan(copy, 2);
             FlatButton src = Btn("Copy with source", "secondary");
-            src.Click += (a, b2) =>
+            src.Click += (s, e) =>
             {
                 if (current == null) return;
                 if (current.Kind == "picture") MarkUpAgain();
@@ -171,7 +171,7 @@ namespace TextSnap
                 else CopyCurrent(true);
             };
             FlatButton speak = Btn("Read aloud", "secondary", "speak");
-            speak.Click += (a, b2) =>
+            speak.Click += (s, e) =>
             {
                 if (current == null) return;
                 if (current.Kind == "picture") Native.Open(Vault.OpenableCopy(App.FileOf(current)));
@@ -180,9 +180,9 @@ namespace TextSnap
             secondBtn = src;
             thirdBtn = speak;
             FlatButton move = Btn("Move to another case", "secondary");
-            move.Click += (a, b2) => MoveMenu(move);
+            move.Click += (s, e) => MoveMenu(move);
             FlatButton save = Btn("Save to case folder", "secondary");
-            save.Click += (a, b2) =>
+            save.Click += (s, e) =>
             {
                 if (current == null) return;
                 // A picture lives in the case folder already, so saving it means showing
@@ -192,15 +192,15 @@ namespace TextSnap
             };
             fourthBtn = save;
             FlatButton del = Btn("Delete this capture", "danger");
-            del.Click += (a, b2) => DeleteCurrent();
+            del.Click += (s, e) => DeleteCurrent();
             int i = 0;
-            foreach (FlatButton b3 in new FlatButton[] { src, speak, move, save })
+            foreach (FlatButton btn in new FlatButton[] { src, speak, move, save })
             {
-                b3.Dock = DockStyle.Fill;
+                btn.Dock = DockStyle.Fill;
                 // The left column gets a right-hand gap and the right column a left-hand one. The
                 // four buttons fill rows 1 and 2 in reading order.
-                b3.Margin = new Padding(i % 2 == 0 ? 0 : S(4), 0, i % 2 == 0 ? S(4) : 0, S(6));
-                btns.Controls.Add(b3, i % 2, 1 + i / 2);
+                btn.Margin = new Padding(i % 2 == 0 ? 0 : S(4), 0, i % 2 == 0 ? S(4) : 0, S(6));
+                btns.Controls.Add(btn, i % 2, 1 + i / 2);
                 i++;
             }
             del.Dock = DockStyle.Left;
@@ -239,7 +239,7 @@ namespace TextSnap
             // a picture card would pass that limit, so every height is clamped.
             list.MeasureItem += (s, e) => { ListEntry en = (ListEntry)list.Items[e.Index]; e.ItemHeight = Math.Min(255, en.Item == null ? S(34) : (IsPicture(en.Item) ? S(150) : S(100))); };
             list.DrawItem += DrawCard;
-            list.SelectedIndexChanged += (a, b2) =>
+            list.SelectedIndexChanged += (s, e) =>
             {
                 ListEntry en = list.SelectedItem as ListEntry;
                 // Day headings are not captures, so selecting one moves on to the capture below.
@@ -247,7 +247,7 @@ namespace TextSnap
                 if (en != null && en.Item == null && list.SelectedIndex + 1 < list.Items.Count) { list.SelectedIndex++; return; }
                 ShowDetail(en == null ? null : en.Item);
             };
-            list.DoubleClick += (a, b2) => CopyCurrent(false);
+            list.DoubleClick += (s, e) => CopyCurrent(false);
             list.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Delete) DeleteCurrent();
@@ -483,7 +483,7 @@ namespace TextSnap
             c.Width = TextRenderer.MeasureText(text, c.Font).Width + S(24);
             c.Margin = new Padding(0, 0, S(6), 0);
             // The chips are rebuilt so that the chosen one takes the primary style.
-            c.Click += (a, b2) => { filterKind = kind; FillChips(); FillList(); };
+            c.Click += (s, e) => { filterKind = kind; FillChips(); FillList(); };
             chips.Controls.Add(c);
         }
 
@@ -594,25 +594,24 @@ namespace TextSnap
                         Draw.Glyph(g, it.Kind == "pages" ? "pages" : "picture", new RectangleF(frame.X + frame.Width / 2 - S(14), frame.Y + frame.Height / 2 - S(14), S(28), S(28)), Pal.Quiet, Math.Max(1.4f, 1.8f * Sc));
                     textX = frame.Right + S(14);
                 }
-                string body2;
+                string shown;
                 if (IsPicture(it))
                 {
                     // A picture has no text, so the name of its file is its title.
-                    body2 = it.Kind == "pages" ? Path.GetFileName(App.FileOf(it)) + "\n" + (it.Text ?? string.Empty) : Path.GetFileName(App.FileOf(it));
+                    shown = it.Kind == "pages" ? Path.GetFileName(App.FileOf(it)) + "\n" + (it.Text ?? string.Empty) : Path.GetFileName(App.FileOf(it));
                 }
                 else
                 {
-                    body2 = it.Text ?? string.Empty;
+                    shown = it.Text ?? string.Empty;
                 }
-                string t2 = body2;
-                t2 = t2.Replace("\r", string.Empty);
+                shown = shown.Replace("\r", string.Empty);
                 // Text cards are flattened to one run of text. A PDF keeps its line break between
                 // the file name and its text.
-                if (!IsPicture(it)) t2 = t2.Replace("\n", " ");
+                if (!IsPicture(it)) shown = shown.Replace("\n", " ");
                 // Only the start is drawn, since the card shows a few lines at most. This keeps
                 // the drawing of long captures cheap.
-                if (t2.Length > 400) t2 = t2.Substring(0, 400);
-                TextRenderer.DrawText(g, t2, body, new Rectangle(textX, card.Y + S(38), card.Right - textX - S(16), card.Height - S(46)),
+                if (shown.Length > 400) shown = shown.Substring(0, 400);
+                TextRenderer.DrawText(g, shown, body, new Rectangle(textX, card.Y + S(38), card.Right - textX - S(16), card.Height - S(46)),
                     Pal.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
             }
         }

@@ -130,16 +130,16 @@ namespace TextSnap
                 Check(Fn<LockFn>(buffer, Lock)(buffer, out data, out max, out cur), "fill a frame");
                 // Asking for Format32bppRgb makes GDI+ convert other pixel formats, so the buffer
                 // always receives 4 bytes per pixel.
-                var data2 = frame.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
+                var bits = frame.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
                 try
                 {
                     // A bitmap row can be wider than w * 4. In that case only the pixel bytes of
                     // each row are copied. The offsets use long so that large frames don't
                     // overflow int.
-                    if (data2.Stride == stride) Copy(data, data2.Scan0, (IntPtr)size);
-                    else for (int y = 0; y < h; y++) Copy((IntPtr)(data.ToInt64() + (long)y * stride), (IntPtr)(data2.Scan0.ToInt64() + (long)y * data2.Stride), (IntPtr)stride);
+                    if (bits.Stride == stride) Copy(data, bits.Scan0, (IntPtr)size);
+                    else for (int y = 0; y < h; y++) Copy((IntPtr)(data.ToInt64() + (long)y * stride), (IntPtr)(bits.Scan0.ToInt64() + (long)y * bits.Stride), (IntPtr)stride);
                 }
-                finally { frame.UnlockBits(data2); Fn<PlainFn>(buffer, Unlock)(buffer); }
+                finally { frame.UnlockBits(bits); Fn<PlainFn>(buffer, Unlock)(buffer); }
                 // Without this the buffer reports no valid data, and the sample would carry an
                 // empty frame.
                 Check(Fn<IntFn>(buffer, SetCurrentLength)(buffer, size), "fill a frame");

@@ -242,18 +242,18 @@ namespace TextSnap
             {
                 // Characters Windows forbids in file names become spaces, and the name is cut to
                 // 60 characters.
-                string base1 = Regex.Replace(n.Title.Length > 0 ? n.Title : "Untitled", @"[\\/:*?""<>|]+", " ").Trim();
-                if (base1.Length > 60) base1 = base1.Substring(0, 60).Trim();
+                string name = Regex.Replace(n.Title.Length > 0 ? n.Title : "Untitled", @"[\\/:*?""<>|]+", " ").Trim();
+                if (name.Length > 60) name = name.Substring(0, 60).Trim();
                 foreach (CaseInfo c in CasesOf(n))
                 {
                     // Case folders that are missing are skipped, and none are created.
                     if (!Directory.Exists(c.Folder)) continue;
                     string dir = Path.Combine(c.Folder, "TextSnap notes");
                     Directory.CreateDirectory(dir);
-                    string file = Path.Combine(dir, FilePrefix(n.Id) + base1 + ".md");
+                    string file = Path.Combine(dir, FilePrefix(n.Id) + name + ".md");
                     // The capture: links only work inside TextSnap, so the copy carries the words
                     // but not the links, and pictures get copied next to it.
-                    string out1 = Expand(n.Body);
+                    string text = Expand(n.Body);
                     foreach (string pic in NotePics.In(n.Body))
                     {
                         byte[] b = NotePics.Read(pic);
@@ -263,11 +263,11 @@ namespace TextSnap
                         // An existing picture file is not overwritten, so one picture shared by
                         // notes is written once.
                         if (!File.Exists(pf)) File.WriteAllBytes(pf, b);
-                        out1 = out1.Replace("(notepic:" + pic + ")", "(pictures/" + pic + ")");
+                        text = text.Replace("(notepic:" + pic + ")", "(pictures/" + pic + ")");
                     }
                     // Line endings are normalised to CRLF and the file is written as UTF-8 with no
                     // byte-order mark.
-                    File.WriteAllText(file, "# " + (n.Title.Length > 0 ? n.Title : "Untitled") + "\r\n\r\n" + out1.Replace("\r\n", "\n").Replace("\n", "\r\n"), new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(file, "# " + (n.Title.Length > 0 ? n.Title : "Untitled") + "\r\n\r\n" + text.Replace("\r\n", "\n").Replace("\n", "\r\n"), new System.Text.UTF8Encoding(false));
                     made.Add(file);
                 }
             }
