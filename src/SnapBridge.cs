@@ -156,8 +156,8 @@ namespace TextSnap
                 if (k > 0) headers[lines[i].Substring(0, k).Trim()] = lines[i].Substring(k + 1).Trim();
             }
 
-            string hostH = headers.ContainsKey("Host") ? headers["Host"] : string.Empty;
-            if (hostH != "127.0.0.1:" + Port && hostH != "localhost:" + Port)
+            string host = headers.ContainsKey("Host") ? headers["Host"] : string.Empty;
+            if (host != "127.0.0.1:" + Port && host != "localhost:" + Port)
             {
                 Send(s, 421, "{\"error\":\"wrong host\"}"); return;
             }
@@ -182,9 +182,9 @@ namespace TextSnap
             {
                 if (pair.Length == 0) continue;
                 int e = pair.IndexOf('=');
-                string kk = Uri.UnescapeDataString((e < 0 ? pair : pair.Substring(0, e)).Replace('+', ' '));
-                string vv = e < 0 ? string.Empty : Uri.UnescapeDataString(pair.Substring(e + 1).Replace('+', ' '));
-                qs[kk] = vv;
+                string name = Uri.UnescapeDataString((e < 0 ? pair : pair.Substring(0, e)).Replace('+', ' '));
+                string value = e < 0 ? string.Empty : Uri.UnescapeDataString(pair.Substring(e + 1).Replace('+', ' '));
+                qs[name] = value;
             }
 
             Dictionary<string, object> posted = null;
@@ -196,13 +196,13 @@ namespace TextSnap
                 // Content-Length parses as 0 and is refused with 413.
                 if (len <= 0 || len > 1024 * 1024) { Send(s, 413, "{\"error\":\"the words are missing or too long\"}"); return; }
                 byte[] body = new byte[len];
-                int got2 = 0, g;
-                while (got2 < len && (g = s.Read(body, got2, len - got2)) > 0) got2 += g;
+                int read = 0, g;
+                while (read < len && (g = s.Read(body, read, len - read)) > 0) read += g;
                 try
                 {
-                    JavaScriptSerializer js0 = new JavaScriptSerializer();
-                    js0.MaxJsonLength = int.MaxValue;
-                    posted = js0.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body, 0, got2));
+                    JavaScriptSerializer parser = new JavaScriptSerializer();
+                    parser.MaxJsonLength = int.MaxValue;
+                    posted = parser.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body, 0, read));
                 }
                 catch { Send(s, 400, "{\"error\":\"not JSON\"}"); return; }
                 // A JSON body such as null deserializes to null without throwing, so it gets the
