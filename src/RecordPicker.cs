@@ -233,9 +233,9 @@ public class RecordPicker : LayerForm {
             return;
         }
 
-        Hit h2 = HitTest(e.Location);
-        Cursor = CursorFor(h2);
-        if (h2 != hot) { hot = h2; Present(); }
+        Hit h = HitTest(e.Location);
+        Cursor = CursorFor(h);
+        if (h != hot) { hot = h; Present(); }
     }
 
     protected override void OnMouseUp(MouseEventArgs e)

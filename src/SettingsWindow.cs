@@ -138,7 +138,7 @@ namespace TextSnap
         /// Usable page width is never below S(400). On a narrow window the page scrolls sideways
         /// instead of squeezing the rows. The extra S(4) keeps a little space at the right edge.
         /// </summary>
-        private int Wd { get { return Math.Max(S(400), content.ClientSize.Width - content.Padding.Horizontal - S(4)); } }
+        private int PageWidth { get { return Math.Max(S(400), content.ClientSize.Width - content.Padding.Horizontal - S(4)); } }
 
         /// <summary>
         /// Puts the control at the running y, stretches it to the page width and moves y down by h.
@@ -146,7 +146,7 @@ namespace TextSnap
         /// </summary>
         private void Place(Control c, int h)
         {
-            c.SetBounds(content.Padding.Left, content.Padding.Top + y, Wd, h);
+            c.SetBounds(content.Padding.Left, content.Padding.Top + y, PageWidth, h);
             c.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             content.Controls.Add(c);
             y += h;
