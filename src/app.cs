@@ -9,8 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using WinForms = System.Windows.Forms;
-using WF = System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace TextSnap
