@@ -301,7 +301,7 @@ namespace TextSnap
                         cached = new Bitmap(w, h);
                         using (Graphics g = Graphics.FromImage(cached))
                         {
-                            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                             g.DrawImage(src, 0, 0, w, h);
                         }
                     }
@@ -586,7 +586,7 @@ namespace TextSnap
                         // carry over to the text drawn next.
                         GraphicsState save = g.Save();
                         using (GraphicsPath path = Draw.RoundRect(frame, S(10))) g.SetClip(path);
-                        g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                        g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         g.DrawImage(thumb, fit);
                         g.Restore(save);
                     }

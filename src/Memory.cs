@@ -116,7 +116,7 @@ namespace TextSnap
             }
             catch (Exception e) { err = e.Message; }
             // The body is added to the log only when it is shorter than 300 characters.
-            if (err != null) Native.Log("Lumipedia: " + err + (json != null && json.Length < 300 ? " " + System.Text.RegularExpressions.Regex.Replace(json, @"req_[A-Za-z0-9]+", "req") : string.Empty));
+            if (err != null) Native.Log("Lumipedia: " + err + (json != null && json.Length < 300 ? " " + Regex.Replace(json, @"req_[A-Za-z0-9]+", "req") : string.Empty));
         }
     }
 

@@ -144,7 +144,7 @@ namespace TextSnap
         public static bool TryDate(string text, out DateTime when)
         {
             string t = (text ?? string.Empty).Trim();
-            t = System.Text.RegularExpressions.Regex.Replace(t, @"(?<=\d)(st|nd|rd|th)\b", string.Empty);
+            t = Regex.Replace(t, @"(?<=\d)(st|nd|rd|th)\b", string.Empty);
             return DateTime.TryParseExact(t, Formats, CultureInfo.GetCultureInfo("en-GB"), DateTimeStyles.AllowWhiteSpaces, out when);
         }
     }

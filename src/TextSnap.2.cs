@@ -362,7 +362,7 @@ namespace TextSnap
             Error = string.Empty;
             if (!quiet) Changed();
             // The request runs off the UI thread so the page doesn't sit still for a second.
-            var t = new System.Threading.Thread(delegate ()
+            var t = new Thread(delegate ()
             {
                 string json = null, err = null;
                 bool noneYet = false;
@@ -575,36 +575,36 @@ namespace TextSnap
     // anything, it only reports that something has stopped responding.
     public static class Watchdog
     {
-        static System.Threading.Thread ui;
-        static System.Threading.SynchronizationContext ctx;
+        static Thread ui;
+        static SynchronizationContext ctx;
         static long lastBeat;
         static bool reported;
         static string step = "starting";
         static long stepAt;
         public static void Start()
         {
-            ui = System.Threading.Thread.CurrentThread;
-            ctx = System.Threading.SynchronizationContext.Current;
+            ui = Thread.CurrentThread;
+            ctx = SynchronizationContext.Current;
             // Without a synchronization context there is no message loop to post beats to, so the
             // watchdog never starts.
             if (ctx == null) return;
             lastBeat = DateTime.UtcNow.Ticks;
-            var t = new System.Threading.Thread(Run);
+            var t = new Thread(Run);
             t.IsBackground = true;
-            t.Priority = System.Threading.ThreadPriority.BelowNormal;
+            t.Priority = ThreadPriority.BelowNormal;
             t.Start();
         }
         static void Run()
         {
             while (true)
             {
-                System.Threading.Thread.Sleep(2000);
+                Thread.Sleep(2000);
                 // The beat is posted to the UI thread and only runs when that thread pumps
                 // messages, so while it is blocked lastBeat stops moving and the gap grows by
                 // about two seconds per loop.
-                try { ctx.Post(delegate { System.Threading.Interlocked.Exchange(ref lastBeat, DateTime.UtcNow.Ticks); }, null); }
+                try { ctx.Post(delegate { Interlocked.Exchange(ref lastBeat, DateTime.UtcNow.Ticks); }, null); }
                 catch { }
-                double gap = (DateTime.UtcNow.Ticks - System.Threading.Interlocked.Read(ref lastBeat)) / (double)TimeSpan.TicksPerSecond;
+                double gap = (DateTime.UtcNow.Ticks - Interlocked.Read(ref lastBeat)) / (double)TimeSpan.TicksPerSecond;
                 // A stall is reported once when the gap passes 6 seconds, and reported again only
                 // after the gap has dropped below 3 seconds. Between 3 and 6 seconds the flag is
                 // left as it is, so one long freeze never writes several lines.
@@ -613,11 +613,11 @@ namespace TextSnap
             }
         }
         // Called as it gets things up, so the log records where startup was when it stopped
-        public static void Step(string what) { step = what; System.Threading.Interlocked.Exchange(ref stepAt, DateTime.UtcNow.Ticks); }
+        public static void Step(string what) { step = what; Interlocked.Exchange(ref stepAt, DateTime.UtcNow.Ticks); }
         static void Report(double seconds)
         {
             // Only the seconds and the last step are logged, nothing about the machine or account.
-            double since = (DateTime.UtcNow.Ticks - System.Threading.Interlocked.Read(ref stepAt)) / (double)TimeSpan.TicksPerSecond;
+            double since = (DateTime.UtcNow.Ticks - Interlocked.Read(ref stepAt)) / (double)TimeSpan.TicksPerSecond;
             // Both figures are cut down to whole seconds, so a 6.9 second gap is logged as 6.
             Native.Log("TextSnap stopped responding for " + (int)seconds + " seconds. Last step: " + step + " (" + (int)since + " s ago)");
         }

@@ -237,7 +237,7 @@ namespace TextSnap
         {
             CaseRoot r = new CaseRoot();
             r.Path = path;
-            r.Name = System.IO.Path.GetFileName(path.TrimEnd('\\', '/'));
+            r.Name = Path.GetFileName(path.TrimEnd('\\', '/'));
             if (r.Name.Length == 0) r.Name = path;
             // Colours cycle through AutoColours by root count. Example: a fifth root (count 4)
             // gets index 0, which is colour 2.
