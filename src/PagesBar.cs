@@ -47,7 +47,7 @@ namespace TextSnap {
 
         protected override bool ShowWithoutActivation { get { return true; } }
         protected override CreateParams CreateParams {
-            get { CreateParams cp = base.CreateParams; cp.ExStyle |= (int)0x08000000 | 0x00000080 | 0x00000008; cp.ClassStyle |= 0x00020000; return cp; }
+            get { CreateParams cp = base.CreateParams; cp.ExStyle |= 0x08000000 | 0x00000080 | 0x00000008; cp.ClassStyle |= 0x00020000; return cp; }
         }
         protected override void WndProc(ref Message m) {
             // Answering MA_NOACTIVATE means a click on the bar does not take focus from the window

@@ -306,7 +306,7 @@ namespace TextSnap
         {
             Control c = App.Instance == null ? null : App.Instance.UiControl;
             // If no window handle exists yet, the work runs on the calling thread.
-            if (c != null && c.IsHandleCreated) c.BeginInvoke((Delegate)a); else a();
+            if (c != null && c.IsHandleCreated) c.BeginInvoke(a); else a();
         }
 
         static void WriteFile(string path, string json, byte[] k)

@@ -98,7 +98,7 @@ public static class Win
 			IntPtr fg = Native.GetForegroundWindow();
 			if (fg == hwnd) return;
 			uint otherPid;
-			uint other = (uint)(fg == IntPtr.Zero ? 0 : (int)GetWindowThreadProcessId(fg, out otherPid));
+			uint other = fg == IntPtr.Zero ? 0 : GetWindowThreadProcessId(fg, out otherPid);
 			uint me = GetCurrentThreadId();
 			bool attached = other != 0 && other != me && AttachThreadInput(me, other, true);
 			try { BringWindowToTop(hwnd); SetForegroundWindow(hwnd); SetFocus(hwnd); }
