@@ -6,7 +6,7 @@ namespace TextSnap
     public static class ContactReader
     {
         static readonly string[] FamilyRoles = { "mother", "mum", "father", "dad", "parent", "foster carer", "carer", "grandmother", "grandfather", "stepfather", "stepmother", "guardian" };
-        static readonly string[] LaRoles = { "senior case officer", "case officer", "casework officer", "sen officer", "send officer", "statutory assessment officer", "social worker", "council" };
+        static readonly string[] LocalAuthorityRoles = { "senior case officer", "case officer", "casework officer", "sen officer", "send officer", "statutory assessment officer", "social worker", "council" };
         static readonly string[] SchoolRoles = { "SENDCo", "SENCo", "Deputy Headteacher", "Assistant Headteacher", "Headteacher", "Head Teacher", "Class Teacher", "Teaching Assistant", "Pastoral Lead", "Head of Year", "Designated Safeguarding Lead", "Inclusion Lead", "Inclusion Manager", "School Business Manager", "Office Manager" };
 
         public static ContactInfo Read(string text)
@@ -58,7 +58,7 @@ namespace TextSnap
             }
             if (c.Role.Length == 0)
             {
-                foreach (string role in LaRoles)
+                foreach (string role in LocalAuthorityRoles)
                 {
                     // Plain substring test with no word boundaries, unlike the other two role
                     // lists.

@@ -26,11 +26,11 @@ namespace TextSnap
 
         static string FilePath { get { return Path.Combine(Native.DataDir, "notes.dat"); } }
 
-        static string B(string s) { return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s ?? string.Empty)); }
+        static string ToBase64(string s) { return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s ?? string.Empty)); }
         /// <summary>
         /// A column that isn't valid base64 reads as empty text rather than failing the whole load.
         /// </summary>
-        static string U(string s) { try { return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return string.Empty; } }
+        static string FromBase64(string s) { try { return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return string.Empty; } }
 
         public static void Load()
         {
@@ -46,7 +46,7 @@ namespace TextSnap
                     // Older notes had 6 columns; sync added guid, deleted and synced-at.
                     if (f.Length < 6) continue;
                     NoteRec n = new NoteRec();
-                    long.TryParse(f[0], out n.Id); n.Title = U(f[1]); n.Body = U(f[2]);
+                    long.TryParse(f[0], out n.Id); n.Title = FromBase64(f[1]); n.Body = FromBase64(f[2]);
                     long ticks;
                     // Zero or unreadable ticks leave the default date rather than a year-one
                     // timestamp taken from the file.
@@ -83,7 +83,7 @@ namespace TextSnap
             {
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 foreach (NoteRec n in All)
-                    sb.Append(n.Id).Append('\t').Append(B(n.Title)).Append('\t').Append(B(n.Body)).Append('\t')
+                    sb.Append(n.Id).Append('\t').Append(ToBase64(n.Title)).Append('\t').Append(ToBase64(n.Body)).Append('\t')
                       .Append(n.Created.Ticks).Append('\t').Append(n.Updated.Ticks).Append('\t')
                       .Append(n.Pinned ? "1" : "0").Append('\t')
                       .Append(n.Guid).Append('\t').Append(n.Deleted ? "1" : "0").Append('\t').Append(n.SyncedAt).Append('\n');

@@ -279,11 +279,11 @@ public static class Snippets
 					if (f.Length < 7) continue;
 					Snippet s = new Snippet();
 					s.Id = next++;
-					s.Name = U(f[0]);
-					s.Key = U(f[1]);
-					s.Group = U(f[2]);
-					s.Text = Fields.NoMarks(Fields.Repair(U(f[3])));
-					s.Html = Fields.CleanHtml(U(f[4]));
+					s.Name = FromBase64(f[0]);
+					s.Key = FromBase64(f[1]);
+					s.Group = FromBase64(f[2]);
+					s.Text = Fields.NoMarks(Fields.Repair(FromBase64(f[3])));
+					s.Html = Fields.CleanHtml(FromBase64(f[4]));
 					int.TryParse(f[5], out s.Uses);
 					if (s.Group == "For Claude")
 						s.Group = "Instructions";   // renamed: same place, better name
@@ -312,8 +312,8 @@ public static class Snippets
 		}
 	}
 
-	static string B(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? string.Empty)); }
-	static string U(string s) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return string.Empty; } }
+	static string ToBase64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? string.Empty)); }
+	static string FromBase64(string s) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return string.Empty; } }
 
 	public static void Save()
 	{
@@ -321,8 +321,8 @@ public static class Snippets
 		{
 			StringBuilder sb = new StringBuilder();
 			foreach (Snippet s in All)
-				sb.Append(B(s.Name)).Append('\t').Append(B(s.Key)).Append('\t').Append(B(s.Group)).Append('\t')
-				  .Append(B(s.Text)).Append('\t').Append(B(s.Html)).Append('\t').Append(s.Uses).Append('\t')
+				sb.Append(ToBase64(s.Name)).Append('\t').Append(ToBase64(s.Key)).Append('\t').Append(ToBase64(s.Group)).Append('\t')
+				  .Append(ToBase64(s.Text)).Append('\t').Append(ToBase64(s.Html)).Append('\t').Append(s.Uses).Append('\t')
 				  .Append(s.LastUsed.Ticks).Append('\n');
 			Vault.WriteText(FilePath, sb.ToString());
 			NeedsLock = false;

@@ -608,8 +608,8 @@ namespace TextSnap
 
         // True when the history on disk was not locked when it was read; cleared once it is saved again.
         public static bool NeedsLock;
-        static string B(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")); }
-        static string U(string s) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return ""; } }
+        static string ToBase64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")); }
+        static string FromBase64(string s) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); } catch { return ""; } }
 
         static void Load()
         {
@@ -632,15 +632,15 @@ namespace TextSnap
                     // keep only the time and default kind.
                     if (p.Length == 2)  // oldest format: time \t text
                     {
-                        it.Text = U(p[1]);
+                        it.Text = FromBase64(p[1]);
                     }
                     else if (p.Length >= 6)
                     {
                         it.Kind = p[1];
-                        it.CaseKey = U(p[2]);
-                        it.Source = U(p[3]);
-                        it.Text = U(p[4]);
-                        it.Extra = U(p[5]);
+                        it.CaseKey = FromBase64(p[2]);
+                        it.Source = FromBase64(p[3]);
+                        it.Text = FromBase64(p[4]);
+                        it.Extra = FromBase64(p[5]);
                     }
                     items.Add(it);
                 }
@@ -660,7 +660,7 @@ namespace TextSnap
                 // Text fields are Base64 so tabs and newlines in captured text cannot break the
                 // row format. Kind is written raw.
                 foreach (CaptureItem it in items)
-                    sb.Append(it.When.Ticks).Append('\t').Append(it.Kind).Append('\t').Append(B(it.CaseKey)).Append('\t').Append(B(it.Source)).Append('\t').Append(B(it.Text)).Append('\t').Append(B(it.Extra)).Append('\n');
+                    sb.Append(it.When.Ticks).Append('\t').Append(it.Kind).Append('\t').Append(ToBase64(it.CaseKey)).Append('\t').Append(ToBase64(it.Source)).Append('\t').Append(ToBase64(it.Text)).Append('\t').Append(ToBase64(it.Extra)).Append('\n');
                 Vault.WriteText(FilePath, sb.ToString());
                 if (NeedsLock) NeedsLock = false;
             }
