@@ -485,9 +485,9 @@ namespace TextSnap
                 return;
             }
             int x = Math.Min(start.X, e.X), y = Math.Min(start.Y, e.Y);
-            int w = Math.Abs(e.X - start.X), h2 = Math.Abs(e.Y - start.Y);
+            int width = Math.Abs(e.X - start.X), height = Math.Abs(e.Y - start.Y);
             // The selection is clipped to the grab, so it never reaches beyond the screen.
-            SetSel(Rectangle.Intersect(new Rectangle(x, y, w, h2), new Rectangle(0, 0, shot.Width, shot.Height)));
+            SetSel(Rectangle.Intersect(new Rectangle(x, y, width, height), new Rectangle(0, 0, shot.Width, shot.Height)));
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -526,10 +526,10 @@ namespace TextSnap
             Row(group, 0, "Read text as", "The languages installed in Windows", lang, S(260));
             Note("To read another language, add it in Windows Settings, Time and language, Language and region, then restart Valtatra Snap.");
             Header("Copied text");
-            Panel group2 = Group(2);
-            Row(group2, 0, "Keep line breaks", "Off joins the lines into one paragraph and mends words split with a hyphen",
+            Panel copied = Group(2);
+            Row(copied, 0, "Keep line breaks", "Off joins the lines into one paragraph and mends words split with a hyphen",
                 MakeSwitch("KeepLineBreaks", true, null), S(60));
-            Row(group2, 1, "Open links and emails from the note", "When a capture is a web address or an email",
+            Row(copied, 1, "Open links and emails from the note", "When a capture is a web address or an email",
                 MakeSwitch("OfferLinks", true, null), S(60));
         }
 
@@ -568,10 +568,10 @@ namespace TextSnap
             Row(group, 0, "Open pictures in the markup window", "Arrows, boxes, highlighter, text, steps and blur before you copy or save",
                 MakeSwitch("MarkupPictures", true, null), S(60));
             Header("Pages to PDF");
-            Panel group2 = Group(2);
-            Row(group2, 0, "Turn the page after each capture", "Presses Page Down in the viewer after " + App.Instance.Key("page").Text,
+            Panel pages = Group(2);
+            Row(pages, 0, "Turn the page after each capture", "Presses Page Down in the viewer after " + App.Instance.Key("page").Text,
                 MakeSwitch("TurnPage", false, null), S(60));
-            Row(group2, 1, "Make the text searchable", "Lays the recognised words under each page, so you can search and copy",
+            Row(pages, 1, "Make the text searchable", "Lays the recognised words under each page, so you can search and copy",
                 MakeSwitch("SearchablePdf", true, null), S(60));
             Note("Pictures and PDFs go into the case's folder. Without a case they go to Documents\\TextSnap.");
         }
