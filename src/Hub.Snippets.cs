@@ -63,8 +63,7 @@ namespace TextSnap
                 m.DropDownItems.Add(new ToolStripMenuItem(g) { Enabled = false });
                 foreach (Snippet s in list)
                 {
-                    Snippet one = s;
-                    m.DropDownItems.Add(new ToolStripMenuItem(s.Name, null, delegate { Paste(one); }) { ShortcutKeyDisplayString = s.Key });
+                    m.DropDownItems.Add(new ToolStripMenuItem(s.Name, null, delegate { Paste(s); }) { ShortcutKeyDisplayString = s.Key });
                 }
                 m.DropDownItems.Add(new ToolStripSeparator());
             }

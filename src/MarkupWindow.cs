@@ -84,7 +84,6 @@ namespace TextSnap
 
             foreach (Color c in Colours)
             {
-                Color cc = c;
                 Button sw = new Button();
                 sw.FlatStyle = FlatStyle.Flat;
                 sw.FlatAppearance.BorderSize = 0;
@@ -99,17 +98,17 @@ namespace TextSnap
                     e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     float d = S(20);
                     float x = (sw.Width - d) / 2f, y = (sw.Height - d) / 2f;
-                    if (colour.ToArgb() == cc.ToArgb())
+                    if (colour.ToArgb() == c.ToArgb())
                     {
                         using (Pen p = new Pen(Pal.Blue, Math.Max(2, S(2))))
                         {
                             e.Graphics.DrawEllipse(p, x - S(3), y - S(3), d + S(6), d + S(6));
                         }
                     }
-                    using (SolidBrush b = new SolidBrush(cc)) e.Graphics.FillEllipse(b, x, y, d, d);
+                    using (SolidBrush b = new SolidBrush(c)) e.Graphics.FillEllipse(b, x, y, d, d);
                     using (Pen p = new Pen(Color.FromArgb(70, 128, 128, 128), 1)) e.Graphics.DrawEllipse(p, x, y, d, d);
                 };
-                sw.Click += delegate { colour = cc; foreach (Button other in swatches) other.Invalidate(); };
+                sw.Click += delegate { colour = c; foreach (Button other in swatches) other.Invalidate(); };
                 swatches.Add(sw);
                 flow.Controls.Add(sw);
             }

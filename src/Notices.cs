@@ -88,7 +88,6 @@ namespace TextSnap
                 int x = S(22);
                 foreach (ToastAction a in actions)
                 {
-                    ToastAction act = a;
                     FlatButton b = Btn(a.Text, a.Primary ? "primary" : "secondary", null);
                     b.Height = S(34);
                     b.Width = TextRenderer.MeasureText(a.Text, b.Font).Width + S(28);
@@ -96,7 +95,7 @@ namespace TextSnap
                     if (x > S(22) && x + b.Width > w - S(14)) { x = S(22); y += S(42); }
                     b.Location = new Point(x, y + S(4));
                     // The toast goes first, so an action that opens a window isn't hidden behind it.
-                    b.Click += delegate { Close(); try { if (act.Run != null) act.Run(); } catch (Exception e) { Native.Log("Note action: " + e.Message); } };
+                    b.Click += delegate { Close(); try { if (a.Run != null) a.Run(); } catch (Exception e) { Native.Log("Note action: " + e.Message); } };
                     Controls.Add(b);
                     x += b.Width + S(8);
                 }

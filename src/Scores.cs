@@ -311,9 +311,6 @@ namespace TextSnap
             kindRow.BackColor = Pal.Panel;
             foreach (string g in new string[] { "Family", "School", "Local authority" })
             {
-                // The delegate captures this per-iteration copy, so each button sets its own
-                // group.
-                string gg = g;
                 FlatButton b = Btn(g, "secondary", null);
                 // Labels longer than seven characters get the wider button. "Local authority" gets
                 // 150, while "Family" and "School" get 100.
@@ -322,7 +319,7 @@ namespace TextSnap
                 b.Height = S(36);
                 // Mark runs before UpdatePreview so the highlight follows the new group before the
                 // preview is rebuilt.
-                b.Click += delegate { info.Group = gg; Mark(); UpdatePreview(); };
+                b.Click += delegate { info.Group = g; Mark(); UpdatePreview(); };
                 groups.Add(b);
                 kindRow.Controls.Add(b);
             }
