@@ -643,17 +643,17 @@ namespace TextSnap
                         // Frame N goes out at N * frameSpan of video time, and the clock only
                         // says which frame is due, so a slow copy skips frames rather than
                         // making the video shorter.
-                        long now = (nowTicks - pausedOut) / frameSpan;
+                        long due = (nowTicks - pausedOut) / frameSpan;
                         // The same index is never written twice, so the loop naps until the next
                         // frame is due.
-                        if (now <= lastIndex) { Thread.Sleep(4); continue; }
-                        lastIndex = now;
+                        if (due <= lastIndex) { Thread.Sleep(4); continue; }
+                        lastIndex = due;
                         // A failed copy still writes the frame, holding whatever the bitmap showed
                         // before.
                         try { g.CopyFromScreen(area.Location, Point.Empty, area.Size, CopyPixelOperation.SourceCopy); }
                         catch { }
                         if (ShowPointer) Media.DrawCursor(g, area.Location);
-                        long s = now * frameSpan;
+                        long s = due * frameSpan;
                         Media.WriteFrame(writer, bmp, s, frameSpan);
                         frames++;
                     }

@@ -420,7 +420,7 @@ public static class Fields
 		{
 			int j = i;
 			t = Regex.Replace(t, "\\{" + names[j] + "\\}",
-				delegate(Match mm) { string vv = val[names[j]]; return vv == null ? "[" + missing[j] + "]" : vv; },
+				delegate(Match m) { string v = val[names[j]]; return v == null ? "[" + missing[j] + "]" : v; },
 				RegexOptions.IgnoreCase);
 		}
 		int cur = t.IndexOf("{cursor}", StringComparison.OrdinalIgnoreCase);
