@@ -25,7 +25,7 @@ namespace TextSnap
             // Releases the previous registration first so its ids can be reused from 1 without
             // colliding.
             UnregisterAll();
-            string render = null;
+            string firstFailed = null;
             Failed.Clear();
             int next = 1;
             foreach (Hotkey k in keys)
@@ -41,13 +41,13 @@ namespace TextSnap
                     Native.Log("Shortcut not available: " + k.Text + " (" + k.Id + ")");
                     // Only the first failure is returned; the rest are only logged and listed in
                     // Failed.
-                    if (render == null) render = k.Id;
+                    if (firstFailed == null) firstFailed = k.Id;
                 }
                 // Ids advance even when registration fails, so each id maps to a key by its
                 // position among the non-skipped keys.
                 next++;
             }
-            return render;
+            return firstFailed;
         }
 
         public void UnregisterAll()
