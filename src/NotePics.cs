@@ -64,12 +64,12 @@ namespace TextSnap {
                 double scale = Math.Min(1.0, (double)max / Math.Max(srcW, srcH));
                 // The Math.Max(1, ...) stops a very thin picture rounding a side to 0, which
                 // Bitmap would refuse.
-                int w = Math.Max(1, (int)Math.Round(srcW * scale)), hh = Math.Max(1, (int)Math.Round(srcH * scale));
-                using (Bitmap bmp = new Bitmap(w, hh)) {
+                int w = Math.Max(1, (int)Math.Round(srcW * scale)), h = Math.Max(1, (int)Math.Round(srcH * scale));
+                using (Bitmap bmp = new Bitmap(w, h)) {
                     using (Graphics g = Graphics.FromImage(bmp)) {
                         g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         if (jpeg) g.Clear(Color.White);      // JPEG has no transparency - do not show black
-                        g.DrawImage(img, 0, 0, w, hh);
+                        g.DrawImage(img, 0, 0, w, h);
                     }
                     string name = Guid.NewGuid().ToString("N") + (jpeg ? ".jpg" : ".png");
                     using (MemoryStream outStream = new MemoryStream()) {
