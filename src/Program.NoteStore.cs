@@ -184,8 +184,7 @@ namespace TextSnap
         {
             // Runs of anything but letters and digits become one dash, with outer dashes dropped:
             // "Smith v. Jones" gives "smith-v-jones".
-            string t = Regex.Replace((s ?? string.Empty).ToLowerInvariant(), @"[^\p{L}\p{Nd}]+", "-").Trim('-');
-            return t;
+            return Regex.Replace((s ?? string.Empty).ToLowerInvariant(), @"[^\p{L}\p{Nd}]+", "-").Trim('-');
         }
 
         /// <summary>Which of your cases this note mentions with #cases/name.</summary>
